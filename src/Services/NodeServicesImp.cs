@@ -1,0 +1,20 @@
+using valdaRia.Core.Domain.Interfaces;
+using Jering.Javascript.NodeJS;
+
+namespace valdaRia.Core.Application.Services
+{
+    public class NodeServicesImp : INodeServices
+    {
+        private readonly INodeJSService _service;
+        public NodeServicesImp(INodeJSService service)
+        {
+            this._service = service;
+        }
+
+        public Task<T?> InvokeModuleAsync<T>(string modulePath, string exportName, params object?[]? args)
+        {
+            // exportName is not passed on, so the module's default export is what gets invoked.
+            return this._service.InvokeFromFileAsync<T>(modulePath, args: args);
+        }
+    }
+}

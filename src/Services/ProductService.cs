@@ -1,0 +1,66 @@
+using valdaRia.Core.Domain.Interfaces;
+using valdaRia.Domain.Core.Enums;
+using valdaRia.Domain.Core.Interfaces;
+using valdaRia.Domain.Core.Models;
+using Microsoft.EntityFrameworkCore;
+using static valdaRia.Domain.Core.ViewModels.TextValue;
+
+namespace valdaRia.Core.Application.Services
+{
+    public class ProductService : IProductService
+    {
+
+        private readonly ICompanyRepository companyRepository;
+        private readonly IProductRepository productRepository;
+
+        public ProductService(ICompanyRepository companyRepository, IProductRepository productRepository)
+        {
+            this.companyRepository = companyRepository;
+            this.productRepository = productRepository;
+        }
+
+        /// <summary>
+        /// When the company has IsOnlyOneInvoiceConvert set, returns one entry per distinct product
+        /// group name, whose value is that group's product codes joined by commas (e.g. group "A"
+        /// with codes P1 and P2 gives "P1,P2"). Otherwise returns one entry per product, name and
+        /// code.
+        /// </summary>
+        public async Task<List<valdaRia.Domain.Core.ViewModels.TextValue>> GetProductTextValuesAsync(string companyCode, CancellationToken cancellationToken = default)
+        {
+            var company = await companyRepository.GetByCompanyCode(companyCode);
+
+            var products = await productRepository.GetAll().AsNoTracking().Where(it => it.CompanyCode == companyCode).ToListAsync(cancellationToken);            
+            // HasFlag throws if company is null, so an unknown company code fails here after the
+            // product query has already run.
+            if (company.EnabledFeatures.HasFlag(EnabledFeatures.IsOnlyOneInvoiceConvert))
+            {
+                var productTextValues = new List<valdaRia.Domain.Core.ViewModels.TextValue>();                
+                // A null group name counts as its own group and matches products whose group name
+                // is null.
+                var productGroupNames = products.Select(it => it.ProductGroupName).Distinct();
+
+                foreach (var group in productGroupNames)
+                {
+                    productTextValues.Add(new valdaRia.Domain.Core.ViewModels.TextValue()
+                    {
+                        Text = group,
+                        Value = string.Join(",", products.Where(it => it.ProductGroupName == group).Select(it => it.ProductCode))
+                    });
+
+                }
+                return productTextValues;
+
+            }
+            // Distinct removes duplicates only if TextValue defines value equality; otherwise
+            // every product yields an entry.
+            return products.Select(it => new valdaRia.Domain.Core.ViewModels.TextValue()
+            {
+                Text = it.ProductName,
+                Value = it.ProductCode
+            }).Distinct().ToList();
+
+
+        }
+
+    }
+}
