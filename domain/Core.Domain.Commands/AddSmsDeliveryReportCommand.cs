@@ -1,0 +1,16 @@
+using MediatR;
+
+namespace valdaRia.Core.Domain.Commands;
+
+public class AddSmsDeliveryReportCommand : IRequest<bool>
+{
+    public string EtaxNo { get; set; }
+    public string CompanyCode { get; set; }
+    public string ProductCode { get; set; }
+    public string TemplateNo { get; set; }
+    public string DocumentNo { get; set; }
+    public string SmstelNo { get; set; }
+    public int StatusId { get; set; }
+    public string Message { get; set; }
+    public DateTime? DateSent { get; set; }
+}

@@ -1,0 +1,21 @@
+using MediatR;
+
+namespace valdaRia.Core.Domain.Commands;
+
+public class SetJobTaskDetailConversationIdCommand : IRequest<bool>
+{
+    public SetJobTaskDetailConversationIdCommand()
+    {
+    }
+
+    public SetJobTaskDetailConversationIdCommand(string etaxNo, string documentNo, string conversationId)
+    {
+        EtaxNo = etaxNo;
+        DocumentNo = documentNo;
+        ConversationId = conversationId;
+    }
+
+    public string EtaxNo { get; set; }
+    public string DocumentNo { get; set; }
+    public string ConversationId { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace valdaRia.Core.Domain.Interfaces;
+
+public interface ILanguageRepository : IRepository<Language>
+{
+    Task<List<Language>> GetAllLanguages();
+    Task<Language> GetLanguageById(long languageId);
+}

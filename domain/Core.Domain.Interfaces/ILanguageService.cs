@@ -1,0 +1,6 @@
+namespace valdaRia.Core.Domain.Interfaces;
+
+public interface ILanguageService
+{
+    Task<List<Language>> GetLanguages();
+}

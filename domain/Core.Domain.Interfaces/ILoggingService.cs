@@ -1,0 +1,6 @@
+namespace valdaRia.Core.Domain.Interfaces;
+
+public interface ILoggingService
+{
+    void Log<T>(string message, T model);
+}

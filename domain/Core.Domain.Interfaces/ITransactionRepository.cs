@@ -1,0 +1,7 @@
+namespace valdaRia.Core.Domain.Interfaces;
+
+public interface ITransactionRepository
+{
+    Task<TransactionReportResponseModel> GetTransactionCountAsync(TransactionReportRequestModel model);
+    Task<TransactionReportResponseModel> GetTransactionCountByCompanyCodeAsync(string companyCode);
+}

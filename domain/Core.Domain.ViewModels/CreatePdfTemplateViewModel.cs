@@ -1,0 +1,8 @@
+namespace valdaRia.Core.Domain.ViewModels;
+
+public class CreatePdfTemplateViewModel
+{
+    public string TemplateName { get; set; }
+    public bool IsActive { get; set; }
+    public List<PdfTemplateContentViewModel> Contents { get; set; } = new List<PdfTemplateContentViewModel>();
+}

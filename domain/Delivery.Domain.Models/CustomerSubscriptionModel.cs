@@ -1,0 +1,6 @@
+namespace valdaRia.Delivery.Domain.Models;
+
+public class CustomerSubscriptionModel
+{
+    public string CustomerCode { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace valdaRia.Domain.Core.Interfaces;
+
+public interface IDateTimeService
+{
+    DateTime NowUtc { get; }
+    DateTime Now { get; }
+}

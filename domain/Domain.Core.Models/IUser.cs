@@ -1,0 +1,6 @@
+namespace valdaRia.Domain.Core.Models;
+
+public interface IUser
+{
+    string CompanyCode { get; set; }
+}

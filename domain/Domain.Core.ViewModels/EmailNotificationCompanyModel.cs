@@ -1,0 +1,6 @@
+namespace valdaRia.Domain.Core.ViewModels;
+
+public class EmailNotificationCompanyModel
+{
+    public string Name { get; set; }
+}
