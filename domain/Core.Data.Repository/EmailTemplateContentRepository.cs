@@ -1,0 +1,18 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace valdaRia.Core.Data.Repository;
+
+public class EmailTemplateContentRepository : Repository<EmailTemplateContent>, IEmailTemplateContentRepository
+{
+    public EmailTemplateContentRepository(ValdaRiaDbContext context) : base(context)
+    {
+    }
+
+    // The latest version of the content in that language.
+    public async Task<EmailTemplateContent> GetByDisplayTemplateIdAndLanguageCodeAsync(int displayTemplateId, string languageCode, bool isActiveOnly)
+        => await DbSet.AsNoTracking().Include(c => c.EmailTemplate)
+            .Where(c => c.DisplayTemplateId == displayTemplateId && c.LanguageCode == languageCode
+                && (!isActiveOnly || (c.IsActive && c.EmailTemplate.IsActive)))
+            .OrderByDescending(c => c.Version).ThenByDescending(c => c.EmailTemplateContentId)
+            .FirstOrDefaultAsync();
+}

@@ -1,0 +1,8 @@
+namespace valdaRia.Core.Data.Repository;
+
+public class ProvinceRepository : Repository<Province>, IProvinceRepository
+{
+    public ProvinceRepository(ValdaRiaDbContext context) : base(context)
+    {
+    }
+}

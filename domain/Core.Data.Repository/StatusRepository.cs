@@ -1,0 +1,8 @@
+namespace valdaRia.Core.Data.Repository;
+
+public class StatusRepository : Repository<Status>, IStatusRepository
+{
+    public StatusRepository(ValdaRiaDbContext context) : base(context)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace valdaRia.Core.Data.Repository;
+
+public class SubDistrictRepository : Repository<SubDistrict>, ISubDistrictRepository
+{
+    public SubDistrictRepository(ValdaRiaDbContext context) : base(context)
+    {
+    }
+}
