@@ -2,8 +2,10 @@ using System;
 using AutoMapper;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.ViewModels;
+using valdaRia.Core.Domain.Core.Dtos;
 using valdaRia.Domain.Core.Models;
 using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
 
 namespace valdaRia.Core.Application.AutoMapper
 {
@@ -11,7 +13,7 @@ namespace valdaRia.Core.Application.AutoMapper
     /// This profile holds every mapping between stored records, DTOs and screen models in this
     /// layer. AutoMapper reads the maps once, when the profile is registered.
     /// </summary>
-    internal class DomainToViewModelMappingProfile : Profile
+    internal partial class DomainToViewModelMappingProfile : Profile
     {
         /// <summary>
         /// All maps are declared in the constructor, so they exist as soon as AutoMapper registers
@@ -19,12 +21,11 @@ namespace valdaRia.Core.Application.AutoMapper
         /// </summary>
         public DomainToViewModelMappingProfile(IConfiguration configuration)
         {
-            // Maps a stored user to the screen model. Every nullable flag becomes false, every
-            // nullable day count becomes 0 and every nullable email becomes an empty string, so
-            // the screen always gets a concrete value. A missing password expiry date is shown as
-            // one year after the moment of mapping. For example, a user mapped at 2:00 UTC on a
-            // given day with no stored expiry shows an expiry at 2:00 UTC on the same day a year
-            // later. Mapping the same user twice can therefore show two different expiry times.
+            // Maps a stored user to the screen model. Company settings are read through
+            // CompanyCodeNavigation, so that navigation has to be loaded, or projected in a query,
+            // for these members to carry values. The re-delivery day count is read from
+            // configuration each time a map runs, and the configuration string is converted to the
+            // destination type; only the direction towards the view model reads it.
             CreateMap<valdaRia.Domain.Core.Models.User, UserInfoViewModel>()
                     .ForMember(m => m.CompanyName, otp =>
                       otp.ResolveUsing(mr =>
@@ -38,47 +39,44 @@ namespace valdaRia.Core.Application.AutoMapper
                               return mr.CompanyCodeNavigation.CompanyName;
                           }
 
-                          // Null, not an empty string, is the "no company" result here. This
-                          // differs from the Company map below, which gives an empty string for a
-                          // missing name.
+                          // Null, not an empty string, is the "no company" result here.
                           return null;
-                      })).ForMember(m => m.DayOfEmailReDelivery, otp =>
-                        otp.ResolveUsing(mr => (mr.DayOfEmailReDelivery == null) ? 0 : (int)mr.DayOfEmailReDelivery)).ForMember(m => m.DayOfKeepFile, otp =>
-                        otp.ResolveUsing(mr => mr.DayOfKeepFile ?? 0)).ForMember(m => m.IsAutoSendMail, otp =>
-                        otp.ResolveUsing(mr => mr.IsAutoSendMail ?? false)).ForMember(m => m.IsAutoSendSMS, otp =>
-                        otp.ResolveUsing(mr => mr.IsAutoSendSMS ?? false)).ForMember(m => m.IsAutoSendRD, otp =>
-                        otp.ResolveUsing(mr => mr.IsAutoSendRD ?? false)).ForMember(m => m.IsDocOne, otp =>
-                        otp.ResolveUsing(mr => mr.IsDocOne ?? false)).ForMember(m => m.EmailAddress, otp =>
-                        otp.ResolveUsing(mr => mr.EmailAddress ?? string.Empty)).ForMember(m => m.EmailAlert, otp =>
-                        otp.ResolveUsing(mr => mr.EmailAlert ?? string.Empty)).ForMember(m => m.DayOfRecordDisplay, otp =>
-                        otp.ResolveUsing(mr => mr.DayOfRecordDisplay ?? 0)).ForMember(m => m.DatePasswordExpired, otp =>
-                        otp.ResolveUsing(mr => mr.DatePasswordExpired ?? DateTime.UtcNow.AddYears(1)));
+                      }))
+                    .ForMember(m => m.DayOfKeepFile, otp => otp.MapFrom(f => f.CompanyCodeNavigation.DayOfKeepFile))
+                    .ForMember(m => m.IsAutoSendMail, otp => otp.MapFrom(f => f.CompanyCodeNavigation.IsAutoSendMail))
+                    .ForMember(m => m.IsDocOne, otp => otp.MapFrom(f => f.CompanyCodeNavigation.IsDocOne))
+                    .ForMember(m => m.EmailAlert, otp => otp.MapFrom(f => f.CompanyCodeNavigation.EmailAlert))
+                    .ForMember(m => m.DayOfRecordDisplay, otp => otp.MapFrom(f => f.CompanyCodeNavigation.DayOfRecordDisplay))
+                    .ForMember(m => m.DayOfEmailReDelivery, otp => otp.MapFrom(src => configuration["AppSettings:DayOfEmailReDelivery"]))
+                    .ReverseMap();
 
 
             // When a company name is present it takes the place of the person's display name. A
             // company account is then shown under the company, and a personal account keeps its
-            // own display name. A null activity flag is shown as inactive.
+            // own display name. A null activity flag is shown as inactive. The map also runs in the
+            // reverse direction, from the view model back to the core record.
             CreateMap<valdaRia.Core.Domain.Models.CoreUserInfoModel, UserInfoViewModel>()
                     .ForMember(m => m.DisplayName, otp =>
                          otp.ResolveUsing(mr => (mr.CompanyName != null) ? mr.CompanyName : mr.DisplayName)).ForMember(m => m.EmailAddress, otp =>
                         otp.ResolveUsing(mr => mr.EmailAddress ?? string.Empty)).ForMember(m => m.DayOfEmailReDelivery, otp =>
                         otp.ResolveUsing(mr => (mr.DayOfEmailReDelivery == null) ? 0 : (int)mr.DayOfEmailReDelivery)).ForMember(m => m.IsActive, otp =>
-                        otp.ResolveUsing(mr => mr.IsActive ?? false));
+                        otp.ResolveUsing(mr => mr.IsActive ?? false))
+                    .ForMember(m => m.FullName, otp => otp.MapFrom(f => f.FullName))
+                    .ReverseMap();
 
-            // This maps company-level settings onto the same user screen model, with the same
-            // defaults as the user map: false for flags, 0 for day counts and an empty string for
-            // text. It can fill the company part of a user model separately from the user's own
-            // fields.
-            CreateMap<valdaRia.Domain.Core.Models.Company, UserInfoViewModel>().ForMember(m => m.CompanyName, otp =>
-                      otp.ResolveUsing(mr => mr.CompanyName ?? string.Empty)).ForMember(m => m.CompanyCode, otp =>
-                      otp.ResolveUsing(mr => mr.CompanyCode ?? string.Empty)).ForMember(m => m.DayOfKeepFile, otp =>
-                      otp.ResolveUsing(mr => mr.DayOfKeepFile ?? 0)).ForMember(m => m.IsAutoSendMail, otp =>
-                      otp.ResolveUsing(mr => mr.IsAutoSendMail ?? false)).ForMember(m => m.IsAutoSendSMS, otp =>
-                      otp.ResolveUsing(mr => mr.IsAutoSendSMS ?? false)).ForMember(m => m.IsAutoSendRD, otp =>
-                      otp.ResolveUsing(mr => mr.IsAutoSendRD ?? false)).ForMember(m => m.IsDocOne, otp =>
-                      otp.ResolveUsing(mr => mr.IsDocOne ?? false)).ForMember(m => m.DayOfRecordDisplay, otp =>
-                      otp.ResolveUsing(mr => mr.DayOfRecordDisplay ?? 0)).ForMember(m => m.EmailAlert, otp =>
-                      otp.ResolveUsing(mr => mr.EmailAlert ?? string.Empty));
+            // This maps company-level settings onto the same user screen model. It can fill the
+            // company part of a user model separately from the user's own fields. This map has no
+            // FullName or EmailAddress members, while the CoreUserInfoModel map sets them. Mapping
+            // both sources onto the same view model combines user fields and company fields.
+            CreateMap<valdaRia.Domain.Core.Models.Company, UserInfoViewModel>()
+                .ForMember(opt => opt.CompanyName, src => src.MapFrom(f => f.CompanyName))
+                .ForMember(opt => opt.CompanyCode, src => src.MapFrom(f => f.CompanyCode))
+                .ForMember(opt => opt.DayOfKeepFile, src => src.MapFrom(f => f.DayOfKeepFile))
+                .ForMember(opt => opt.IsAutoSendMail, src => src.MapFrom(f => f.IsAutoSendMail))
+                .ForMember(opt => opt.IsDocOne, src => src.MapFrom(f => f.IsDocOne))
+                .ForMember(opt => opt.DayOfRecordDisplay, src => src.MapFrom(f => f.DayOfRecordDisplay))
+                .ForMember(opt => opt.EmailAlert, src => src.MapFrom(f => f.EmailAlert))
+            ;
 
             // This builds a new stored user from a core account record. The creation time and
             // last-login time are both set to the moment of mapping, and the creator is the
@@ -145,11 +143,7 @@ namespace valdaRia.Core.Application.AutoMapper
 
             CreateMap<Post, Domain.ViewModels.Addresses.AddressDropDownModel>()
                     .ForMember(m => m.Code, otp =>
-                      otp.ResolveUsing(mr => mr.PostCode))
-                    .ForMember(m => m.Name, otp =>
-                         otp.ResolveUsing(mr => mr.PostName))
-                    .ForMember(m => m.NameEn, otp =>
-                         otp.ResolveUsing(mr => mr.PostNameEn));
+                      otp.ResolveUsing(mr => mr.PostCode));
 
             // This turns an incoming document line into a stored line item. Code and Name become
             // ProductCode and ProductName, and the line's Vat value is used for the rate.
@@ -301,7 +295,8 @@ namespace valdaRia.Core.Application.AutoMapper
                  .ForMember(m => m.Remark, otp =>
                       otp.ResolveUsing(mr => mr.Remark));
             // Maps a stored company profile to the screen model, mapping BranchNo to BranchCode
-            // and Address1 to Address.
+            // and Address1 to Address. The logo, certificate request date and custom template flag
+            // are set together with the address and contact fields.
             CreateMap<valdaRia.Domain.Core.Models.CompanyProfile, CompanyProfileViewModel>()
              .ForMember(m => m.CompanyProfileId, otp =>
                   otp.ResolveUsing(mr => mr.CompanyProfileId))
@@ -344,55 +339,13 @@ namespace valdaRia.Core.Application.AutoMapper
              .ForMember(m => m.IsRequestCertificateProcess, otp =>
                   otp.ResolveUsing(mr => mr.IsCerRequest))
              .ForMember(m => m.CountryCode, otp =>
-                  otp.ResolveUsing(mr => mr.CountryCode));
-
-            // This map also sets the logo, certificate request date, custom template flag and send
-            // settings, together with the address and contact fields.
-            CreateMap<valdaRia.Domain.Core.Models.CompanyProfile, CompanyProfileViewModel>()
-              .ForMember(dest => dest.CompanyProfileId, otp =>
-                   otp.ResolveUsing(mr => mr.CompanyProfileId))
-              .ForMember(dest => dest.CompanyCode, otp =>
-                   otp.ResolveUsing(mr => mr.CompanyCode))
-              .ForMember(dest => dest.CompanyName, otp =>
-                   otp.ResolveUsing(mr => mr.CompanyName))
-              .ForMember(dest => dest.CompanyNameEn, otp =>
-                   otp.ResolveUsing(mr => mr.CompanyNameEn))
-              .ForMember(dest => dest.TaxId, otp =>
-                   otp.ResolveUsing(mr => mr.TaxId))
-              .ForMember(dest => dest.BranchCode, otp =>
-                   otp.ResolveUsing(mr => mr.BranchNo))
-              .ForMember(dest => dest.Address, otp =>
-                   otp.ResolveUsing(mr => mr.Address1))
-              .ForMember(dest => dest.AddressEn, otp =>
-                   otp.ResolveUsing(mr => mr.Address1En))
-              .ForMember(dest => dest.ProvinceCode, otp =>
-                   otp.ResolveUsing(mr => mr.ProvinceCode))
-              .ForMember(dest => dest.DistrictCode, otp =>
-                   otp.ResolveUsing(mr => mr.DistrictCode))
-              .ForMember(dest => dest.SubDistrictCode, otp =>
-                   otp.ResolveUsing(mr => mr.SubDistrictCode))
-              .ForMember(dest => dest.PostCode, otp =>
-                   otp.ResolveUsing(mr => mr.PostCode))
-              .ForMember(dest => dest.PhoneNumber, otp =>
-                   otp.ResolveUsing(mr => mr.PhoneNumber))
-              .ForMember(dest => dest.FaxNumber, otp =>
-                   otp.ResolveUsing(mr => mr.FaxNumber))
-              .ForMember(dest => dest.ThemeColor, otp =>
-                   otp.ResolveUsing(mr => mr.ThemeColor))
-              .ForMember(dest => dest.TenantId, otp =>
-                   otp.ResolveUsing(mr => mr.TenantId))
-              .ForMember(dest => dest.LogoFileName, otp =>
-                   otp.ResolveUsing(mr => mr.LogoFileName))
-              .ForMember(dest => dest.IsRequestCertificateProcess, otp =>
-                   otp.ResolveUsing(mr => mr.IsCerRequest))
-              .ForMember(dest => dest.DateCerRequest, otp =>
-                   otp.ResolveUsing(mr => mr.DateCerRequest))
-              .ForMember(dest => dest.IsUseCustomTemplate, otp =>
-                   otp.ResolveUsing(mr => mr.IsUseCustomTemplate))
-              .ForMember(dest => dest.SendRdType, otp =>
-                   otp.ResolveUsing(mr => mr.SendRdType ?? valdaRia.Core.Domain.Models.Enums.AutoSendRdType.SendForAllReceipt))
-              .ForMember(dest => dest.SendRdCustomDay, otp =>
-                   otp.ResolveUsing(mr => mr.SendRdCustomDay ?? 0));
+                  otp.ResolveUsing(mr => mr.CountryCode))
+             .ForMember(m => m.LogoFileName, otp =>
+                  otp.ResolveUsing(mr => mr.LogoFileName))
+             .ForMember(m => m.DateCerRequest, otp =>
+                  otp.ResolveUsing(mr => mr.DateCerRequest))
+             .ForMember(m => m.IsUseCustomTemplate, otp =>
+                  otp.ResolveUsing(mr => mr.IsUseCustomTemplate));
 
             // This maps the profile screen model back to the stored profile. The screen names
             // BranchCode, Address, AddressEn and IsRequestCertificateProcess are mapped to
@@ -512,18 +465,19 @@ namespace valdaRia.Core.Application.AutoMapper
             CreateMap<Core.Domain.ViewModels.JobTaskDetailHistory.UserHistoryDto, Core.Domain.ViewModels.JobTaskDetailHistory.UserHistoryDto>()
                 .ForMember(f => f.Type, otp => otp.ResolveUsing(mr => Core.Domain.Models.Enums.UserHistoryType.User));
 
-            // Only the display name is listed here. Other user fields are copied by matching names
-            // only.
+            // Only the display name is listed here; it is taken from the DTO's FullName. Other user
+            // fields are copied by matching names only.
             CreateMap<valdaRia.Delivery.Domain.ViewModels.UserDto, valdaRia.Domain.Core.Models.User>()
-               .ForMember(f => f.DisplayName, otp => otp.ResolveUsing(mr => mr.DisplayName));
+                .ForMember(x => x.DisplayName,
+                opt => opt.MapFrom(z => z.FullName));
 
             CreateMap<valdaRia.Domain.Core.Models.D365IntegrationScenario, valdaRia.Domain.Core.Models.D365IntegrationScenarioRequestModel>();
 
-            // The detail collection is handed over as given, so each item is converted by the
-            // manual-detail map below. A null collection stays null.
+            // JobTaskDetails is ignored, so it is never filled from the manual DTO; the details are
+            // converted on their own by the manual-detail map below.
             CreateMap<valdaRia.Domain.Core.Dtos.JobTaskManualDto, valdaRia.Domain.Core.Models.JobTask>()
-                .ForMember(dest => dest.JobTaskDetails, otp =>
-                   otp.ResolveUsing(mr => mr.JobTaskDetails));
+                .ForMember(x => x.JobTaskDetails,
+                    opt => opt.Ignore());
 
             CreateMap<valdaRia.Domain.Core.Dtos.JobTaskDetailManualDto, valdaRia.Domain.Core.Models.JobTaskDetail>();
 
@@ -579,31 +533,67 @@ namespace valdaRia.Core.Application.AutoMapper
 
             CreateMap<valdaRia.Domain.Core.Models.SubscriptionDetailItems, valdaRia.Core.Domain.Core.Dtos.SubscriptionDetailItemsDto>();
 
-            // The coin volumes of a subscription detail are exposed under the single property
-            // CoinVolume.
             CreateMap<valdaRia.Domain.Core.Models.SubscriptionDetail, valdaRia.Core.Domain.Core.Dtos.SubscriptionDetailDto>()
-                .ForMember(dest => dest.SubscriptionId, otp =>
-                        otp.ResolveUsing(mr => mr.SubscriptionId))
-                .ForMember(dest => dest.CoinVolume, otp =>
-                        otp.ResolveUsing(mr => mr.SubscriptionCoinVolumes));
+                .ForMember(dest => dest.SubscriptionId, opt => opt.MapFrom(src => src.SubscriptionId));
 
-            // This builds a stored subscription from its DTO, including the detail list. The sms
-            // coin count and the company code are copied unchanged.
+            // This builds a stored subscription from its DTO, including the detail list. The
+            // company code is copied unchanged. When SubscriptionDetails is null, SmsCoin becomes 0
+            // and SubscriptionDetails becomes an empty list (AutoMapper maps a null collection to an
+            // empty one). CreditBalance is never filled from the DTO.
             CreateMap<valdaRia.Core.Domain.Core.Dtos.SubscriptionDto, valdaRia.Domain.Core.Models.Subscription>()
                 .ForMember(dest => dest.SubscriptionId, otp =>
                      otp.ResolveUsing(mr => mr.SubscriptionId))
                 .ForMember(dest => dest.CompanyCode, otp =>
                      otp.ResolveUsing(mr => mr.CompanyCode))
-                .ForMember(dest => dest.SmsCoin, otp =>
-                       otp.ResolveUsing(mr => mr.SmsCoin))
-                .ForMember(dest => dest.SubscriptionDetails, otp =>
-                       otp.ResolveUsing(mr => mr.SubscriptionDetails));
+    .ForMember(dest => dest.SubscriptionDetails, opt => opt.Ignore())
+    .ForMember(dest => dest.CreditBalance, opt => opt.Ignore())
+    .ForMember(dest => dest.SmsCoin, opt => opt.MapFrom(src =>
+        src.SubscriptionDetails != null
+            ? src.SubscriptionDetails.SmsCoin
+            : 0))
+    .ForMember(dest => dest.SubscriptionDetails, opt => opt.MapFrom(src =>
+        src.SubscriptionDetails == null ? null : new List<SubscriptionDetail>
+        {
+            new SubscriptionDetail
+            {
+                // The single detail takes its id from the DTO detail's SubscriptionId. CoinVolume
+                // is stored as a JSON string, and a null CoinVolume stays null rather than
+                // becoming the text "null".
+                SubscriptionDetailId = src.SubscriptionDetails.SubscriptionId,
+                CoinVolumeJson = src.SubscriptionDetails.CoinVolume == null
+                    ? null
+                    : JsonConvert.SerializeObject(src.SubscriptionDetails.CoinVolume)
+            }
+        }
+    ));
 
-            // The detail list is handed to the detail map, so each detail is converted item by
-            // item.
+            // The nested detail DTO is built by MapSubscriptionDetail, not by matching member
+            // names.
             CreateMap<valdaRia.Domain.Core.Models.Subscription, valdaRia.Core.Domain.Core.Dtos.SubscriptionDto>()
-                .ForMember(dest => dest.SubscriptionDetails, otp =>
-                     otp.ResolveUsing(mr => mr.SubscriptionDetails));
+          .ForMember(dest => dest.SubscriptionDetails, opt => opt.MapFrom(src => MapSubscriptionDetail(src)));
+
+            // These maps copy every member by its matching name.
+            CreateMap<valdaRia.Domain.Core.Models.Response, valdaRia.Domain.Core.Models.RequestLog>();
+            CreateMap<valdaRia.Domain.Core.Models.Company, valdaRia.Domain.Core.ViewModels.CurrentViewModel>();
+            CreateMap<valdaRia.Domain.Core.Models.ReportVat, valdaRia.Domain.Core.ViewModels.ReportVatSummary>();
+        }
+
+        /// <summary>
+        /// Builds the summary from the first detail entry only; further entries are ignored. With
+        /// no details, or a null collection, every detail field falls back to null, except
+        /// DateCreated, which becomes default(DateTime).
+        /// </summary>
+        private static SubscriptionDetailDto MapSubscriptionDetail(Subscription src)
+        {
+            var detail = src.SubscriptionDetails?.FirstOrDefault();
+            return new SubscriptionDetailDto
+            {
+                SubscriptionId = detail?.SubscriptionId,
+                CoinVolume = detail?.CoinVolumeJson == null ? null : JsonConvert.DeserializeObject<List<SubscriptionCoinVolumeDto>>(detail.CoinVolumeJson),
+                DateCreated = detail?.DateCreated ?? default,
+                DateModified = detail?.DateModified,
+                SmsCoin = src.SmsCoin,
+            };
         }
     }
 }

@@ -8,16 +8,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using valdaRia.Core.Application.Services.V2;
 using valdaRia.Core.Domain.Interfaces.V2;
-using valdaRia.Core.Generator.Services;
 using valdaRia.Delivery.Application.Services;
 using valdaRia.Delivery.Domain.Interfaces;
-using valdaRia.Core.Data.Context.Connection;
 using Microsoft.Extensions.Caching.Memory;
-using valdaRia.Delivery.Domain.Model;
-using valdaRia.Core.Application.Services.FlowAccount.V2;
-using valdaRia.Core.Application.Services.EbXML.Strategies;
-using valdaRia.Core.Application.Services.EbXML;
-using valdaRia.Core.Application.Services.Shopee;
 using Microsoft.Extensions.Configuration;
 
 namespace valdaRia.Core.Application.Configurations;

@@ -1,5 +1,3 @@
-using valdaRia.Core.Data.Context;
-using valdaRia.Core.Data.Context.Connection;
 using valdaRia.Domain.Core.Notifications;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -9,7 +9,6 @@ using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.Models.Enums;
 using valdaRia.Core.Domain.ViewModels;
-using valdaRia.Core.Generator.Supports;
 using valdaRia.Delivery.Domain.Interfaces;
 using valdaRia.Domain.Core.Constants;
 using valdaRia.Domain.Core.Enums;

@@ -3,7 +3,6 @@ using System.Data;
 using Microsoft.Data.SqlClient;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Domain.Core.Models;
-using valdaRia.Delivery.Domain.Common.Enums;
 using valdaRia.Domain.Core.ViewModels;
 using Dapper;
 using System.Data.Common;

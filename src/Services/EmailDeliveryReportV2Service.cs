@@ -3,7 +3,6 @@ using valdaRia.Core.Data.Repository;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Interfaces.V2;
 using valdaRia.Core.Domain.Models;
-using valdaRia.Core.Domain.ViewModels.Emails;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;

@@ -23,22 +23,18 @@ using valdaRia.Domain.Core.Helpers;
 using valdaRia.Domain.Core.ViewModels;
 using valdaRia.Domain.Core.Dtos;
 using Newtonsoft.Json;
-using valdaRia.Delivery.Domain.Models.TOne;
 using System.Linq.Expressions;
 using LinqKit;
 using System.Security.Cryptography;
 using AutoMapper;
-using valdaRia.Core.Domain.ViewModels.JobTasks;
 using valdaRia.Core.Application.ViewModels.JobTasks;
 using System.Net.NetworkInformation;
 using DnsClientX;
-using valdaRia.Core.Domain.Dtos;
 using Gofive.RabbitMail.Client;
 using valdaRia.Core.Domain.ViewModels.JobTaskDetailHistory;
 using valdaRia.Core.Domain.DTOs;
 using Exceptionless;
 using Microsoft.Extensions.Logging;
-using valdaRia.Core.Generator.Interfaces;
 
 namespace valdaRia.Core.Application.Services
 {

@@ -9,7 +9,6 @@ using valdaRia.Core.Domain.Helpers;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.ViewModels;
-using valdaRia.Core.Generator.Interfaces;
 using valdaRia.Domain.Core.Constants;
 using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Models;

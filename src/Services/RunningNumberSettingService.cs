@@ -4,7 +4,6 @@ using valdaRia.Core.Domain.ViewModels.RunningNumberSetting;
 using valdaRia.Core.Generator.Events;
 using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Interfaces;
-using valdaRia.Domain.Core.Messaging;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;
 using Microsoft.EntityFrameworkCore;

@@ -1,8 +1,6 @@
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Domain.Core.ViewModels;
-using Solrabex.RabbitMail.Client.Request;
-using SkiaSharp;
 using Exceptionless;
 using System.Collections.Concurrent;
 using NPOI.XSSF.Model;

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using valdaRia.Core.Data.Repository;
-using valdaRia.Core.Domain.Dtos;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Delivery.Domain.Interfaces;
-using valdaRia.Domain.Core.Filters;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;
-using MediatR.Futures;
 
 namespace valdaRia.Core.Application.Services;
 using OfficeOpenXml;

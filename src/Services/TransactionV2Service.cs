@@ -3,7 +3,6 @@ using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Interfaces.V2;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;
-using MediatR.Futures;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Threading;

@@ -11,7 +11,6 @@ using valdaRia.Domain.Core.Dtos;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;
-using MediatR.Futures;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 

@@ -4,7 +4,6 @@ using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.ViewModels;
 using valdaRia.Domain.Core.Enums;
-using valdaRia.Domain.Core.Exceptions;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;

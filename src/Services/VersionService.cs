@@ -1,6 +1,5 @@
 using valdaRia.Core.Data.Repository;
 using valdaRia.Core.Domain.Interfaces;
-using valdaRia.Domain.Core.Accessor;
 using valdaRia.Domain.Core.Dtos;
 using valdaRia.Domain.Core.Models;
 using Microsoft.AspNetCore.Http;

@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using System.Threading.Tasks;
 using AutoMapper;
-using valdaRia.Core.Domain.Data;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.Models.Enums;
@@ -17,7 +16,6 @@ using Microsoft.AspNetCore.JsonPatch;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using MuiDataGridFilterOperator = valdaRia.Core.Generator.MuiDataGridFilterOperator;
 
 namespace valdaRia.Core.Application.Services.V2;
 
