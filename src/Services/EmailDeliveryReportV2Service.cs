@@ -34,7 +34,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         _companyRepository = companyRepository;
         _emailService = emailService;
         this.companyRepository = companyRepository;
-        _lookupClient = new ClientX(DnsEndpoint.Cloudflare);
+        _lookupClient = new ClientX(new DnsClientX.Configuration(MailConfig.Value.DnsServer, DnsRequestFormat.DnsOverUDP) { Port = MailConfig.Value.DnsServerPort });
         _companyRepository = companyRepository;
         _emailService = emailService;
         rabbitMailConfiguration = MailConfig.Value;
