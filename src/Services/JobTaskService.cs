@@ -1417,6 +1417,7 @@ namespace valdaRia.Core.Application.Services
             foreach (var delivery in data.DeliveryModels)
             {
                 var deliveryInfo = delivery.DeliveryInfo;
+                creationContext.Delivery = delivery;
                 // The revise flag is set on the shared context and never reset, so once a delivery
                 // asks for revise, every later delivery in this import also revises.
                 if (creationContext.Company.EnabledFeatures.HasFlag(EnabledFeatures.PostEReviseAllow) &&
