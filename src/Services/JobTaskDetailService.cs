@@ -144,7 +144,7 @@ namespace valdaRia.Core.Application.Services
                         // EmailAddress1, trimmed and with empty entries dropped; "a@x, ,b@x" gives
                         // two recipients. A null EmailAddress1 throws here and the outer catch
                         // returns false.
-                        buyerEmail = job.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+                        buyerEmail = job.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.Trim()).ToList();
                     }
                     else
                     {
@@ -192,7 +192,7 @@ namespace valdaRia.Core.Application.Services
                     List<string> buyerEmail = new List<string>();
                     if (string.IsNullOrEmpty(emailBuyer))
                     {
-                        buyerEmail = job.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+                        buyerEmail = job.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.Trim()).ToList();
                     }
                     else
                     {
@@ -694,7 +694,7 @@ namespace valdaRia.Core.Application.Services
             {
                 return;
             }
-            var emails = jobTaskDetail.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries)
+            var emails = jobTaskDetail.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(s => s.Trim()).ToList();
 
             // This overload only substitutes the default when the key is absent, and GenerateData
