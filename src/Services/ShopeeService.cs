@@ -83,7 +83,11 @@ public class ShopeeService : IShopeeService
     /// Returns null on any failure, including when the JSON has no Response, so callers cannot tell
     /// a transport error from an empty result.
     /// </summary>
-    public async Task<ShopeeGetOrderDetail> GetOrderDetailAsync(List<string> orderIds, string accessToken, long shopId, IntegrationSettingViewModel setting)
+    public Task<ShopeeGetOrderDetail> GetOrderDetailAsync(List<string> orderIds, string accessToken, long shopId, IntegrationSettingViewModel setting)
+        => GetOrderDetailAsync(orderIds, accessToken, shopId, setting, 0);
+
+    // tryCount is carried into the retry, so renewals stop at maxTryCount even when a renewed token is refused again.
+    private async Task<ShopeeGetOrderDetail> GetOrderDetailAsync(List<string> orderIds, string accessToken, long shopId, IntegrationSettingViewModel setting, int tryCount)
     {
         try
         {
@@ -107,8 +111,8 @@ public class ShopeeService : IShopeeService
             // token and stores its result. That retry result takes precedence over this response.
             var isFailed = !await EnsureSuccessStatusCodeAsync(response, setting.IntegrationDetailSettings.FirstOrDefault(f => f.PlatFormSetting.ShopId == shopId), async (act) =>
             {
-                resultData = await GetOrderDetailAsync(orderIds, act, shopId, setting);
-            });
+                resultData = await GetOrderDetailAsync(orderIds, act, shopId, setting, tryCount + 1);
+            }, tryCount);
             if (resultData is not null)
             {
                 return resultData;
