@@ -13,8 +13,7 @@ namespace valdaRia.Core.Application.Services
 
         public Task<T?> InvokeModuleAsync<T>(string modulePath, string exportName, params object?[]? args)
         {
-            // exportName is not passed on, so the module's default export is what gets invoked.
-            return this._service.InvokeFromFileAsync<T>(modulePath, args: args);
+            return this._service.InvokeFromFileAsync<T>(modulePath, exportName, args);
         }
     }
 }
