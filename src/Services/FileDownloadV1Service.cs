@@ -84,9 +84,10 @@ namespace valdaRia.Core.Application.Services
                          }
 
                          // Data validations are cleared on every sheet, not just the seller sheet.
+                         // (EPPlus 4's Clear() leaves them in the sheet XML; RemoveAll removes them.)
                          foreach (var ws in excel.Workbook.Worksheets)
                          {
-                              ws.DataValidations.Clear();
+                              ws.DataValidations.RemoveAll(_ => true);
                          }
 
                          excelBytes = excel.GetAsByteArray();
