@@ -421,7 +421,14 @@ namespace valdaRia.Core.Application.AutoMapper
                                MainTemplateToken = mr.MainTemplateToken,
                                StatusId = mr.StatusId
                            }
-                       }));
+                       }))
+                // The stored metadata JSON and the event description fill in the rest of the
+                // event metadata (email, phone, document type and reference, error text).
+                .AfterMap((mr, dest) =>
+                {
+                    if (!string.IsNullOrEmpty(mr.MetaData)) JsonConvert.PopulateObject(mr.MetaData, dest.Event.Metadata);
+                    dest.Event.Metadata.Description ??= mr.Description;
+                });
 
             // Only the id and type are set explicitly here. The name and picture are filled only
             // where the property names already match.
