@@ -69,6 +69,12 @@ public class ProcessRdCommandHandler :
             return false;
         }
 
+        // The answer names the RD conversation the document belongs to.
+        if (!string.IsNullOrWhiteSpace(request.ConversationId))
+        {
+            await bus.SendCommand(new SetJobTaskDetailConversationIdCommand(request.EtaxNo, request.DocumentNo, request.ConversationId));
+        }
+
         return true;
     }
 }

@@ -1,6 +1,7 @@
 using AutoMapper;
 using EventBus.Abstractions;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 
 namespace valdaRia.Core.Domain.EventHandlers;
 
@@ -45,6 +46,8 @@ public class GenerateDocumenEventHandler :
 
     private async Task GenerateAsync(GeneratorContextModel context, DataImportModel data, EventUserImportModel userImportModel, int retryCount)
     {
+        // Storing adds the new documents to the context's job; a retry carries the job as it came.
+        var original = JsonConvert.SerializeObject(context);
         var creationContext = mapper.Map<AddTransactionByJobTaskDto>(context);
         var result = await jobTaskService.AddTransactionsByJobTaskAsync(creationContext, data, userImportModel);
         if (result.IsSuccess)
@@ -55,6 +58,7 @@ public class GenerateDocumenEventHandler :
         logger.LogWarning("Document generation for job {EtaxNo} failed (retry {RetryCount}): {Message}",
             context?.JobTask?.EtaxNo ?? context?.ETaxNo, retryCount, result.Message);
 
+        context = JsonConvert.DeserializeObject<GeneratorContextModel>(original);
         if (retryCount < MaxRetry)
         {
             await eventBus.PublishAsync(new RetryGeneratorDocumentEvent(context, data, userImportModel, retryCount + 1, result.Message));
