@@ -14,8 +14,11 @@ public class EmailTemplateRepository : Repository<EmailTemplate>, IEmailTemplate
         => await DbSet.AsNoTracking().Include(t => t.EmailTemplateContents)
             .Where(t => t.CompanyCode == companyCode).OrderBy(t => t.EmailTemplateId).ToListAsync();
 
+    // For reading: only the active (latest) contents; the update reads them all.
     public async Task<EmailTemplate> GetByDisplayTemplateIdAndCompanyCodeAsync(int displayTemplateId, string companyCode)
-        => await ByDisplayTemplateId(displayTemplateId, companyCode).AsNoTracking().FirstOrDefaultAsync();
+        => await DbSet.AsNoTracking().Include(t => t.EmailTemplateContents.Where(c => c.IsActive))
+            .Where(t => t.CompanyCode == companyCode && t.EmailTemplateContents.Any(c => c.DisplayTemplateId == displayTemplateId))
+            .OrderBy(t => t.EmailTemplateId).FirstOrDefaultAsync();
 
     public async Task<EmailTemplate> GetByDisplayTemplateIdAndCompanyCodeForUpdateAsync(int displayTemplateId, string companyCode)
         => await ByDisplayTemplateId(displayTemplateId, companyCode).AsTracking().FirstOrDefaultAsync();

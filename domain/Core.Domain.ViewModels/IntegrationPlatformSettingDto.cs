@@ -7,6 +7,8 @@ public class IntegrationPlatformSettingDto
     public long? ShopId { get; set; }
     public string ShopAccessToken { get; set; }
     public string ShopRefreshToken { get; set; }
+    // Stored and searched under the platform setting key "LazadaSellerId" (LazadaService looks it up by that key).
+    [Newtonsoft.Json.JsonProperty("LazadaSellerId")]
     public string SellerId { get; set; }
     public string AccessToken { get; set; }
     public string RefreshToken { get; set; }

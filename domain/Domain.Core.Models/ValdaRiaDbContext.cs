@@ -62,4 +62,14 @@ public class ValdaRiaDbContext : DbContext
     public DbSet<SubscriptionDetail> SubscriptionDetails { get; set; }
     public DbSet<SubscriptionDetailItems> SubscriptionDetailItems { get; set; }
     public DbSet<TransactionCalculateHistories> TransactionCalculateHistories { get; set; }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        base.OnModelCreating(modelBuilder);
+
+        // Configuration rows the program reads, shipped with the schema (local addresses).
+        modelBuilder.Entity<Configuration>().HasData(
+            new Configuration { ConfigurationId = (int)ConfigType.WebApiUrl, Value = "http://127.0.0.1:5000", Description = "Web API base URL" },
+            new Configuration { ConfigurationId = (int)ConfigType.WebUrl, Value = "http://127.0.0.1:3000", Description = "Web site base URL" });
+    }
 }

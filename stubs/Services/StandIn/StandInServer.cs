@@ -118,6 +118,7 @@ public sealed class StandInServer : IAsyncDisposable
             ["ShopeeSettings:BaseUrl"] = baseUrl + "/",
             ["LazadaSettings:BaseUrl"] = baseUrl + LazadaStandIn.Prefix,
             ["AppSettings:AddressGetToken"] = baseUrl + "/identity/connect/token",
+            ["CpaSettings:GatewayEndpoint"] = baseUrl + "/ebxml",
         };
     }
 
