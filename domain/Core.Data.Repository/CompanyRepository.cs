@@ -46,13 +46,13 @@ public class CompanyRepository : Repository<Company>, ICompanyRepository
     }
 
     public async Task<ListWithIndexOf<CompanyViewModel>> GetAll(SyncfusionDataAdapterRequest adapterRequest)
-        => await ToViewModels(DbSet.AsNoTracking()).ToListWithIndexOfAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode));
+        => await ToViewModels(DbSet.AsNoTracking()).ToSyncfusionGridAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode));
 
     public async Task<List<CompanyViewModel>> GetActiveCompanyAsync()
         => await ToViewModels(DbSet.AsNoTracking().Where(c => c.IsActive)).OrderBy(c => c.CompanyCode).ToListAsync();
 
     public async Task<ListWithIndexOf<valdaRia.Core.Domain.Models.CompanySummary>> GetCompaiesSummary(SyncfusionDataAdapterRequest adapterRequest)
-        => await ToSummaries(Db).ToListWithIndexOfAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode));
+        => await ToSummaries(Db).ToSyncfusionGridAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode));
 
     public async Task AddCompany(CreateUpdateCompanyViewModel company, string createdBy)
     {

@@ -10,13 +10,13 @@ public class CompanyV2Repository : Repository<Company>, ICompanyV2Repository
 
     public async Task<MuiDataGridResponse<CompanyViewModel>> GetAll(MuiDataGridQueryOption adapterRequest)
         => await CompanyRepository.ToViewModels(DbSet.AsNoTracking())
-            .ToMuiDataGridResponseAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode),
-                nameof(CompanyViewModel.CompanyCode), nameof(CompanyViewModel.CompanyName), nameof(CompanyViewModel.TaxId));
+            .ToMuiGridAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode),
+                quickFilterFields: new[] { nameof(CompanyViewModel.CompanyCode), nameof(CompanyViewModel.CompanyName), nameof(CompanyViewModel.TaxId) });
 
     public async Task<MuiDataGridResponse<valdaRia.Core.Domain.Models.CompanySummary>> GetCompaniesSummary(MuiDataGridQueryOption adapterRequest, string keyword)
         => await SearchSummaries(keyword)
-            .ToMuiDataGridResponseAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode),
-                nameof(valdaRia.Core.Domain.Models.CompanySummary.CompanyCode), nameof(valdaRia.Core.Domain.Models.CompanySummary.CompanyName), nameof(valdaRia.Core.Domain.Models.CompanySummary.TaxId));
+            .ToMuiGridAsync(adapterRequest, q => q.OrderBy(c => c.CompanyCode),
+                quickFilterFields: new[] { nameof(valdaRia.Core.Domain.Models.CompanySummary.CompanyCode), nameof(valdaRia.Core.Domain.Models.CompanySummary.CompanyName), nameof(valdaRia.Core.Domain.Models.CompanySummary.TaxId) });
 
     public async Task<List<valdaRia.Core.Domain.Models.CompanySummary>> GetCompaniesXlsx(string companyCode, ReportQueryXlsx request)
     {

@@ -23,6 +23,6 @@ public class CustomerRepository : Repository<Customer>, ICustomerRepository
 
     public async Task<MuiDataGridResponse<Customer>> GetCustomerSummary(string companyCode, MuiDataGridQueryOption query)
         => await DbSet.AsNoTracking().Where(c => c.CompanyCode == companyCode)
-            .ToMuiDataGridResponseAsync(query, q => q.OrderByDescending(c => c.DateModified ?? c.DateCreated).ThenBy(c => c.TaxId),
-                nameof(Customer.TaxId), nameof(Customer.CustomerName), nameof(Customer.EmailAddress), nameof(Customer.PhoneNumber));
+            .ToMuiGridAsync(query, q => q.OrderByDescending(c => c.DateModified ?? c.DateCreated).ThenBy(c => c.TaxId),
+                quickFilterFields: new[] { nameof(Customer.TaxId), nameof(Customer.CustomerName), nameof(Customer.EmailAddress), nameof(Customer.PhoneNumber) });
 }

@@ -13,7 +13,7 @@ public class EmailDeliveryReportRepository : Repository<EmailDeliveryReport>, IE
     {
         return ReportRowQueries.EmailSummaries(Db, companyCode)
             .Where(w => (w.DateStart ?? w.DateCycle) >= recordDisplayLimit)
-            .ToSyncfusionPageAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
+            .ToSyncfusionGridAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
     }
 
     public Task<EmailDeliveryReport> GetReportByETaxNoAndDocumentNo(string eTaxNo, string documentNo, string emailAddress)

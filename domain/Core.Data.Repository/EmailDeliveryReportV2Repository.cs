@@ -12,7 +12,7 @@ public class EmailDeliveryReportV2Repository : Repository<EmailDeliveryReport>, 
     public Task<MuiDataGridResponse<EmailDeliveryReportSummary>> GetEmailReportSummary(string companyCode, MuiDataGridQueryOption adapterRequest)
     {
         return ReportRowQueries.EmailSummaries(Db, companyCode)
-            .ToMuiPageAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
+            .ToMuiGridAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
     }
 
     public async Task<List<EmailDeliveryReportSummary>> GetEmailReportSummaryXlsx(string companyCode, ReportQueryXlsx request, CancellationToken cancellationToken)

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -6,241 +7,219 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Newtonsoft.Json.Linq;
+using ZonedDateTime;
 
 namespace valdaRia.Core.Data.Repository;
 
-// Applies the filter, quick search, sort and paging of a MUI or Syncfusion grid to a row query,
-// naming the row's properties (case-insensitive, dotted paths allowed). Unknown fields are ignored.
-// Values are passed as query parameters.
+// Applies the filter, quick search, sort and paging of a MUI or Syncfusion grid to a row query (EF or in
+// memory). Fields name the row's simple, writable, mapped properties, ignoring case; aliases map other
+// names to them. Unknown fields, unknown operators and values that do not convert are ignored; text
+// comparisons ignore case. Without a usable sort the default order applies (or the source's own order).
 public static class GridQuery
 {
-    public static async Task<MuiDataGridResponse<T>> ToMuiGridAsync<T>(this IQueryable<T> source, MuiDataGridQueryOption query, CancellationToken cancellationToken = default)
+    public static async Task<MuiDataGridResponse<T>> ToMuiGridAsync<T>(this IQueryable<T> source, MuiDataGridQueryOption query,
+        Func<IQueryable<T>, IOrderedQueryable<T>> defaultOrder = null, IReadOnlyDictionary<string, string> aliases = null,
+        string[] quickFilterFields = null)
     {
-        source = source.WhereMui(query);
-        var count = await CountAsync(source, cancellationToken);
-        source = source.OrderByMui(query);
-        if (query != null && query.PageSize > 0)
+        source = source.WhereMui(query, aliases, quickFilterFields);
+        var count = await CountRowsAsync(source);
+        source = Sort(source, query?.SortModel?.Select(s => (s.Field, Is(s.Sort, "desc"))), defaultOrder, aliases);
+        if (query?.PageSize > 0)
         {
             source = source.Skip(Math.Max(query.Page, 0) * query.PageSize).Take(query.PageSize);
         }
-        return new MuiDataGridResponse<T> { Result = await ToListAsync(source, cancellationToken), Count = count };
+        return new MuiDataGridResponse<T> { Result = await RowsAsync(source), Count = count };
     }
 
-    public static async Task<ListWithIndexOf<T>> ToSyncfusionGridAsync<T>(this IQueryable<T> source, SyncfusionDataAdapterRequest request, CancellationToken cancellationToken = default)
+    public static async Task<ListWithIndexOf<T>> ToSyncfusionGridAsync<T>(this IQueryable<T> source, SyncfusionDataAdapterRequest request,
+        Func<IQueryable<T>, IOrderedQueryable<T>> defaultOrder = null)
     {
-        source = source.WhereSyncfusion(request);
-        var count = await CountAsync(source, cancellationToken);
-        if (request != null)
+        request ??= new SyncfusionDataAdapterRequest();
+        source = Filter(source, x => (request.Where ?? new()).Select(w => SyncfusionCondition(x, w)), or: false);
+        foreach (var search in request.Search ?? new())
         {
-            source = source.SortBy(request.Sorted?.Select(s => (s.Name, string.Equals(s.Direction, "descending", StringComparison.OrdinalIgnoreCase))));
-            if (request.Skip > 0) source = source.Skip(request.Skip);
-            if (request.Take > 0) source = source.Take(request.Take);
+            source = source.Search(search.Key, search.Fields?.ToArray());
         }
-        return new ListWithIndexOf<T> { Result = await ToListAsync(source, cancellationToken), Count = count };
+        var count = await CountRowsAsync(source);
+        source = Sort(source, request.Sorted?.Select(s => (s.Name, Is(s.Direction, "descending"))), defaultOrder, null);
+        if (request.Skip > 0) source = source.Skip(request.Skip);
+        if (request.Take > 0) source = source.Take(request.Take);
+        return new ListWithIndexOf<T> { Result = await RowsAsync(source), Count = count };
     }
 
-    public static IQueryable<T> WhereMui<T>(this IQueryable<T> source, MuiDataGridQueryOption query)
+    // The filter items and quick-filter words (searched in quickFilterFields, or all text fields) of a MUI grid.
+    public static IQueryable<T> WhereMui<T>(this IQueryable<T> source, MuiDataGridQueryOption query,
+        IReadOnlyDictionary<string, string> aliases = null, string[] quickFilterFields = null)
     {
         var filter = query?.FilterModel;
         if (filter == null) return source;
-        var p = Expression.Parameter(typeof(T), "x");
-        var parts = (filter.Items ?? new()).Select(i => Condition(p, i.Field, i.Operator, i.Value)).Where(e => e != null).ToList();
-        if (parts.Count > 0)
-        {
-            var body = Combine(parts, string.Equals(filter.LogicOperator, "or", StringComparison.OrdinalIgnoreCase));
-            source = source.Where(Expression.Lambda<Func<T, bool>>(body, p));
-        }
+        source = Filter(source, x => (filter.Items ?? new()).Select(i => Condition(x, i.Field, i.Operator, i.Value, aliases)), Is(filter.LogicOperator, "or"));
         foreach (var word in filter.QuickFilterValues ?? new())
         {
-            source = source.SearchContains(word, null);
+            source = source.Search(word, quickFilterFields);
         }
         return source;
     }
 
-    public static IQueryable<T> WhereSyncfusion<T>(this IQueryable<T> source, SyncfusionDataAdapterRequest request)
+    // Rows where any of the text fields (all of them when none are given) contains the text.
+    public static IQueryable<T> Search<T>(this IQueryable<T> source, string text, params string[] fields)
     {
-        if (request == null) return source;
-        foreach (var search in request.Search ?? new())
+        if (string.IsNullOrWhiteSpace(text)) return source;
+        var properties = fields?.Length > 0 ? fields.Select(f => FindProperty(typeof(T), f, null)) : Properties(typeof(T));
+        return Filter(source, x => properties.Where(p => p?.PropertyType == typeof(string)).Distinct()
+            .Select(p => StringCondition(Expression.Property(x, p), "contains", text.Trim())), or: true);
+    }
+
+    private static IQueryable<T> Sort<T>(IQueryable<T> source, IEnumerable<(string Field, bool Descending)> sorts,
+        Func<IQueryable<T>, IOrderedQueryable<T>> defaultOrder, IReadOnlyDictionary<string, string> aliases)
+    {
+        IQueryable<T> sorted = null;
+        foreach (var (field, descending) in sorts ?? [])
         {
-            source = source.SearchContains(search.Key, search.Fields);
+            var property = FindProperty(typeof(T), field, aliases);
+            if (property == null) continue;
+            var x = Expression.Parameter(typeof(T), "x");
+            var method = (sorted == null ? "OrderBy" : "ThenBy") + (descending ? "Descending" : "");
+            sorted = source.Provider.CreateQuery<T>(Expression.Call(typeof(Queryable), method, new[] { typeof(T), property.PropertyType },
+                (sorted ?? source).Expression, Expression.Quote(Expression.Lambda(Expression.Property(x, property), x))));
         }
-        var p = Expression.Parameter(typeof(T), "x");
-        var parts = (request.Where ?? new()).Select(w => SyncfusionCondition(p, w)).Where(e => e != null).ToList();
-        return parts.Count == 0 ? source : source.Where(Expression.Lambda<Func<T, bool>>(Combine(parts, false), p));
+        return sorted ?? defaultOrder?.Invoke(source) ?? source;
     }
 
-    public static IQueryable<T> OrderByMui<T>(this IQueryable<T> source, MuiDataGridQueryOption query) =>
-        source.SortBy(query?.SortModel?.Select(s => (s.Field, string.Equals(s.Sort, "desc", StringComparison.OrdinalIgnoreCase))));
-
-    // Rows where any of the fields (all string properties when none are given) contains the key, ignoring case.
-    public static IQueryable<T> SearchContains<T>(this IQueryable<T> source, string key, IEnumerable<string> fields)
+    private static IQueryable<T> Filter<T>(IQueryable<T> source, Func<ParameterExpression, IEnumerable<Expression>> conditions, bool or)
     {
-        if (string.IsNullOrWhiteSpace(key)) return source;
-        var p = Expression.Parameter(typeof(T), "x");
-        var members = (fields?.Any() == true
-                ? fields.Select(f => Member(p, f))
-                : typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(pi => pi.PropertyType == typeof(string) && pi.CanRead && pi.GetIndexParameters().Length == 0)
-                    .Select(pi => (Expression)Expression.Property(p, pi)))
-            .Where(m => m != null && m.Type == typeof(string)).ToList();
-        if (members.Count == 0) return source;
-        var body = Combine(members.Select(m => StringCondition(m, "contains", key.Trim())).ToList(), true);
-        return source.Where(Expression.Lambda<Func<T, bool>>(body, p));
+        var x = Expression.Parameter(typeof(T), "x");
+        var body = Combine(conditions(x), or);
+        return body == null ? source : source.Where(Expression.Lambda<Func<T, bool>>(body, x));
     }
 
-    public static IQueryable<T> SortBy<T>(this IQueryable<T> source, IEnumerable<(string Field, bool Descending)> sorts)
+    // Null when there is nothing to combine.
+    private static Expression Combine(IEnumerable<Expression> parts, bool or) =>
+        parts.Where(p => p != null).Aggregate((Expression)null, (a, b) => a == null ? b : or ? Expression.OrElse(a, b) : Expression.AndAlso(a, b));
+
+    private static Expression SyncfusionCondition(ParameterExpression x, SyncfusionWhereFilter filter) =>
+        filter == null ? null
+        : filter.IsComplex || string.IsNullOrEmpty(filter.Field) ? Combine((filter.Predicates ?? new()).Select(p => SyncfusionCondition(x, p)), Is(filter.Condition, "or"))
+        : Condition(x, filter.Field, filter.Operator, filter.Value, null);
+
+    // MUI and Syncfusion names of the same operator.
+    private static string Canonical(string op) => op?.Trim().ToLowerInvariant() switch
     {
-        var first = true;
-        foreach (var (field, descending) in sorts ?? Enumerable.Empty<(string, bool)>())
-        {
-            var p = Expression.Parameter(typeof(T), "x");
-            var member = Member(p, field);
-            if (member == null) continue;
-            var method = (first ? "OrderBy" : "ThenBy") + (descending ? "Descending" : "");
-            source = source.Provider.CreateQuery<T>(Expression.Call(typeof(Queryable), method, new[] { typeof(T), member.Type },
-                source.Expression, Expression.Quote(Expression.Lambda(member, p))));
-            first = false;
-        }
-        return source;
-    }
+        "equals" or "equal" or "is" => "=",
+        "doesnotequal" or "notequal" or "not" => "!=",
+        "after" or "greaterthan" => ">",
+        "onorafter" or "greaterthanorequal" => ">=",
+        "before" or "lessthan" => "<",
+        "onorbefore" or "lessthanorequal" => "<=",
+        "notcontains" => "doesnotcontain",
+        "in" => "isanyof",
+        var other => other
+    };
 
-    public static Task<int> CountAsync<T>(IQueryable<T> source, CancellationToken cancellationToken = default) =>
-        source.Provider is IAsyncQueryProvider ? EntityFrameworkQueryableExtensions.CountAsync(source, cancellationToken) : Task.FromResult(source.Count());
-
-    public static Task<List<T>> ToListAsync<T>(IQueryable<T> source, CancellationToken cancellationToken = default) =>
-        source.Provider is IAsyncQueryProvider ? EntityFrameworkQueryableExtensions.ToListAsync(source, cancellationToken) : Task.FromResult(source.ToList());
-
-    private static Expression SyncfusionCondition(ParameterExpression p, SyncfusionWhereFilter filter)
+    private static Expression Condition(ParameterExpression x, string field, string op, object value, IReadOnlyDictionary<string, string> aliases)
     {
-        if (filter == null) return null;
-        if (!filter.IsComplex) return Condition(p, filter.Field, filter.Operator, filter.Value);
-        var parts = (filter.Predicates ?? new()).Select(f => SyncfusionCondition(p, f)).Where(e => e != null).ToList();
-        return parts.Count == 0 ? null : Combine(parts, string.Equals(filter.Condition, "or", StringComparison.OrdinalIgnoreCase));
-    }
-
-    private static Expression Combine(List<Expression> parts, bool or) =>
-        parts.Aggregate((a, b) => or ? Expression.OrElse(a, b) : Expression.AndAlso(a, b));
-
-    private static Expression Member(Expression p, string path)
-    {
-        if (string.IsNullOrWhiteSpace(path)) return null;
-        Expression current = p;
-        foreach (var name in path.Split('.'))
-        {
-            var prop = current.Type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            if (prop == null || prop.GetIndexParameters().Length > 0) return null;
-            current = Expression.Property(current, prop);
-        }
-        return current;
-    }
-
-    private static Expression Condition(ParameterExpression p, string field, string op, object value)
-    {
-        var member = Member(p, field);
-        if (member == null) return null;
-        op = (op ?? "").Trim().ToLowerInvariant();
-        var type = Nullable.GetUnderlyingType(member.Type) ?? member.Type;
-        var nullable = !member.Type.IsValueType || Nullable.GetUnderlyingType(member.Type) != null;
+        var property = FindProperty(x.Type, field, aliases);
+        if (property == null) return null;
+        var member = Expression.Property(x, property);
+        var type = property.PropertyType;
+        var underlying = Nullable.GetUnderlyingType(type) ?? type;
+        op = Canonical(op);
 
         if (op is "isempty" or "isnotempty")
         {
-            if (!nullable) return null;
-            Expression empty = Expression.Equal(member, Expression.Constant(null, member.Type));
+            Expression empty = type.IsValueType && underlying == type ? Expression.Constant(false) : Expression.Equal(member, Expression.Constant(null, type));
             if (type == typeof(string)) empty = Expression.OrElse(empty, Expression.Equal(member, Expression.Constant("")));
             return op == "isempty" ? empty : Expression.Not(empty);
         }
-
-        if (op is "isanyof" or "in")
+        if (op == "isanyof")
         {
-            var items = Values(value).Select(v => type == typeof(string) ? v : Convert(v, type)).Where(v => v != null).ToList();
-            if (items.Count == 0) return null;
-            return Combine(items.Select(v => type == typeof(string)
-                ? StringCondition(member, "equals", (string)v)
-                : Expression.Equal(member, Parameter(v, member.Type))).ToList(), true);
+            return Combine(Values(value).Select(v => type == typeof(string) ? StringCondition(member, "=", v)
+                : Convert(v, underlying) is { } item ? Expression.Equal(member, Expression.Constant(item, type)) : null), or: true);
         }
 
         var text = Text(value);
         if (string.IsNullOrEmpty(text)) return null;
         if (type == typeof(string)) return StringCondition(member, op, text);
-
-        if (type == typeof(DateTime))
+        var converted = Convert(text, underlying);
+        if (converted == null) return null;
+        var constant = Expression.Constant(converted, type);
+        if (converted is DateTime date && date.TimeOfDay == TimeSpan.Zero && op is "=" or "!=" or ">" or "<=")
         {
-            if (!TryDate(text, out var date)) return null;
-            var dayOnly = date.TimeOfDay == TimeSpan.Zero;
-            var next = date.AddDays(1);
-            Expression At(DateTime d) => Parameter(d, member.Type);
+            // A date without a time of day stands for that whole day.
+            var next = Expression.Constant(date.AddDays(1), type);
+            var sameDay = Expression.AndAlso(Expression.GreaterThanOrEqual(member, constant), Expression.LessThan(member, next));
             return op switch
             {
-                "is" or "equals" or "equal" or "=" => dayOnly
-                    ? Expression.AndAlso(Expression.GreaterThanOrEqual(member, At(date)), Expression.LessThan(member, At(next)))
-                    : Expression.Equal(member, At(date)),
-                "not" or "notequal" or "!=" => dayOnly
-                    ? Expression.Not(Expression.AndAlso(Expression.GreaterThanOrEqual(member, At(date)), Expression.LessThan(member, At(next))))
-                    : Expression.NotEqual(member, At(date)),
-                "after" or "greaterthan" or ">" => dayOnly ? Expression.GreaterThanOrEqual(member, At(next)) : Expression.GreaterThan(member, At(date)),
-                "onorafter" or "greaterthanorequal" or ">=" => Expression.GreaterThanOrEqual(member, At(date)),
-                "before" or "lessthan" or "<" => Expression.LessThan(member, At(date)),
-                "onorbefore" or "lessthanorequal" or "<=" => dayOnly ? Expression.LessThan(member, At(next)) : Expression.LessThanOrEqual(member, At(date)),
-                _ => null
+                "=" => sameDay,
+                "!=" => Expression.Not(sameDay),
+                ">" => Expression.GreaterThanOrEqual(member, next),
+                _ => Expression.LessThan(member, next)
             };
         }
-
-        var converted = Convert(text, type);
-        if (converted == null) return null;
-        var constant = Parameter(converted, member.Type);
-        var comparable = type != typeof(bool) && !type.IsEnum && type != typeof(Guid);
+        var ordered = underlying != typeof(bool) && underlying != typeof(Guid) && !underlying.IsEnum;
         return op switch
         {
-            "not" or "notequal" or "doesnotequal" or "!=" => Expression.NotEqual(member, constant),
-            ">" or "greaterthan" or "after" when comparable => Expression.GreaterThan(member, constant),
-            ">=" or "greaterthanorequal" or "onorafter" when comparable => Expression.GreaterThanOrEqual(member, constant),
-            "<" or "lessthan" or "before" when comparable => Expression.LessThan(member, constant),
-            "<=" or "lessthanorequal" or "onorbefore" when comparable => Expression.LessThanOrEqual(member, constant),
-            _ => Expression.Equal(member, constant)
+            "=" or "contains" => Expression.Equal(member, constant),
+            "!=" => Expression.NotEqual(member, constant),
+            ">" when ordered => Expression.GreaterThan(member, constant),
+            ">=" when ordered => Expression.GreaterThanOrEqual(member, constant),
+            "<" when ordered => Expression.LessThan(member, constant),
+            "<=" when ordered => Expression.LessThanOrEqual(member, constant),
+            _ => null
         };
     }
 
+    // Case-insensitive; a null column matches only the negated operators.
     private static Expression StringCondition(Expression member, string op, string text)
     {
         var lower = Expression.Call(member, typeof(string).GetMethod(nameof(string.ToLower), Type.EmptyTypes)!);
-        var value = Parameter(text.ToLowerInvariant(), typeof(string));
-        Expression Call(string name) => Expression.Call(lower, typeof(string).GetMethod(name, new[] { typeof(string) })!, value);
-        var notNull = Expression.NotEqual(member, Expression.Constant(null, typeof(string)));
+        var value = Expression.Constant(text.ToLowerInvariant());
+        Expression NotNullAnd(Expression test) => Expression.AndAlso(Expression.NotEqual(member, Expression.Constant(null, typeof(string))), test);
+        Expression Call(string method) => Expression.Call(lower, typeof(string).GetMethod(method, new[] { typeof(string) })!, value);
         return op switch
         {
-            "equals" or "equal" or "is" or "=" => Expression.AndAlso(notNull, Expression.Equal(lower, value)),
-            "doesnotequal" or "notequal" or "not" or "!=" => Expression.OrElse(Expression.Not(notNull), Expression.NotEqual(lower, value)),
-            "startswith" => Expression.AndAlso(notNull, Call(nameof(string.StartsWith))),
-            "endswith" => Expression.AndAlso(notNull, Call(nameof(string.EndsWith))),
-            "doesnotcontain" or "notcontains" => Expression.OrElse(Expression.Not(notNull), Expression.Not(Call(nameof(string.Contains)))),
-            _ => Expression.AndAlso(notNull, Call(nameof(string.Contains)))
+            "contains" => NotNullAnd(Call(nameof(string.Contains))),
+            "doesnotcontain" => Expression.Not(NotNullAnd(Call(nameof(string.Contains)))),
+            "startswith" => NotNullAnd(Call(nameof(string.StartsWith))),
+            "endswith" => NotNullAnd(Call(nameof(string.EndsWith))),
+            "=" => NotNullAnd(Expression.Equal(lower, value)),
+            "!=" => Expression.Not(NotNullAnd(Expression.Equal(lower, value))),
+            _ => null
         };
     }
 
-    private static Expression Parameter(object value, Type type)
+    private static PropertyInfo FindProperty(Type type, string field, IReadOnlyDictionary<string, string> aliases)
     {
-        var box = Activator.CreateInstance(typeof(Box<>).MakeGenericType(type), value);
-        return Expression.Property(Expression.Constant(box), "Value");
+        if (string.IsNullOrWhiteSpace(field)) return null;
+        field = field.Trim();
+        if (aliases != null && aliases.TryGetValue(field, out var stored)) field = stored;
+        return Properties(type).FirstOrDefault(p => string.Equals(p.Name, field, StringComparison.OrdinalIgnoreCase));
     }
 
-    private sealed class Box<TValue>
-    {
-        public Box(TValue value) => Value = value;
-        public TValue Value { get; }
-    }
+    // Read-only and [NotMapped] properties are not in the database, so a query cannot use them.
+    private static IEnumerable<PropertyInfo> Properties(Type type) =>
+        type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && p.GetIndexParameters().Length == 0
+            && p.GetCustomAttribute<NotMappedAttribute>() == null && IsSimple(Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType));
 
-    private static bool TryDate(string text, out DateTime date) =>
-        DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+    private static bool IsSimple(Type t) =>
+        t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(Guid);
+
+    private static bool Is(string value, string expected) => string.Equals(value, expected, StringComparison.OrdinalIgnoreCase);
+
+    private static Task<int> CountRowsAsync<T>(IQueryable<T> source) =>
+        source.Provider is IAsyncQueryProvider ? source.CountAsync() : Task.FromResult(source.Count());
+
+    private static Task<List<T>> RowsAsync<T>(IQueryable<T> source) =>
+        source.Provider is IAsyncQueryProvider ? source.ToListAsync() : Task.FromResult(source.ToList());
 
     private static object Convert(string text, Type type)
     {
-        if (text == null) return null;
         text = text.Trim();
         try
         {
             if (type.IsEnum) return Enum.TryParse(type, text, true, out var e) ? e : null;
             if (type == typeof(Guid)) return Guid.TryParse(text, out var g) ? g : null;
-            if (type == typeof(bool)) return bool.TryParse(text, out var b) ? b : text == "1" ? true : text == "0" ? false : null;
+            if (type == typeof(bool)) return bool.TryParse(text, out var b) ? b : null;
             if (type == typeof(DateTime)) return TryDate(text, out var d) ? d : null;
             return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
@@ -250,28 +229,34 @@ public static class GridQuery
         }
     }
 
+    // A value with an offset ("Z", "+07:00") becomes the wall-clock time of the application's zone.
+    private static bool TryDate(string text, out DateTime date)
+    {
+        if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out date)) return false;
+        if (date.Kind != DateTimeKind.Unspecified) date = TimeZoneInfo.ConvertTime(date, ZonedDateTimeHelper.TimeZone);
+        return true;
+    }
+
     private static string Text(object value) => value switch
     {
         null => null,
         string s => s,
-        JsonElement { ValueKind: JsonValueKind.String } je => je.GetString(),
+        JsonElement { ValueKind: JsonValueKind.String } e => e.GetString(),
         JsonElement { ValueKind: JsonValueKind.Null or JsonValueKind.Undefined } => null,
-        JsonElement je => je.GetRawText(),
-        JValue { Type: JTokenType.Null } => null,
-        JValue { Type: JTokenType.Date } jv => ((DateTime)jv).ToString("o", CultureInfo.InvariantCulture),
-        JValue jv => System.Convert.ToString(jv.Value, CultureInfo.InvariantCulture),
-        DateTime dt => dt.ToString("o", CultureInfo.InvariantCulture),
+        JsonElement e => e.GetRawText(),
+        JValue v => Text(v.Value),
+        DateTime d => d.ToString("o", CultureInfo.InvariantCulture),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString()
     };
 
-    private static IEnumerable<string> Values(object value) => value switch
+    // The values of an "is any of" filter: a list, or a comma-separated text.
+    private static IEnumerable<string> Values(object value) => (value switch
     {
         null => Enumerable.Empty<string>(),
         string s => s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-        JsonElement { ValueKind: JsonValueKind.Array } je => je.EnumerateArray().Select(e => Text(e)),
-        JArray ja => ja.Select(t => Text(t)),
-        IEnumerable e => e.Cast<object>().Select(Text),
+        JsonElement { ValueKind: JsonValueKind.Array } e => e.EnumerateArray().Select(i => Text(i)),
+        IEnumerable items and not JValue => items.Cast<object>().Select(Text),
         _ => new[] { Text(value) }
-    };
+    }).Where(v => v != null);
 }

@@ -37,7 +37,7 @@ public class JobTaskDetailV2Repository : Repository<JobTaskDetail>, IJobTaskDeta
         var rows = JobTaskDetailRepository.Summaries(Db, details);
         if (!string.IsNullOrWhiteSpace(request?.Search))
         {
-            rows = rows.SearchContains(request.Search, new[] { nameof(JobTaskDetailSummary.DocumentNo), nameof(JobTaskDetailSummary.BuyerName), nameof(JobTaskDetailSummary.BuyerTaxNo) });
+            rows = rows.Search(request.Search, new[] { nameof(JobTaskDetailSummary.DocumentNo), nameof(JobTaskDetailSummary.BuyerName), nameof(JobTaskDetailSummary.BuyerTaxNo) });
         }
         return rows.OrderBy(d => d.DocumentNo).ToListAsync();
     }

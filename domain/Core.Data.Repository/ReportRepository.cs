@@ -30,7 +30,7 @@ public class ReportRepository : Repository<ReportVat>, IReportRepository
                         Total = d.Total,
                         DateCreated = d.DateCreated
                     };
-        return query.ToSyncfusionPageAsync(adapterRequest, q => q.OrderBy(o => o.DateCreated).ThenBy(o => o.DocumentNo));
+        return query.ToSyncfusionGridAsync(adapterRequest, q => q.OrderBy(o => o.DateCreated).ThenBy(o => o.DocumentNo));
     }
 
     public Task<ListWithIndexOf<ReportVatSummary>> GetReportVatSummaries(string companyCode, SyncfusionDataAdapterRequest adapterRequest)
@@ -50,7 +50,7 @@ public class ReportRepository : Repository<ReportVat>, IReportRepository
             DateCreated = r.DateCreated,
             ReportFileName = null
         });
-        return query.ToSyncfusionPageAsync(adapterRequest, q => q.OrderByDescending(o => o.DateCycle).ThenBy(o => o.JobOrderNo));
+        return query.ToSyncfusionGridAsync(adapterRequest, q => q.OrderByDescending(o => o.DateCycle).ThenBy(o => o.JobOrderNo));
     }
 
     public Task<ReportVat> GetReportVatSummary(string companyCode, string jobOrderNo)

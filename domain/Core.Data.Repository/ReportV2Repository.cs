@@ -15,7 +15,7 @@ public class ReportV2Repository : IReportV2Repository
     public Task<MuiDataGridResponse<ReportTaxViewModel>> GetReportTax(string companyCode, MuiDataGridQueryOption query)
     {
         return TaxRows(Documents(companyCode).Where(d => d.StatusId == ReportRowQueries.Success))
-            .ToMuiPageAsync(query, q => q.OrderByDescending(o => o.DateDocument).ThenBy(o => o.DocumentNo));
+            .ToMuiGridAsync(query, q => q.OrderByDescending(o => o.DateDocument).ThenBy(o => o.DocumentNo));
     }
 
     public async Task<List<ReportTaxViewModel>> GetTaxSummaryXlsL(string companyCode, ReportQueryXlsx request)
@@ -28,7 +28,7 @@ public class ReportV2Repository : IReportV2Repository
     public Task<MuiDataGridResponse<ReportVatSummaryV2>> GetReportDailySummaries(string companyCode, MuiDataGridQueryOption query)
     {
         return DailySummaries(Documents(companyCode).Where(d => d.StatusId == ReportRowQueries.Success))
-            .ToMuiPageAsync(query, q => q.OrderByDescending(o => o.DateCreated).ThenBy(o => o.ProductCode).ThenBy(o => o.TemplateNo));
+            .ToMuiGridAsync(query, q => q.OrderByDescending(o => o.DateCreated).ThenBy(o => o.ProductCode).ThenBy(o => o.TemplateNo));
     }
 
     public async Task<List<ReportVatSummaryV2>> GetDailySummaryXlsL(string companyCode, ReportQueryXlsx request)
@@ -41,7 +41,7 @@ public class ReportV2Repository : IReportV2Repository
     public Task<MuiDataGridResponse<ReportJobTaskDaily>> GetReportDateDocuments(string companyCode, MuiDataGridQueryOption query)
     {
         return ReportRowQueries.DailyRows(db, Documents(companyCode).Issued(), "Base")
-            .ToMuiPageAsync(query, ReportRowQueries.DefaultDailyOrder, ReportRowQueries.DailyAliases);
+            .ToMuiGridAsync(query, ReportRowQueries.DefaultDailyOrder, ReportRowQueries.DailyAliases);
     }
 
     // Documents of one product and template created on the given day.
@@ -62,7 +62,7 @@ public class ReportV2Repository : IReportV2Repository
         var to = from.AddDays(1);
         var details = Documents(companyCode).Issued().Where(d => d.DateCreated >= from && d.DateCreated < to);
         return ReportRowQueries.DailyRows(db, details, "Base")
-            .ToMuiPageAsync(query, q => q.OrderBy(o => o.CreatedDate).ThenBy(o => o.DocumentNo), ReportRowQueries.DailyAliases);
+            .ToMuiGridAsync(query, q => q.OrderBy(o => o.CreatedDate).ThenBy(o => o.DocumentNo), ReportRowQueries.DailyAliases);
     }
 
     private IQueryable<JobTaskDetail> Documents(string companyCode) => db.JobTaskDetails.Where(d => d.CompanyCode == companyCode);

@@ -10,6 +10,6 @@ public class SmsDeliveryReportRepository : Repository<SmsDeliveryReport>, ISmsDe
     {
         return ReportRowQueries.SmsSummaries(Db, companyCode)
             .Where(w => w.DateStart >= recordDisplayLimit)
-            .ToSyncfusionPageAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
+            .ToSyncfusionGridAsync(adapterRequest, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
     }
 }

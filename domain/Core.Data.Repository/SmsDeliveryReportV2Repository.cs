@@ -11,7 +11,7 @@ public class SmsDeliveryReportV2Repository : Repository<SmsDeliveryReport>, ISms
     public Task<MuiDataGridResponse<SmsDeliveryReportSummary>> GetSmsReportSummary(string companyCode, MuiDataGridQueryOption query)
     {
         return ReportRowQueries.SmsSummaries(Db, companyCode)
-            .ToMuiPageAsync(query, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
+            .ToMuiGridAsync(query, q => q.OrderByDescending(o => o.DateStart).ThenBy(o => o.DocumentNo));
     }
 
     public async Task<List<SmsDeliveryReportSummary>> GetSmsReportSummaryXlsx(string companyCode, ReportQueryXlsx request)

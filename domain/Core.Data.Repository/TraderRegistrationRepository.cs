@@ -12,8 +12,8 @@ public class TraderRegistrationRepository : Repository<TraderRegistration>, ITra
         => await DbSet.Where(t => t.ProfileCode == profileCode).OrderBy(t => t.TraderRegistrationId).FirstOrDefaultAsync();
 
     public async Task<MuiDataGridResponse<TraderRegistration>> GetTraderRegistration(MuiDataGridQueryOption query)
-        => await DbSet.AsNoTracking().ToMuiDataGridResponseAsync(query, q => q.OrderByDescending(t => t.Timestamp).ThenByDescending(t => t.TraderRegistrationId),
-            nameof(TraderRegistration.ProfileCode), nameof(TraderRegistration.TaxId), nameof(TraderRegistration.CompanyName), nameof(TraderRegistration.CompanyBranch));
+        => await DbSet.AsNoTracking().ToMuiGridAsync(query, q => q.OrderByDescending(t => t.Timestamp).ThenByDescending(t => t.TraderRegistrationId),
+            quickFilterFields: new[] { nameof(TraderRegistration.ProfileCode), nameof(TraderRegistration.TaxId), nameof(TraderRegistration.CompanyName), nameof(TraderRegistration.CompanyBranch) });
 
     // Registrations are not owned by a company, so companyCode does not filter; the dates bound Timestamp.
     public async Task<List<TraderRegistration>> GetTradersXlsx(string companyCode, ReportQueryXlsx request)
@@ -29,7 +29,7 @@ public class TraderRegistrationRepository : Repository<TraderRegistration>, ITra
             var end = request.DateEnd.Value.Date.AddDays(1);
             query = query.Where(t => t.Timestamp < end);
         }
-        query = query.SearchAnyField(request?.Search, nameof(TraderRegistration.ProfileCode), nameof(TraderRegistration.TaxId),
+        query = query.Search(request?.Search, nameof(TraderRegistration.ProfileCode), nameof(TraderRegistration.TaxId),
             nameof(TraderRegistration.CompanyName), nameof(TraderRegistration.CompanyBranch));
         return await query.OrderByDescending(t => t.Timestamp).ThenByDescending(t => t.TraderRegistrationId).ToListAsync();
     }

@@ -72,7 +72,7 @@ public class TransactionV2Repository : ITransactionV2Repository
     }
 
     private IQueryable<JobTaskDetail> Documents(string companyCode, MuiDataGridQueryOption query) =>
-        db.JobTaskDetails.Where(d => d.CompanyCode == companyCode).ApplyMuiFilter(query?.FilterModel);
+        db.JobTaskDetails.Where(d => d.CompanyCode == companyCode).WhereMui(query);
 
     private static TransactionCountDto Count(IEnumerable<(int DocumentStatus, int DeliveryStatus)> rows)
     {

@@ -40,7 +40,7 @@ public class TransferV2Repository : ITransferV2Repository
             .Where(r => details.Any(d => d.EtaxNo == r.EtaxNo && d.DocumentNo == r.DocumentNo));
         if (!string.IsNullOrWhiteSpace(request?.Search))
         {
-            rows = rows.SearchContains(request.Search, new[] { nameof(TransferDeliveryReportV2.DocumentNo), nameof(TransferDeliveryReportV2.BuyerName), nameof(TransferDeliveryReportV2.BuyerNo) });
+            rows = rows.Search(request.Search, new[] { nameof(TransferDeliveryReportV2.DocumentNo), nameof(TransferDeliveryReportV2.BuyerName), nameof(TransferDeliveryReportV2.BuyerNo) });
         }
         return rows.ToListAsync(cancellationToken);
     }
