@@ -37,24 +37,6 @@ public class TransferRepository : ITransferRepository
             RDStatus = d.RdstatusId.Value.ToString()
         };
 
-    internal static IQueryable<TransferDeliveryReport> ReportsV1(ValdaRiaDbContext db, string companyCode) =>
-        Reports(db, companyCode).Select(r => new TransferDeliveryReport
-        {
-            EtaxNo = r.EtaxNo,
-            DateCycle = r.DateCycle,
-            DataFileName = r.DataFileName,
-            ProcessDate = r.ProcessDate,
-            DocumentType = r.DocumentType,
-            DocumentNo = r.DocumentNo,
-            IssueDate = r.IssueDate,
-            BuyerNo = r.BuyerNo,
-            BuyerName = r.BuyerName,
-            Price = r.Price,
-            Vat = r.Vat,
-            Total = r.Total,
-            RDStatus = r.RDStatus
-        });
-
     // The seller's 13-digit tax id, the time and a random part: unique per document.
     public string GenerateConversationId(string taxId)
     {
@@ -64,7 +46,7 @@ public class TransferRepository : ITransferRepository
 
     public async Task<ListWithIndexOf<TransferDeliveryReport>> GetTransferReports(string companyCode, PagingViewModel paging)
     {
-        var query = ReportsV1(db, companyCode);
+        IQueryable<TransferDeliveryReport> query = Reports(db, companyCode);
         var count = await query.CountAsync();
         if (paging != null && paging.PageSize > 0)
         {
@@ -74,5 +56,5 @@ public class TransferRepository : ITransferRepository
     }
 
     public Task<ListWithIndexOf<TransferDeliveryReport>> GetTransferReports(string companyCode, SyncfusionDataAdapterRequest adapterRequest) =>
-        ReportsV1(db, companyCode).ToSyncfusionGridAsync(adapterRequest);
+        Reports(db, companyCode).ToSyncfusionGridAsync<TransferDeliveryReport>(adapterRequest);
 }

@@ -12,7 +12,7 @@ public class TransferV2Repository : ITransferV2Repository
     }
 
     public Task<MuiDataGridResponse<TransferDeliveryReport>> GetTransferReports(string companyCode, MuiDataGridQueryOption query) =>
-        TransferRepository.ReportsV1(db, companyCode).ToMuiGridAsync(query);
+        TransferRepository.Reports(db, companyCode).ToMuiGridAsync<TransferDeliveryReport>(query);
 
     public Task<MuiDataGridResponse<TransferDeliveryReportV2>> GetTransferReportsV2(string companyCode, MuiDataGridQueryOption query) =>
         TransferRepository.Reports(db, companyCode).ToMuiGridAsync(query);
