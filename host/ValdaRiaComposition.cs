@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using valdaRia.Core.Application.AutoMapper;
+using valdaRia.Core.Application.Configurations;
 using valdaRia.Core.Application.Configurations.DependencyInjection;
 using valdaRia.Core.Data.Repository;
 using valdaRia.Core.Domain.Helpers;
@@ -100,6 +101,12 @@ public static class ValdaRiaComposition
         foreach (var task in provider.GetServices<IRunOnServiceStartup>())
         {
             await task.RunAsync();
+        }
+
+        // RunAsync leaves out the generator subscriptions: they are set up where invoked explicitly.
+        foreach (var startup in provider.GetServices<IRunOnServiceStartup>().OfType<CoreRunOnServiceStartup>())
+        {
+            await startup.ConfigureGenerateDocuEventBus();
         }
 
         loggerFactory.CreateLogger("valdaRia").LogInformation("valdaRia is running");

@@ -161,8 +161,6 @@ public class MessageTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         await EnsureCompanies("C1");
         await Seed(NewUser("a8-u1"), NewUser("a8-u2"));
         var logs = CaptureLogs();
-        var bus = fixture.Provider.GetRequiredService<IEventBus>();
-        await bus.SubscribeAsync<RetryIntegrationEvent, IIntegrationEventHandler<RetryIntegrationEvent>>("-Common");
         var t = new DateTime(2024, 7, 1, 7, 0, 0);
         await Publish(
             new RetryIntegrationEvent(nameof(UpdateUserLastLoginEvent), JsonConvert.SerializeObject(new UpdateUserLastLoginEvent("a8-u1", t)), 1),
@@ -177,8 +175,6 @@ public class MessageTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
     public async Task A9_generator_events_store_the_jobs_documents_retry_failures_and_dead_letter_the_last()
     {
         var logs = CaptureLogs();
-        var startup = fixture.Provider.GetServices<IRunOnServiceStartup>().OfType<CoreRunOnServiceStartup>().Single();
-        await startup.ConfigureGenerateDocuEventBus();
         await using var channel = await OpenChannel();
         await AssertDelayQueue(channel, "valdaRia.Generator_retry", TimeSpan.FromMinutes(5), "valdaRia.Generator");
         await channel.QueuePurgeAsync("valdaRia.Generator_retry");

@@ -1,8 +1,10 @@
+using System.Text;
 using EventBus.RabbitMQ;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RabbitMQ.Client;
 using valdaRia.Core.Application.Configurations.DependencyInjection;
+using valdaRia.Core.Domain.Events;
 using Xunit;
 
 namespace valdaRia.Tests;
@@ -35,5 +37,13 @@ public class StartTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixture
         {
             await channel.QueueDeclarePassiveAsync(fixture.Name + delay);
         }
+
+        // The start also sets up the generator queues, and binds the retry event: a mandatory publish
+        // that no queue takes comes back as PublishReturnException. Its unknown event is only logged.
+        Assert.True((await channel.QueueDeclarePassiveAsync("valdaRia.Generator")).ConsumerCount > 0);
+        await channel.QueueDeclarePassiveAsync("valdaRia.Generator_retry");
+        await using var confirmed = await connection.CreateChannelAsync(new CreateChannelOptions(true, true));
+        await confirmed.BasicPublishAsync(fixture.Name, nameof(RetryIntegrationEvent), true,
+            new BasicProperties { Type = nameof(RetryIntegrationEvent) }, Encoding.UTF8.GetBytes("{\"EventName\":\"A1\"}"));
     }
 }

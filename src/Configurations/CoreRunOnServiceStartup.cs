@@ -74,6 +74,9 @@ public class CoreRunOnServiceStartup : IRunOnServiceStartup
         // Last Login
         await eventBus.SubscribeAsync<UpdateUserLastLoginEvent, IIntegrationEventHandler<UpdateUserLastLoginEvent>>(groupName);
         
+        // Retry
+        await eventBus.SubscribeAsync<RetryIntegrationEvent, IIntegrationEventHandler<RetryIntegrationEvent>>(groupName);
+        
         // Delivery
         await eventBus.SubscribeAsync<valdaRia.Delivery.Domain.IntegrationEvents.UpdateUserEvent, IIntegrationEventHandler<valdaRia.Delivery.Domain.IntegrationEvents.UpdateUserEvent>>(groupName);
         // Delivery events are consumed by the core service; their handlers must be registered or
