@@ -82,8 +82,8 @@ public static class ValdaRiaComposition
     }
 
     /// <summary>
-    /// What the start does before it consumes: settings the static helpers read, the schema, and
-    /// every registered startup task.
+    /// What the start does before it consumes: settings the static helpers read, the profile-image
+    /// folder, the schema, and every registered startup task.
     /// </summary>
     public static async Task StartAsync(IServiceProvider provider)
     {
@@ -92,6 +92,9 @@ public static class ValdaRiaComposition
         ExceptionlessClient.Logger = loggerFactory.CreateLogger("Exceptionless");
         ZonedDateTimeHelper.TimeZoneId = configuration["TimeZoneId"] ?? ZonedDateTimeHelper.TimeZoneId;
         EncryptionHelper.Configure(configuration["AppSettings:EncryptionKey"]);
+
+        // The company image folder that the profile services search (AppSettings:CompanyProfileImagePath).
+        Directory.CreateDirectory(Path.GetDirectoryName(string.Format(configuration["AppSettings:CompanyProfileImagePath"], Directory.GetCurrentDirectory(), "*")));
 
         using (var scope = provider.CreateScope())
         {

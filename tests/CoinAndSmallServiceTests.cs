@@ -294,8 +294,7 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
     public async Task D29_certificates_are_uploaded_paid_mailed_and_cancelled()
     {
         var company = Company("GO00651");
-        await Seed(company, Profile(company, "GO006510001", "0105500000001", false), new User { UserId = "u651", CompanyCode = "GO00651", IsActive = true },
-            new Configuration { ConfigurationId = (int)ConfigType.MsTeam_CompanyCert, Value = "teams@channel.test" });
+        await Seed(company, Profile(company, "GO006510001", "0105500000001", false), new User { UserId = "u651", CompanyCode = "GO00651", IsActive = true });
         static IFormFile File(string name) => new FormFile(new MemoryStream(new byte[] { 1, 2, 3 }), 0, 3, "files", name);
         var mails = StandInServer.State.RabbitMail.Mails.Count;
         await using var scope = Scope("u651");
@@ -308,7 +307,7 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
 
         Assert.Equal(Status.OK, (await certificates.UpdatePaidCompanyCertificateAsync(request[0].BatchId, default)).status.Code);
         var mail = StandInServer.State.RabbitMail.Mails.Last();
-        Assert.Equal(("teams@channel.test", 2), (mail.To.Single(), mail.AttachmentCount));
+        Assert.Equal(("alerts@localhost", 2), (mail.To.Single(), mail.AttachmentCount));
         Assert.Contains("0105500000001", mail.Html);
         var active = await certificates.GetActiveBatchInfoAsync("0105500000001", default);
         Assert.Equal(2, active.Count(c => c.BatchIsPaid));
@@ -415,14 +414,9 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
             await versions.UpdateVersion("1.1.0");
             Assert.Equal("1.1.0", (await versions.GetVersion()).version);
 
-            Assert.Null(await Get<IConfigurationService>(scope).GetBackgroundServiceApiEndpointAsync());
-        }
-        await Seed(new Configuration { ConfigurationId = (int)ConfigType.BackgroundServiceApiEndPoint, Value = "http://127.0.0.1:5080/jobs" },
-            new Language { LanguageId = 1, UniqueCode = "th", LanguageName = "ไทย" }, new Language { LanguageId = 2, UniqueCode = "en", LanguageName = "English" });
-        await using (var scope = Scope())
-        {
-            Assert.Equal("http://127.0.0.1:5080/jobs", await Get<IConfigurationService>(scope).GetBackgroundServiceApiEndpointAsync());
-            Assert.Equal(new[] { "th", "en" }, (await Get<ILanguageService>(scope).GetLanguages()).Select(l => l.UniqueCode));
+            // The shipped rows: the stand-in server's background jobs and the two languages.
+            Assert.Equal("http://127.0.0.1:5080/backgroundjobs", await Get<IConfigurationService>(scope).GetBackgroundServiceApiEndpointAsync());
+            Assert.Equal(new[] { "en-GB", "th-TH" }, (await Get<ILanguageService>(scope).GetLanguages()).Select(l => l.UniqueCode));
         }
     }
 

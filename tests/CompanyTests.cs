@@ -60,14 +60,6 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
 
     private static IFormFile Logo(string name) => new FormFile(new MemoryStream(new byte[] { 137, 80, 78, 71, 1, 2, 3 }), 0, 7, "ImageFile", name);
 
-    private static async Task SetChannelMail(ValdaRiaDbContext db)
-    {
-        const int id = (int)ConfigType.EmailCustomerUploadPP20ValdaRiaTestLab;
-        if (await db.Configurations.AnyAsync(c => c.ConfigurationId == id)) return;
-        db.Configurations.Add(new() { ConfigurationId = id, Value = "ops@example.com" });
-        await db.SaveChangesAsync();
-    }
-
     [Fact]
     public async Task D1_list_the_tenants_profiles_with_product_and_logo_url()
     {
@@ -194,7 +186,6 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
     {
         await using var scope = UserScope("T06");
         await SeedTenant(Db(scope), "T06", refClientId: 606);
-        await SetChannelMail(Db(scope));
         BillingState.Instance.SetCustomerCode(606, "CUS-606");
         VenioState.Instance.SetCustomer("CUS-606", new VenioCustomerDto { CustomerId = 6060, Owners = ["S1", "S2"] });
         var service = Get<ICompanyProfileService>(scope);
@@ -208,7 +199,7 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         Assert.Equal(("Patched Ltd", CertType.Advanced), (saved.CompanyNameEn, saved.CertType));
         var task = Assert.Single(VenioState.Instance.GetTasks(), t => t.CustomerId == 6060);
         Assert.Equal(["S1", "S2"], task.AssignStaffCodes);
-        var mail = Assert.Single(StandInServer.State.RabbitMail.MailsTo("ops@example.com"), m => m.Html.Contains("T060001"));
+        var mail = Assert.Single(StandInServer.State.RabbitMail.MailsTo("alerts@localhost"), m => m.Html.Contains("T060001"));
         Assert.Equal("ขอใช้ใบรับรองอิเล็กทรอนิกส์ของ valdaRia", mail.Subject);
 
         Assert.False((await service.PatchCompanyProfilAsync(patch, "NOPE")).isSucceed);
@@ -245,13 +236,12 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
     {
         await using var scope = UserScope("T08");
         await SeedTenant(Db(scope), "T08");
-        await SetChannelMail(Db(scope));
 
         Assert.True(await Get<ICompanyProfileService>(scope).CERRequest(TaxA("T08")));
 
         var profiles = await Db(scope).CompanyProfiles.AsNoTracking().Where(p => p.CompanyCode.StartsWith("T08")).OrderBy(p => p.CompanyCode).ToListAsync();
         Assert.Equal([true, true, null], profiles.Select(p => p.IsCerRequest));
-        var mails = StandInServer.State.RabbitMail.MailsTo("ops@example.com").Where(m => m.Html.Contains("T0800")).ToList();
+        var mails = StandInServer.State.RabbitMail.MailsTo("alerts@localhost").Where(m => m.Html.Contains("T0800")).ToList();
         Assert.Equal(2, mails.Count);
         Assert.All(mails, m => Assert.Equal("New Customer Need to request Certificate", m.Subject));
     }
@@ -351,28 +341,20 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         Assert.Empty(await service.GetOpenApiClientSecretsAsync("NOPE"));
     }
 
-    // Defaults of a new tenant (MasterTypeId = DefaultConfig); BaseSizeZipXml is not a number.
-    private static async Task SeedMasterTypes(ValdaRiaDbContext db)
-    {
-        if (await db.MasterTypes.AnyAsync(m => m.MasterTypeId == (int)DefaultConfig.DefaultSubCompanyPath)) return;
-        string[] values = ["/data/companies", "/data/in", "/data/out", "0 6 * * *", "{0}", "3", "oops", "CERT-CUS"];
-        db.MasterTypes.AddRange(values.Select((v, i) => new MasterType { MasterTypeId = i + 1, Value = v, IsActive = true }));
-        await db.SaveChangesAsync();
-    }
-
     [Fact]
     public async Task D15_new_tenant_from_the_client_portal_with_master_type_defaults()
     {
         await using var scope = UserScope("T16");
         var db = Db(scope);
-        await SeedMasterTypes(db);
+        // The shipped defaults of a new tenant, but BaseSizeZipXml is not a number.
+        await db.MasterTypes.Where(m => m.MasterTypeId == (int)DefaultConfig.BaseSizeZipXml).ExecuteUpdateAsync(u => u.SetProperty(m => m.Value, "oops"));
         var service = Get<ICompanyV2Service>(scope);
         var response = await service.CreateCompanyAsync(new CreateCompanyViewModel { CompanyName = "Portal Co", TaxId = "7770000000016", RefClientId = 1616,
             Address = new CreateCompanyAddressViewModel { BranchNo = "00000", Address1 = "12/3-4 Moo 5", Email = "owner@portal.example.com" } }, default);
 
         var company = await db.Companies.AsNoTracking().SingleAsync(c => c.CompanyCode == Assert.IsType<CompanyViewModel>(response.Data).CompanyCode);
         Assert.StartsWith("GO", company.CompanyCode);
-        Assert.Equal((Path.Combine("/data/companies", company.CompanyCode), Path.Combine("/data/in", company.CompanyCode, "Inbox"), "0 6 * * *", 3, 2, "CERT-CUS"),
+        Assert.Equal((Path.Combine("storage/companies", company.CompanyCode), Path.Combine("storage/input", company.CompanyCode, "Inbox"), "0 5 * * *", 1, 2, "valdaRia"),
             (company.BasePath, company.InputPath, company.CronReturn, company.Hsmslot, company.SizeZipXml, company.CertificateCustomerCode));
         var profile = await db.CompanyProfiles.AsNoTracking().SingleAsync(p => p.CompanyCode == company.CompanyCode + "0001");
         Assert.Equal((company.GuId, "12/3-4", AutoSendRdType.OnlyProgram, "owner@portal.example.com"), (profile.TenantId.Value, profile.BuildingNumber, profile.AutoSendRdType.Value, profile.CreatedBy));

@@ -32,7 +32,8 @@ public class FileAndLogTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFi
             Directory.CreateDirectory(inputPath);
             db.Add(new Company { CompanyCode = CompanyCode, CompanyName = "Acme", CompanySymbol = "AC", TaxId = TaxId, GuId = Tenant, InputPath = inputPath, IsActive = true });
             db.Add(new User { UserId = "u-fl", CompanyCode = CompanyCode, DisplayName = "Ann" });
-            db.Add(new Configuration { ConfigurationId = (int)ConfigType.BackgroundServiceApiEndPoint, Value = fixture.Server.BackgroundJobsEndpoint });
+            // The shipped row names the stand-in server's default port; this one listens on a free port.
+            (await db.Configurations.FindAsync((int)ConfigType.BackgroundServiceApiEndPoint)).Value = fixture.Server.BackgroundJobsEndpoint;
             db.Add(new CompanyProfile { CompanyCode = CompanyCode + "0001", TenantId = Tenant, CompanyName = "Acme", TaxId = TaxId, BranchNo = "00000", IsActive = true });
             db.Add(new CompanyProfile { CompanyCode = CompanyCode + "0002", TenantId = Tenant, CompanyName = "Acme", TaxId = TaxId, BranchNo = "00012", IsActive = true });
             await db.SaveChangesAsync();

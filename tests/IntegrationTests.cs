@@ -169,11 +169,6 @@ public class IntegrationTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaF
         State.SignIn.RegisterClient("bc-app", "bc-secret");
         State.BusinessCentral.AddCompany("tenant-1", new D365Company { Id = "co-1", Name = "CRONUS", DisplayName = "Cronus TH" });
         State.BusinessCentral.AddCompany("tenant-1", new D365Company { Id = "co-2", Name = "FABRIKAM", DisplayName = "Fabrikam" });
-        await using (var seed = fixture.Scope())
-        {
-            Get<ValdaRiaDbContext>(seed).Set<Configuration>().Add(new Configuration { ConfigurationId = 1003, Value = "http://127.0.0.1/webhook/d365" });
-            await Get<ValdaRiaDbContext>(seed).SaveChangesAsync();
-        }
         // One scope per call, as one request each.
         async Task<T> Call<T>(Func<ID365IntegrationScenarioService, Task<T>> call)
         {

@@ -354,7 +354,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         var ws = xlsx.Workbook.Worksheets["Datas"];
         Assert.Equal("DocumentNo", ws.Cells[1, 1].Value);
         Assert.Equal(new object[] { "D1", "Buyer D1", "Success", "Success", "NoData" }, Enumerable.Range(1, 5).Select(i => ws.Cells[2, i].Value));
-        Assert.Equal(new object[] { "D2", "Success", "Rejected" }, new[] { 1, 3, 4 }.Select(i => ws.Cells[3, i].Value));
+        Assert.Equal(new object[] { "D2", "Success", "Rejected by RD" }, new[] { 1, 3, 4 }.Select(i => ws.Cells[3, i].Value));
 
         using var empty = new ExcelPackage(await V2(scope).GetJobDetailSummaryXlsL("B12", "NO-SUCH-JOB", null));
         Assert.Null(empty.Workbook.Worksheets["Datas"].Cells[2, 1].Value);
@@ -456,9 +456,6 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
             db.Products.Add(new Product { ProductCode = "P" + code, TemplateNo = "T1", CompanyCode = code, ProductName = "Product " + code, WorkingFlag = 3, IsPdf = true, IsActive = true });
             db.TemplateTokens.Add(new TemplateToken { Token = "tok-" + code, CompanyCode = code, ProductCode = "P" + code, TemplateNo = "T1", IsActive = true });
             db.CompanyProfiles.Add(new CompanyProfile { CompanyCode = code + "0001", TenantId = company.GuId, TaxId = "0105550000001", BranchNo = "00000", IsActive = true });
-            if (!await db.Statuses.AnyAsync())
-                db.Statuses.AddRange(new Status { StatusId = 1001, StatusName = "Start" }, new Status { StatusId = 9100, StatusName = "Rejected" },
-                    new Status { StatusId = 9990, StatusName = "Canceled" }, new Status { StatusId = 9999, StatusName = "Success" });
         });
         return company;
     }

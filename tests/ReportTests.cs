@@ -61,10 +61,6 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
             new Product { ProductCode = "P1", TemplateNo = "T1", CompanyCode = Co, ProductName = "Product One", ProductGroupName = "GroupA" },
             new Product { ProductCode = "PB", TemplateNo = "T1", CompanyCode = Bls, ProductName = "Bls Product", ProductGroupName = "GroupB" });
         db.Users.Add(new User { UserId = "u1", CompanyCode = Co, DisplayName = "Somchai" });
-        db.Documents.AddRange(
-            new Document { DocumentCode = "380", DocumentSymbol = "INV", DocumentNameTh = "ใบกำกับภาษี" },
-            new Document { DocumentCode = "81", DocumentSymbol = "CN", DocumentNameTh = "ใบลดหนี้" });
-        db.Statuses.AddRange(new Status { StatusId = 4003, StatusName = "RD Accepted" }, new Status { StatusId = 4001, StatusName = "RD Waiting" });
         JobTask Job(string company, Guid etax, string order, string product, int status) =>
             new() { EtaxNo = etax.ToString(), JobOrderNo = order, CompanyCode = company, ProductCode = product, TemplateNo = "T1", StatusId = status, DateCycle = Day, DateCreated = At };
         var jo1 = Job(Co, JobEtax, "JO1", "P1", 9999);
@@ -248,10 +244,9 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
     public async Task C7_transactions_per_document_type()
     {
         await using var scope = await Seeded();
-        var reports = Get<IReportService>(scope).GetTransferReports(Co, 1, Day, Day, "P1");
-        Assert.Equal(new[] { "380", "81" }, reports.Select(r => r.Code));
-        Assert.Equal((Day.Day.ToString(), "2"), (Assert.Single(reports[0].Items).AxisX, reports[0].Items[0].AxisY));
-        Assert.Equal("1", Assert.Single(reports[1].Items).AxisY);
+        var reports = Get<IReportService>(scope).GetTransferReports(Co, 1, Day, Day, "P1").ToDictionary(r => r.Code);
+        Assert.Equal((Day.Day.ToString(), "2"), (Assert.Single(reports["380"].Items).AxisX, reports["380"].Items[0].AxisY));
+        Assert.Equal("1", Assert.Single(reports["81"].Items).AxisY);
         Assert.All(Get<IReportService>(scope).GetTransferReports(Co, 1, Day, Day, "NOPE"), r => Assert.Empty(r.Items));
     }
 
@@ -341,8 +336,8 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
         await using var scope = await Seeded();
         var sheet = Sheet(await Get<ITransferV2Service>(scope).GetEmailSummaryXlsL(Co, new ReportQueryXlsx { DateStart = Day, DateEnd = Day }));
         var rows = Enumerable.Range(2, 2).ToDictionary(r => sheet.Cells[r, 5].Text, r => (Type: sheet.Cells[r, 4].Text, Rd: sheet.Cells[r, 12].Text));
-        Assert.Equal(("ใบกำกับภาษี", "RD Accepted"), rows["INV1"]);
-        Assert.Equal("RD Waiting", rows["INV2"].Rd);
+        Assert.Equal(("ใบแจ้งหนี้", "RD Accepted"), rows["INV1"]);
+        Assert.Equal("Waiting for RD", rows["INV2"].Rd);
         Assert.Null(sheet.Cells[4, 5].Value);
     }
 
@@ -358,7 +353,7 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
         Assert.Equal(2, grid.Result.Single(r => r.DocumentNo == "INV2").StatusGroup);
         var sheet = Sheet(await v2.GetSmsSummaryXlsL(Co, new ReportQueryXlsx { DateStart = Day, DateEnd = Day }));
         var rows = Enumerable.Range(2, 2).ToDictionary(r => sheet.Cells[r, 3].Text, r => (Type: sheet.Cells[r, 4].Text, Status: sheet.Cells[r, 7].Text));
-        Assert.Equal(("ใบกำกับภาษี", "Success"), rows["INV1"]);
+        Assert.Equal(("ใบแจ้งหนี้", "Success"), rows["INV1"]);
         Assert.Equal("Failed", rows["INV2"].Status);
         Assert.Null(sheet.Cells[4, 3].Value);
     }

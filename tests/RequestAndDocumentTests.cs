@@ -269,7 +269,6 @@ public class RequestAndDocumentTests(ValdaRiaFixture fixture) : IClassFixture<Va
         (other.DocumentType, other.SellerName) = ("T02", "Branch Seller");
         await SeedJobAsync(db, "DC20", "E20", Doc("DC20", "E20", "D20-1", "o@d20.test"), other, old);
         db.Users.Add(new User { UserId = "u-DC20", CompanyCode = "DC20", DisplayName = "Alice", DateCreated = Now });
-        db.Documents.AddRange(new Document { DocumentCode = "388", DocumentNameTh = "ใบกำกับภาษี" }, new Document { DocumentCode = "T02", DocumentNameTh = "ใบแจ้งหนี้/ใบกำกับภาษี" });
         await db.SaveChangesAsync();
         var service = sp.GetRequiredService<IJobTaskDetailService>();
 

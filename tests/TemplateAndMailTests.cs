@@ -28,7 +28,7 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
     private const string ProfileId = "17";
     private static readonly Guid Tenant = Guid.NewGuid();
 
-    // The company (client 4242), its user, one seller profile and the document types, once per class.
+    // The company (client 4242), its user and one seller profile, once per class.
     private async Task Seed(AsyncServiceScope scope)
     {
         var db = scope.ServiceProvider.GetRequiredService<ValdaRiaDbContext>();
@@ -37,7 +37,6 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
             db.Add(new Company { CompanyCode = CompanyCode, CompanyName = "Mail Co", GuId = Tenant, RefClientId = 4242, IsActive = true });
             db.Add(new User { UserId = "u-tm", CompanyCode = CompanyCode, DisplayName = "Tom" });
             db.Add(new CompanyProfile { CompanyCode = CompanyCode + "0001", TenantId = Tenant, CompanyName = "Mail Co", BranchNo = "00000", IsActive = true });
-            db.AddRange(new[] { "380", "388", "T01" }.Select(c => new Document { DocumentCode = c, DocumentNameEn = "Doc " + c }));
             await db.SaveChangesAsync();
         }
     }
@@ -243,20 +242,14 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
     public async Task E8_alert_mail_goes_to_the_address_stored_under_a_config_type()
     {
         await using var scope = fixture.Scope();
-        var db = scope.ServiceProvider.GetRequiredService<ValdaRiaDbContext>();
-        db.AddRange(
-            new Configuration { ConfigurationId = (int)ConfigType.MsTeam_CompanyCert, Value = "certs@ops.test" },
-            new Configuration { ConfigurationId = (int)ConfigType.EmailCustomerUploadPP20ValdaRiaTestLab, Value = "https://teams.example/hook" });
-        await db.SaveChangesAsync();
         var alerts = scope.ServiceProvider.GetRequiredService<IMsTeamNotificationService>();
         var data = new Dictionary<string, string> { ["companyName"] = "Acme", ["companyCode"] = "AC0001" };
 
         Assert.True(await alerts.SendNotificationFromHtmlTemplate(data, "emailToChannelCompanyUploadPP20.html", ConfigType.MsTeam_CompanyCert, "New Company Certificate"));
-        var alert = Assert.Single(StandInServer.State.RabbitMail.MailsTo("certs@ops.test"));
+        var alert = Assert.Single(StandInServer.State.RabbitMail.MailsTo("alerts@localhost"));
         Assert.Equal("New Company Certificate", alert.Subject);
         Assert.Contains("AC0001", alert.Html);
 
-        Assert.False(await alerts.SendNotificationFromHtmlTemplate(data, "emailToChannelCompanyUploadPP20.html", ConfigType.EmailCustomerUploadPP20ValdaRiaTestLab, "x"));
         Assert.False(await alerts.SendNotificationFromHtmlTemplate(data, "emailToChannelCompanyUploadPP20.html", ConfigType.WebUrl, "x"));
         Assert.False(await alerts.SendNotificationFromHtmlTemplate(data, "nope.html", ConfigType.MsTeam_CompanyCert, "x"));
     }

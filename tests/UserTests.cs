@@ -296,16 +296,12 @@ public class UserTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixture>
     // Three companies: C1 and C2 share a tenant, C3 does not; C1 has one product, C2 two, C3 none.
     private async Task SeedBase()
     {
-        // The company image folder (AppSettings.CompanyProfileImagePath) the profile services search.
-        Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), "storage", "profile-images"));
         await using (var scope = fixture.Scope())
         {
             if (await Db(scope).Companies.AnyAsync(c => c.CompanyCode == "C1")) return;
         }
 
         await Seed(
-            new Language { LanguageId = 1, UniqueCode = "en-GB", LanguageName = "English" },
-            new Language { LanguageId = 3, UniqueCode = "th-TH", LanguageName = "Thai" },
             Company("C1", "Company One", Tenant, 501), Company("C2", "Company Two", Tenant, 502), Company("C3", "Company Three", Guid.NewGuid(), 503),
             Company("C4", "Company Four", Guid.NewGuid(), 504), Product("P-C4", "C4"), Product("P-C1", "C1"), Product("P-C2A", "C2"), Product("P-C2B", "C2"), new Product { ProductCode = "P-C2A", TemplateNo = "T02", CompanyCode = "C2", IsActive = true },
             new CompanyProfile { CompanyCode = "C1", BranchNo = "00000", TenantId = Tenant, IsActive = true },

@@ -67,9 +67,50 @@ public class ValdaRiaDbContext : DbContext
     {
         base.OnModelCreating(modelBuilder);
 
-        // Configuration rows the program reads, shipped with the schema (local addresses).
+        // Rows the program reads by a fixed id or code and no job writes, shipped with the schema
+        // (local addresses).
         modelBuilder.Entity<Configuration>().HasData(
             new Configuration { ConfigurationId = (int)ConfigType.WebApiUrl, Value = "http://127.0.0.1:5000", Description = "Web API base URL" },
-            new Configuration { ConfigurationId = (int)ConfigType.WebUrl, Value = "http://127.0.0.1:3000", Description = "Web site base URL" });
+            new Configuration { ConfigurationId = (int)ConfigType.WebUrl, Value = "http://127.0.0.1:3000", Description = "Web site base URL" },
+            new Configuration { ConfigurationId = (int)ConfigType.WebhookNotificationURL, Value = "http://127.0.0.1:5000/webhook/d365", Description = "Business Central webhook notification URL" },
+            new Configuration { ConfigurationId = (int)ConfigType.MsTeam_CompanyCert, Value = "alerts@localhost", Description = "Company certificate alert mailbox" },
+            new Configuration { ConfigurationId = (int)ConfigType.EmailCustomerUploadPP20ValdaRiaTestLab, Value = "alerts@localhost", Description = "PP20 upload alert mailbox" },
+            new Configuration { ConfigurationId = (int)ConfigType.BackgroundServiceApiEndPoint, Value = "http://127.0.0.1:5080/backgroundjobs", Description = "Background job service (stand-in server)" });
+
+        // Defaults of a new company (MasterTypeId = DefaultConfig): folders under the program's directory,
+        // the fallbacks CompanyV2Service uses for slot and zip size, and valdaRia's own certificate.
+        string[] defaults = ["storage/companies", "storage/input", "storage/output", "0 5 * * *", "{{Name}}", "1", "2", "valdaRia"];
+        modelBuilder.Entity<MasterType>().HasData(defaults.Select((value, i) =>
+            new MasterType { MasterTypeId = i + 1, Code = ((DefaultConfig)(i + 1)).ToString(), Value = value, IsActive = true }));
+
+        // The document types the code names, with the names of DocumentTypeHelper.
+        string[] documentCodes = ["380", "388", "80", "81", "T01", "T02", "T03", "T04", "T05", "T06"];
+        modelBuilder.Entity<Document>().HasData(documentCodes.Select(code => new Document
+        {
+            DocumentCode = code,
+            DocumentSymbol = DocumentTypeHelper.GetInitialDocumentNameByType(code),
+            DocumentNameTh = DocumentTypeHelper.GetThaiDocumentNameByType(code),
+            DocumentNameEn = DocumentTypeHelper.GetDocumentNameByType(code),
+        }));
+
+        // The status ids the code compares against; the failure ids the dashboards count but name
+        // nowhere are "Failed".
+        (int Id, string Name)[] statuses =
+        [
+            ((int)JobStatus.Start, "Start"), ((int)JobStatus.DataValid, "Data Valid"), ((int)JobRequestStatus.New, "New Request"),
+            ((int)DeliveryStatus.QueuedAtEmailProvider, "Queued"), (2003, "SMS Queued"),
+            ((int)TransferRdStatus.Waiting, "Waiting for RD"), ((int)TransferRdStatus.Acknowledged, "RD Acknowledged"),
+            ((int)TransferRdStatus.Accepted, "RD Accepted"), ((int)TransferRdStatus.Rejected, "RD Rejected"),
+            ((int)TransferRdStatus.ReProcess, "RD Reprocess"), ((int)TransferRdStatus.Failed, "RD Failed"), ((int)TransferRdStatus.Skip, "RD Skipped"),
+            ((int)JobStatus.RejectedByRd, "Rejected by RD"), (9101, "Failed"), (9102, "Failed"), (9103, "Failed"), (9104, "Failed"),
+            (9105, "Failed"), (9106, "Failed"), (9107, "Failed"), (9201, "Failed"), ((int)DeliveryStatus.Failed, "Email Failed"),
+            (9203, "SMS Failed"), (9204, "Failed"), (9401, "Failed"), ((int)JobStatus.Canceled, "Canceled"), ((int)JobStatus.Success, "Success"),
+        ];
+        modelBuilder.Entity<Status>().HasData(statuses.Select(s => new Status { StatusId = s.Id, StatusName = s.Name }));
+
+        // The languages the code names: CoreUserService maps "th-TH" to 3 and any other to 1.
+        modelBuilder.Entity<Language>().HasData(
+            new Language { LanguageId = 1, UniqueCode = "en-GB", LanguageName = "English" },
+            new Language { LanguageId = 3, UniqueCode = "th-TH", LanguageName = "Thai" });
     }
 }

@@ -40,9 +40,6 @@ public static class Program
             Console.WriteLine($"  {setting.Key} = {setting.Value}");
         }
 
-        Console.WriteLine($"  (database) BackgroundServiceApiEndPoint = {server.BackgroundJobsEndpoint}");
-        Console.WriteLine($"  (database) CpaSetting.GatewayEndpoint = {server.EbXmlGatewayEndpoint}");
-
         await server.WaitForShutdownAsync();
         await server.Stop();
     }

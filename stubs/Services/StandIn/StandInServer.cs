@@ -37,9 +37,6 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>The value of the Configuration row BackgroundServiceApiEndPoint (1012).</summary>
     public string BackgroundJobsEndpoint => BaseUrl + "/backgroundjobs";
 
-    /// <summary>The value of CpaSetting.GatewayEndpoint.</summary>
-    public string EbXmlGatewayEndpoint => BaseUrl + "/ebxml";
-
     /// <summary>
     /// Starts the server on 127.0.0.1 at the port of <paramref name="url"/> (default 5080; port 0
     /// picks a free port, see BaseUrl). Only http is served.
@@ -95,8 +92,7 @@ public sealed class StandInServer : IAsyncDisposable
 
     /// <summary>
     /// The host settings (configuration key → value) that point the application at this server.
-    /// Not included: the database rows BackgroundServiceApiEndPoint (BackgroundJobsEndpoint) and
-    /// CpaSetting.GatewayEndpoint (EbXmlGatewayEndpoint).
+    /// The database row BackgroundServiceApiEndPoint ships with the schema for the default port.
     /// </summary>
     public IReadOnlyDictionary<string, string> HostSettings() => HostSettingsFor(BaseUrl);
 
