@@ -42,11 +42,11 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
     }
 
     // Synchronous, so the HttpContext (an AsyncLocal) stays set in the calling test.
-    private static IServiceProvider SignIn(AsyncServiceScope scope)
+    private static IServiceProvider SignIn(AsyncServiceScope scope, string userId = "u-tm")
     {
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
         {
-            User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("sub", "u-tm") }, "test"))
+            User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("sub", userId) }, "test"))
         };
         return scope.ServiceProvider;
     }
@@ -159,6 +159,38 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
             var render = new MjmlRenderer().Render(filled);
             Assert.Empty(render.Errors);
             Assert.Contains("v-documentNo", render.Html);
+        }
+    }
+
+    [Fact]
+    public async Task E4_two_tenants_with_same_numbered_templates_each_get_their_own()
+    {
+        await using (var scope = fixture.Scope())
+        {
+            await Seed(scope);
+            var sp = SignIn(scope);
+            await EnsureEmailTemplates(sp);
+            await sp.GetRequiredService<IEmailTemplateService>().UpdateEmailTemplateSettingsAsync(ProfileId, new() { Invoice = "ET002" });
+            var db = sp.GetRequiredService<ValdaRiaDbContext>();
+            if (!await db.Set<Company>().AnyAsync(c => c.CompanyCode == "TM0002"))
+            {
+                db.Add(new Company { CompanyCode = "TM0002", CompanyName = "Other Co", GuId = Guid.NewGuid(), IsActive = true });
+                db.Add(new User { UserId = "u-tm2", CompanyCode = "TM0002", DisplayName = "Tina" });
+                await db.SaveChangesAsync();
+            }
+        }
+        await using (var scope = fixture.Scope())
+        {
+            var templates = SignIn(scope, "u-tm2").GetRequiredService<IEmailTemplateService>();
+            if ((await templates.GetAllEmailTemplatesAsync()).Count == 1)
+                Assert.Equal("ET002", (await templates.CreateEmailTemplateAsync(new() { TemplateName = "Green", IsActive = true, Contents = Mjml("green") })).TemplateId);
+            await templates.UpdateEmailTemplateSettingsAsync("18", new() { Invoice = "ET002" });
+        }
+        await using (var scope = fixture.Scope())
+        {
+            var resolver = scope.ServiceProvider.GetRequiredService<IEmailTemplateResolutionService>();
+            Assert.Contains("EN green", (await resolver.ResolveTemplateAsync("18", "380", "EN")).MJMLContent);
+            Assert.Contains("EN blue v2", (await resolver.ResolveTemplateAsync(ProfileId, "380", "EN")).MJMLContent);
         }
     }
 

@@ -8,10 +8,10 @@ public class EmailTemplateContentRepository : Repository<EmailTemplateContent>, 
     {
     }
 
-    // The latest version of the content in that language.
-    public async Task<EmailTemplateContent> GetByDisplayTemplateIdAndLanguageCodeAsync(int displayTemplateId, string languageCode, bool isActiveOnly)
+    // The latest version of the company's content in that language; display ids are numbered per company.
+    public async Task<EmailTemplateContent> GetByDisplayTemplateIdAndLanguageCodeAsync(string companyCode, int displayTemplateId, string languageCode, bool isActiveOnly)
         => await DbSet.AsNoTracking().Include(c => c.EmailTemplate)
-            .Where(c => c.DisplayTemplateId == displayTemplateId && c.LanguageCode == languageCode
+            .Where(c => c.EmailTemplate.CompanyCode == companyCode && c.DisplayTemplateId == displayTemplateId && c.LanguageCode == languageCode
                 && (!isActiveOnly || (c.IsActive && c.EmailTemplate.IsActive)))
             .OrderByDescending(c => c.Version).ThenByDescending(c => c.EmailTemplateContentId)
             .FirstOrDefaultAsync();

@@ -2,5 +2,5 @@ namespace valdaRia.Core.Domain.Interfaces;
 
 public interface IEmailTemplateContentRepository : IRepository<EmailTemplateContent>
 {
-    Task<EmailTemplateContent> GetByDisplayTemplateIdAndLanguageCodeAsync(int displayTemplateId, string languageCode, bool isActiveOnly);
+    Task<EmailTemplateContent> GetByDisplayTemplateIdAndLanguageCodeAsync(string companyCode, int displayTemplateId, string languageCode, bool isActiveOnly);
 }

@@ -48,7 +48,7 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
                 // The trailing true is passed on every lookup; if this lookup finds nothing, the
                 // seller setting is ignored and the default is used rather than an error raised.
                 var sellerTemplate = await _emailTemplateContentRepository
-                    .GetByDisplayTemplateIdAndLanguageCodeAsync(sellerSetting.TemplateId, normalizedLanguageCode, true);
+                    .GetByDisplayTemplateIdAndLanguageCodeAsync(sellerSetting.CompanyCode, sellerSetting.TemplateId, normalizedLanguageCode, true);
                 
                 if (sellerTemplate != null)
                 {
