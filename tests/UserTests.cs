@@ -309,7 +309,7 @@ public class UserTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixture>
     }
 
     private static Company Company(string code, string name, Guid tenant, int refClientId) =>
-        new() { CompanyCode = code, CompanyName = name, GuId = Guid.NewGuid(), TenantId = tenant, RefClientId = refClientId, IsActive = true, DayOfKeepFile = 30 };
+        new() { CompanyCode = code, CompanyName = name, GuId = tenant, RefClientId = refClientId, IsActive = true, DayOfKeepFile = 30 };
 
     private static Product Product(string code, string company) => new() { ProductCode = code, TemplateNo = "T01", CompanyCode = company, IsActive = true };
 

@@ -58,16 +58,13 @@ public class CompanyProfileRepository : Repository<CompanyProfile>, ICompanyProf
 
     public async Task<List<CompanyProfile>> GetCompanyProfilesByMainCompanyCodeAsync(string mainCompanyCode, bool isTracking)
     {
-        var main = await Db.Companies.AsNoTracking().Where(c => c.CompanyCode == mainCompanyCode)
-            .Select(c => new { c.GuId, c.TenantId }).FirstOrDefaultAsync();
-        if (main == null)
+        var tenant = await Db.Companies.AsNoTracking().Where(c => c.CompanyCode == mainCompanyCode)
+            .Select(c => (Guid?)c.GuId).FirstOrDefaultAsync();
+        if (tenant == null)
         {
             return new List<CompanyProfile>();
         }
-        var tenant = main.TenantId ?? main.GuId;
-        var tenantGuids = Db.Companies.Where(c => c.GuId == tenant || c.TenantId == tenant).Select(c => (Guid?)c.GuId);
-        var query = DbSet.Where(p => p.TenantId == main.GuId || tenantGuids.Contains(p.TenantId)).OrderBy(p => p.CompanyCode);
-        return await Tracking(query, isTracking).ToListAsync();
+        return await Tracking(ByTenant(tenant.Value), isTracking).ToListAsync();
     }
 
     public async Task<CompanyProfile> GetCompanyByCodeAndTantIdAsync(Guid tenantId, string companyCode)

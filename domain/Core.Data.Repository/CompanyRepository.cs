@@ -32,7 +32,7 @@ public class CompanyRepository : Repository<Company>, ICompanyRepository
         {
             return new List<Company>();
         }
-        return await DbSet.AsNoTracking().Where(c => c.TenantId == tenantId || c.GuId == tenantId).OrderBy(c => c.CompanyCode).ToListAsync();
+        return await DbSet.AsNoTracking().Where(c => c.GuId == tenantId).OrderBy(c => c.CompanyCode).ToListAsync();
     }
 
     public async Task<DateTime> GetDayRecordDisplayLimitAsync(string companyCode)

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace valdaRia.Domain.Core.Models;
 
@@ -9,9 +10,10 @@ public class Company
     public string CompanyName { get; set; }
     public string CompanySymbol { get; set; }
     public string TaxId { get; set; }
-    // Tenant id; CompanyProfile.TenantId points at it.
+    // Tenant id (the Client Portal's, shared by the tenant's companies); CompanyProfile.TenantId points at it.
     public Guid GuId { get; set; }
-    public Guid? TenantId { get; set; }
+    [NotMapped]
+    public Guid? TenantId => GuId;
     public int? RefClientId { get; set; }
     public string CustomerCode { get; set; }
     public string CertificateCustomerCode { get; set; }
