@@ -226,6 +226,25 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
     }
 
     [Fact]
+    public async Task D20_D21_a_stored_flat_priced_plan_prices_the_documents_over_its_limit()
+    {
+        var company = Company("GO00624", 624);
+        await Seed(new object[] { company, Profile(company, "GO006240001", "4444444444444", false) }.Concat(Issued("GO00624", 1)).ToArray());
+        await using var scope = Scope();
+        Assert.True(await Get<ISubscriptionV2Service>(scope).UpdateSubscription(new SubscriptionDto
+        {
+            RefClientId = "624", CompanyCode = "GO00624", PlanCode = "PLAN-F", StatusId = 11001, LimitTransaction = 2, StartDate = PeriodStart, EndDate = PeriodEnd,
+            SubscriptionDetails = new SubscriptionDetailDto { SmsCoin = 1m, CoinPerTrans = 2m }
+        }));
+        var coins = Get<ICoinService>(scope);
+
+        // 1 issued + 3 new against a limit of 2: two over at 2 coins each.
+        Assert.Equal(4m, (await coins.GetPreCreateDocumentModal("GO00624", "4444444444444", "OpenApi", default, count: 3)).CoinForDocument);
+        var charge = await coins.TransactionCalculate("GO00624", Import("4444444444444", "4444444444444", "4444444444444"), "OpenApi", default);
+        Assert.Equal((1, 4m), (charge.RequestModel.ItemCodes.Single().ItemCode, charge.RequestModel.ItemCodes.Single().Amount));
+    }
+
+    [Fact]
     public async Task D22_D23_coin_balance_and_service_cost_categories()
     {
         await SeedPortalClient("GO00631", 631);

@@ -9,7 +9,8 @@ public class SubscriptionV2Repository : Repository<Subscription>, ISubscriptionV
     }
 
     // Stores the client's subscription: the row with the same RefClientId is updated (its
-    // CreditBalance kept), otherwise a new row is added. The first detail replaces the stored one.
+    // CreditBalance kept), otherwise a new row is added. The first detail (tiers and flat price)
+    // replaces the stored one.
     public async Task<bool> UpdateSubscription(Subscription subscription)
     {
         if (subscription == null || string.IsNullOrEmpty(subscription.RefClientId))
@@ -38,7 +39,7 @@ public class SubscriptionV2Repository : Repository<Subscription>, ISubscriptionV
             };
             if (incomingDetail != null)
             {
-                entity.SubscriptionDetails.Add(new SubscriptionDetail { CoinVolumeJson = incomingDetail.CoinVolumeJson, DateCreated = now });
+                entity.SubscriptionDetails.Add(new SubscriptionDetail { CoinVolumeJson = incomingDetail.CoinVolumeJson, CoinPerTrans = incomingDetail.CoinPerTrans, DateCreated = now });
             }
             DbSet.Add(entity);
             return await Db.SaveChangesAsync() > 0;
@@ -60,11 +61,12 @@ public class SubscriptionV2Repository : Repository<Subscription>, ISubscriptionV
             var detail = existing.SubscriptionDetails.OrderBy(d => d.SubscriptionDetailId).FirstOrDefault();
             if (detail == null)
             {
-                existing.SubscriptionDetails.Add(new SubscriptionDetail { CoinVolumeJson = incomingDetail.CoinVolumeJson, DateCreated = now });
+                existing.SubscriptionDetails.Add(new SubscriptionDetail { CoinVolumeJson = incomingDetail.CoinVolumeJson, CoinPerTrans = incomingDetail.CoinPerTrans, DateCreated = now });
             }
             else
             {
                 detail.CoinVolumeJson = incomingDetail.CoinVolumeJson;
+                detail.CoinPerTrans = incomingDetail.CoinPerTrans;
                 detail.DateModified = now;
             }
         }

@@ -12,6 +12,8 @@ public class SubscriptionDetail
     public int SubscriptionId { get; set; }
     // JSON list of SubscriptionCoinVolumeDto (coin price tiers).
     public string CoinVolumeJson { get; set; }
+    // The flat coin price of a document over the limit, used when there are no tiers.
+    public decimal CoinPerTrans { get; set; }
     public DateTime DateCreated { get; set; }
     public DateTime? DateModified { get; set; }
 

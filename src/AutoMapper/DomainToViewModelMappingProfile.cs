@@ -569,7 +569,8 @@ namespace valdaRia.Core.Application.AutoMapper
                 SubscriptionDetailId = src.SubscriptionDetails.SubscriptionId,
                 CoinVolumeJson = src.SubscriptionDetails.CoinVolume == null
                     ? null
-                    : JsonConvert.SerializeObject(src.SubscriptionDetails.CoinVolume)
+                    : JsonConvert.SerializeObject(src.SubscriptionDetails.CoinVolume),
+                CoinPerTrans = src.SubscriptionDetails.CoinPerTrans
             }
         }
     ));
@@ -588,7 +589,7 @@ namespace valdaRia.Core.Application.AutoMapper
         /// <summary>
         /// Builds the summary from the first detail entry only; further entries are ignored. With
         /// no details, or a null collection, every detail field falls back to null, except
-        /// DateCreated, which becomes default(DateTime).
+        /// DateCreated, which becomes default(DateTime), and CoinPerTrans, which becomes 0.
         /// </summary>
         private static SubscriptionDetailDto MapSubscriptionDetail(Subscription src)
         {
@@ -600,6 +601,7 @@ namespace valdaRia.Core.Application.AutoMapper
                 DateCreated = detail?.DateCreated ?? default,
                 DateModified = detail?.DateModified,
                 SmsCoin = src.SmsCoin,
+                CoinPerTrans = detail?.CoinPerTrans ?? 0,
             };
         }
     }
