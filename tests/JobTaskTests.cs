@@ -91,7 +91,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         await AddJob(r, "B03R-J1", 9999, ("D1", 9999), ("D2", 9999));
         await Edit(db => db.CompanyStorageProviders.Add(new CompanyStorageProvider { CompanyCode = "B03R", Type = 4, IsActive = true }));
         await Write(Path.Combine(fixture.Configuration["StorageSettings:RootPath"], "ValdaRia", "B03R", "OutBox", "Daily", Now.ToString("yyyyMMdd"), "PDF", "380_D1.pdf"), "r2 pdf");
-        await AddJob(c, "B03-J1", 9999, ("D1", 9999), ("D2", 9999), ("D3", 9999));
+        await AddJob(c, "B03-J1", 9999, ("D1", 9999), ("D2", 9999), ("D3", 9999), ("D4", 9999));
         var stored = await Write(Path.Combine(c.BasePath, "stored.pdf"), "stored pdf");
         await Write(Path.Combine(c.BasePath, "OutBox", "Daily", Now.ToString("yyyyMMdd"), "PDF", "D2.pdf"), "local pdf");
         var docOne = await Write(Path.Combine(fixture.Configuration["DocOneSettings:RootPath"], "B03", "77", "D3.pdf"), "docone pdf");
@@ -109,6 +109,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         var (path, bytes) = await jobs.GetTaskDetailPdfFilePathAsync("B03-J1", "D3", "B03");
         Assert.Equal((Path.GetFullPath(docOne), null), (Path.GetFullPath(path), bytes));
         Assert.Same(Stream.Null, await jobs.GetTaskDetailPdfFile("B03-J1", "NOPE", "B03"));
+        Assert.Same(Stream.Null, await jobs.GetTaskDetailPdfFile("B03-J1", "D4", "B03")); // no file anywhere
         Assert.Equal("r2 pdf", await Read(await jobs.GetTaskDetailPdfFile("B03R-J1", "D1", "B03R")));
         Assert.Equal((null, null), await jobs.GetTaskDetailPdfFilePathAsync("B03R-J1", "D2", "B03R"));
         // A product that makes no PDF offers none.
@@ -157,6 +158,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
             var d1 = job.JobTaskDetails.Single(d => d.DocumentNo == "INV-1");
             Assert.Equal(("a@x.test,b@x.test", 107m, DocumentDeliveryMethods.EReceipt), (d1.EmailAddress1, d1.Total, d1.DeliveryMethod));
             Assert.Equal(new[] { 1, 2 }, d1.JobTaskDetailItems.Select(i => i.Sequence).Order());
+            Assert.All(d1.JobTaskDetailItems, i => Assert.Equal("EA", i.UnitName));
             Assert.Null(job.JobTaskDetails.Single(d => d.DocumentNo == "INV-3").EmailAddress1);
             Assert.Equal(3, await db.JobTaskDetailHistories.CountAsync(h => h.EtaxNo == "B05-J1"));
 
@@ -210,6 +212,32 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         var again = await Add(new JobTask { EtaxNo = "B06-J1", CompanyCode = "B06", ProductCode = "PB06", TemplateNo = "T1", DateCreated = Now }, ("G-1", null));
         Assert.False(again.IsSuccess);
         Assert.False(string.IsNullOrEmpty(again.Message));
+    }
+
+    [Fact]
+    public async Task B6_each_delivery_keeps_its_own_revise_request_and_delivery_methods()
+    {
+        var c = await Seed("B6D");
+        await AddJob(c, "B6D-J0", 9999, ("N-1", 9999), ("N-2", 9999));
+        await Edit(async db => (await db.Companies.FindAsync("B6D")).EnabledFeatures = EnabledFeatures.PostEReviseAllow);
+        var import = Import(c, "B6D-J1", ("N-1", null), ("N-2", null));
+        (import.DeliveryModels[0].DeliveryInfo.CustomAction, import.DeliveryModels[0].DeliveryInfo.IsAlertbySMS) = ("Revise", "1");
+        await using (var scope = fixture.Scope())
+        {
+            var db = Db(scope);
+            var result = await Jobs(scope).AddTransactionsByJobTaskAsync(new AddTransactionByJobTaskDto
+            {
+                Company = await db.Companies.FindAsync("B6D"), Product = await db.Products.FindAsync("PB6D", "T1"), TemplateToken = await db.TemplateTokens.FindAsync("tok-B6D"),
+                JobTask = new JobTask { EtaxNo = "B6D-J1", CompanyCode = "B6D", ProductCode = "PB6D", TemplateNo = "T1", StatusId = 1001, CountFile = 2, DateCreated = Now },
+            }, import);
+            Assert.True(result.IsSuccess, result.Message);
+        }
+        await using (var scope = fixture.Scope())
+        {
+            var d = await Db(scope).JobTaskDetails.Where(x => x.CompanyCode == "B6D").ToDictionaryAsync(x => x.EtaxNo + "/" + x.DocumentNo);
+            Assert.Equal((9990, 9999), (d["B6D-J0/N-1"].StatusId, d["B6D-J0/N-2"].StatusId)); // only the first delivery revises
+            Assert.Equal((DocumentDeliveryMethods.EReceipt | DocumentDeliveryMethods.SMSNotify, DocumentDeliveryMethods.EReceipt), (d["B6D-J1/N-1"].DeliveryMethod, d["B6D-J1/N-2"].DeliveryMethod));
+        }
     }
 
     [Fact]
@@ -495,7 +523,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
                     SpecifiedTradeSettlementHeaderMonetarySummation = { TaxBasisTotalAmount = "100", TaxTotalAmount = "7", GrandTotalAmount = "107" },
                     Custom = { Custom32 = "E" }
                 },
-                Details = new[] { "SKU1", "", "SKU2" }.Select(id => new Detail { IncludedSupplyChainTradeLineItem = { Id = id, Name = "Item " + id } }).ToList()
+                Details = new[] { "SKU1", "", "SKU2" }.Select(id => new Detail { IncludedSupplyChainTradeLineItem = { Id = id, Name = "Item " + id, BilledQuantityUnit = "EA" } }).ToList()
             }).ToList()
         }).ToList()
     };

@@ -155,7 +155,7 @@ namespace valdaRia.Core.Application.AutoMapper
                 .ForMember(m => m.Description, otp =>
                      otp.ResolveUsing(mr => mr.Description))
                 .ForMember(m => m.UnitName, otp =>
-                     otp.ResolveUsing(mr => mr.UnitPrice))
+                     otp.ResolveUsing(mr => mr.IncludedSupplyChainTradeLineItem.BilledQuantityUnit))
                 .ForMember(m => m.UnitPrice, otp =>
                      otp.ResolveUsing(mr => mr.UnitPrice))
                 .ForMember(m => m.Quantity, otp =>

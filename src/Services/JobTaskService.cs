@@ -172,8 +172,6 @@ namespace valdaRia.Core.Application.Services
             if (string.IsNullOrEmpty(filePath))
                 return Stream.Null;
 
-            // The path may point to a file that does not exist, because
-            // GetTaskDetailPdfFilePathAsync can return a computed path for a missing file.
             var bytes = await fileService.ReadAllBytesAsync(filePath);
             return new MemoryStream(bytes);
         }
@@ -258,7 +256,7 @@ namespace valdaRia.Core.Application.Services
             }
 
             // Case 4 - no file found
-            return (pdfFilePath, null);
+            return (null, null);
         }
 
         private async Task<(JobTaskDetail Detail, Company Company, Product Product)> GetRequiredEntities(string eTaxNo, string documentNo, string companyCode)
@@ -1418,8 +1416,9 @@ namespace valdaRia.Core.Application.Services
             {
                 var deliveryInfo = delivery.DeliveryInfo;
                 creationContext.Delivery = delivery;
-                // The revise flag is set on the shared context and never reset, so once a delivery
-                // asks for revise, every later delivery in this import also revises.
+                // The revise flag is reset for each delivery, so only a delivery that asks for
+                // revise marks existing documents as revised.
+                creationContext.IsRevisExitDocument = false;
                 if (creationContext.Company.EnabledFeatures.HasFlag(EnabledFeatures.PostEReviseAllow) &&
                     string.Equals(deliveryInfo.CustomAction, "revise", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1447,10 +1446,9 @@ namespace valdaRia.Core.Application.Services
                 creationContext.RefDocumentNo = delivery.RefDocumentNo;
 
                 // Delivery Method
+                creationContext.DeliveryMethod = DocumentDeliveryMethods.None;
                 if (deliveryInfo.eDeliveryType == "1")
                 {
-                    // The delivery methods are OR-ed into the shared context and never cleared, so
-                    // a flag from one delivery carries over to the following ones.
                     creationContext.DeliveryMethod |= DocumentDeliveryMethods.EReceipt;
                 }
 
