@@ -156,6 +156,19 @@ public class RequestAndDocumentTests(ValdaRiaFixture fixture) : IClassFixture<Va
         var resent = await db.EmailDeliveryReports.SingleAsync(r => r.EtaxNo == "E17" && r.EmailAddress == "b1@d17.test");
         Assert.Equal(1, resent.SendCount);
         Assert.Single(await db.JobTaskDetailHistories.Where(h => h.EtaxNo == "E17" && h.EventId == (int)EventHistoryType.ResendCompleted).ToListAsync());
+
+        // A refused resend fails the report of that address alone.
+        Mail.ApiKey = "another-key";
+        try
+        {
+            Assert.False(await service.SendDocumentToBuyer("E17", "D17/1", "b1@d17.test", true, "th-TH"));
+        }
+        finally
+        {
+            Mail.ApiKey = null;
+        }
+        var statuses = await db.EmailDeliveryReports.Where(r => r.DocumentNo == "D17/1").OrderBy(r => r.EmailAddress).Select(r => r.StatusId).ToListAsync();
+        Assert.Equal(new[] { (int)DeliveryStatus.Failed, (int)DeliveryStatus.QueuedAtEmailProvider }, statuses);
     }
 
     [Fact]
@@ -250,6 +263,7 @@ public class RequestAndDocumentTests(ValdaRiaFixture fixture) : IClassFixture<Va
             var mail = Assert.Single(Mail.MailsTo(address));
             Assert.Equal("DC19 Seller: เอกสารใบกำกับภาษี หมายเลข D19-1 ถูกยกเลิกแล้ว", mail.Subject);
             Assert.Contains("D19-1 ถูกยกเลิกแล้ว", mail.Html);
+            Assert.Equal("notification@mailer.example", mail.FromEmail);
         }
         Assert.Empty(Mail.MailsTo("c3@d19.test"));
         var published = JObject.Parse(await events.NextAsync());

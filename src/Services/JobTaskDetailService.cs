@@ -287,8 +287,7 @@ namespace valdaRia.Core.Application.Services
 
                     if (existingReport != null)
                     {
-                        // This overload takes no email argument, unlike the success branch.
-                        await emailDeliveryReportRepository.UpdateEmailStatusReport(job.EtaxNo, job.DocumentNo, DeliveryStatus.Failed, "");
+                        await emailDeliveryReportRepository.UpdateEmailStatusReport(job.EtaxNo, job.DocumentNo, email, DeliveryStatus.Failed, "");
                     }
                     else
                     {
@@ -697,9 +696,9 @@ namespace valdaRia.Core.Application.Services
             var emails = jobTaskDetail.EmailAddress1.Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(s => s.Trim()).ToList();
 
-            // This overload only substitutes the default when the key is absent, and GenerateData
-            // always adds "sender", possibly as null. A null sender therefore passes through here.
-            var sender = data.GetValueOrDefault("sender", "notification@mailer.example");
+            // GenerateData stores a null sender when no custom domain is active, so this default
+            // applies in that case.
+            var sender = data.GetValueOrDefault("sender") ?? "notification@mailer.example";
             var subject = data.GetValueOrDefault("subject");
             var senderName = data.GetValueOrDefault("senderName");
 
@@ -1124,9 +1123,9 @@ namespace valdaRia.Core.Application.Services
 
                     await eventBus.PublishAsync(new UpdateJobTaskDetailStatusEvent(item, now, errorMessage));
 
-                    // Statuses above RejectedByRd other than Completed count as failures in the
-                    // stats event; statuses below RejectedByRd publish no stats event.
-                    if (status > JobStatus.RejectedByRd && status != JobStatus.Completed)
+                    // RejectedByRd and the statuses above it other than Completed count as failures
+                    // in the stats event; statuses below RejectedByRd publish no stats event.
+                    if (status >= JobStatus.RejectedByRd && status != JobStatus.Completed)
                     {
                         await eventBus.PublishAsync(new UpdateJobTaskStatEvent(item.EtaxNo, false));
                     }
