@@ -79,6 +79,7 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
         var b1 = Doc(Bls, BlsEtax, "B1", "380", 9999, 1000m, "PB");
         var b2 = Doc(Bls, BlsEtax, "B2", "380", 9999, 900m, "PB");
         b2.RefDocumentNo = "B1"; b2.RefDocumentDate = Day; b2.Purpose = "TIVC01"; b2.DateCreated = At.AddMinutes(5);
+        b1.BuyerTaxNo = null; // a buyer without a tax number
         db.JobTaskDetails.AddRange(inv1, inv2, cn1, bad, canceled, b1, b2);
         SmsDeliveryReport Sms(string no, string tel, int status, DateTime sent, string message) =>
             new() { EtaxNo = JobEtax.ToString(), DocumentNo = no, CompanyCode = Co, SmstelNo = tel, StatusId = status, DateSent = sent, Message = message };
@@ -171,6 +172,8 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
         Assert.Equal("ยกเลิก", rows[1].Note);
         Assert.Contains("เลขที่ B1", rows[2].Note);
         Assert.EndsWith("สาเหตุ ชื่อผิด", rows[2].Note);
+        // An end later on the same day is still a single day: the sheet shows the date.
+        Assert.Equal("Date", Sheet((await service.GetReportAsync(Bls, Day, Day.AddHours(23), new List<string> { "PB" })).File, 1).Cells[4, 9].Text);
 
         Assert.Null((await service.GetReportAsync("UNKNOWN", Day, Day)).File);
     }
@@ -294,7 +297,16 @@ public class ReportTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtur
         Assert.Equal((5, 3, 1, 1), (documents.Total, documents.Success, documents.Failed, documents.Cancel));
         // Documents created in the range with their latest send, whenever it was (CN1's is old).
         var sms = await service.GetSmsCount(Co, Ds, Ds, Ct);
-        Assert.Equal((3, 2), (sms.Total, sms.Success));
+        Assert.Equal((3, 2, 0, 1), (sms.Total, sms.Success, sms.Queuing, sms.Error));
+        // A queued SMS is counted as queuing, not as an error.
+        var db = Get<ValdaRiaDbContext>(scope);
+        var etax = Guid.NewGuid();
+        db.JobTasks.Add(new JobTask { EtaxNo = etax.ToString(), CompanyCode = "RPTQ", DateCreated = At });
+        db.JobTaskDetails.Add(Doc("RPTQ", etax, "Q1", "380", 9999, 10m));
+        db.SmsdeliveryReports.Add(new SmsDeliveryReport { EtaxNo = etax.ToString(), DocumentNo = "Q1", CompanyCode = "RPTQ", StatusId = 2003, DateSent = At });
+        await db.SaveChangesAsync();
+        var queued = await service.GetSmsCount("RPTQ", Ds, Ds, Ct);
+        Assert.Equal((1, 1, 0), (queued.Total, queued.Queuing, queued.Error));
         var email = await service.GetEmailCount(Co, Ds, Ds, Ct);
         Assert.Equal((3, 1, 2), (email.Total, email.Success, email.Error));
         var rd = await service.GetRdStatusCount(Co, Ds, Ds, Ct);

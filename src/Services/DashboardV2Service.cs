@@ -99,7 +99,7 @@ public class DashboardV2Service : IDashboardV2Service
             Total = grouped.Sum(x => x.Count),
             Success = grouped.Where(x => x.StatusId == 9999).Sum(x => x.Count),
             Queuing = grouped.Where(x => x.StatusId <= 2003).Sum(x => x.Count),
-            Error = grouped.Where(x => x.StatusId <= 9203).Sum(x => x.Count),
+            Error = grouped.Where(x => x.StatusId == 9203).Sum(x => x.Count),
             Cancel = grouped.Where(x => x.StatusId == 9990).Sum(x => x.Count),
         };
         return result;

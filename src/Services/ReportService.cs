@@ -131,9 +131,9 @@ namespace valdaRia.Core.Application.Services
         /// </summary>
         private async Task<Stream> GenerateVatReportAsync(Company company, ReportVat vatReport)
         {
-            // This is the last second of the cycle day. Because the filter below uses "<", jobs
-            // created during that final second are not included.
-            var dateEnd = vatReport.DateCycle.AddDays(1).AddSeconds(-1);
+            // This is the start of the next day, so with "<" below the whole cycle day is
+            // included.
+            var dateEnd = vatReport.DateCycle.AddDays(1);
             var jobs = await jobTaskDetailRepository.GetAll()
                 .Where(w => w.CompanyCode == company.CompanyCode && w.ProductCode == vatReport.ProductCode && w.TemplateNo == vatReport.TemplateNo && w.DateCreated >= vatReport.DateCycle && w.DateCreated < dateEnd
                     && w.StatusId == 9999)
@@ -235,8 +235,8 @@ namespace valdaRia.Core.Application.Services
                 var date = job.DateDocument.ToString("dd MMM yyyy", CultureInfoHelper.CultureInfoTH);
                 // The first 13 characters are the tax number. Only an 18-character value also
                 // carries a 5-character branch code; any other length leaves the branch empty.
-                var taxNumber13 = job.BuyerTaxNo.Length > 13 ? job.BuyerTaxNo.Substring(0, 13) : job.BuyerTaxNo;
-                var branch = job.BuyerTaxNo.Length == 18 ? job.BuyerTaxNo.Substring(13, 5) : string.Empty;
+                var taxNumber13 = job.BuyerTaxNo?.Length > 13 ? job.BuyerTaxNo.Substring(0, 13) : job.BuyerTaxNo;
+                var branch = job.BuyerTaxNo?.Length == 18 ? job.BuyerTaxNo.Substring(13, 5) : string.Empty;
                 var documentNo = job.DocumentNo;
                 var buyerName = job.BuyerName;
                 // Amounts are converted to double for summing and displayed as "N2" text. As a

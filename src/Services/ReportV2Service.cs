@@ -571,7 +571,7 @@ namespace valdaRia.Core.Application.Services
             // A single day shows a date. A range shows month and year cells, and collapses each
             // one to a single value when start and end are equal. These use the current culture,
             // unlike the Thai summary header.
-            if (startDate == endDate)
+            if (startDate.Date == endDate.Date)
             {
                 workSheet.Cells[4, 9].Value = "Date";
                 workSheet.Cells[4, 10].Value = $"{startDate:dd-MMM-yyyy}";
@@ -606,15 +606,15 @@ namespace valdaRia.Core.Application.Services
                 workSheet.Cells[row, 2].Value = item.DateDocument.ToString("dd-MMM-yyyy");
                 workSheet.Cells[row, 3].Value = item.DocumentNo;
                 workSheet.Cells[row, 4].Value = DocumentTypeHelper.GetDocumentNameByType(item.DocumentType);
-                // A buyer number of 18 or more characters is split into its last 5 characters as
-                // the branch and the rest as the tax ID. Shorter numbers go whole into the tax ID
-                // column and leave the branch empty.
-                if (item.BuyerTaxNo.Length >= 18)
+                // A buyer number of 18 or more characters, spaces trimmed, is split into its last 5
+                // characters as the branch and the rest as the tax ID. Shorter or null numbers go
+                // whole into the tax ID column and leave the branch empty.
+                if (item.BuyerTaxNo?.Trim().Length >= 18)
                 {
-                    string taxId = item.BuyerTaxNo.Trim().Substring(0, item.BuyerTaxNo.Length - 5);
+                    string taxId = item.BuyerTaxNo.Trim().Substring(0, item.BuyerTaxNo.Trim().Length - 5);
                     workSheet.Cells[row, 5].Value = taxId;
 
-                    string branchId = item.BuyerTaxNo.Trim().Substring(item.BuyerTaxNo.Length - 5);
+                    string branchId = item.BuyerTaxNo.Trim().Substring(item.BuyerTaxNo.Trim().Length - 5);
                     workSheet.Cells[row, 6].Value = branchId;
                 }
                 else
@@ -1008,12 +1008,12 @@ namespace valdaRia.Core.Application.Services
                 worksheet.Cells[row, 4].Value = DocumentTypeHelper.GetDocumentNameByType(item.DocumentType);
                 // The null-conditional means a null BuyerTaxNo goes to the else branch and writes
                 // null, with no split into tax ID and branch.
-                if (item.BuyerTaxNo?.Length >= 18)
+                if (item.BuyerTaxNo?.Trim().Length >= 18)
                 {
-                    string taxId = item.BuyerTaxNo.Trim().Substring(0, item.BuyerTaxNo.Length - 5);
+                    string taxId = item.BuyerTaxNo.Trim().Substring(0, item.BuyerTaxNo.Trim().Length - 5);
                     worksheet.Cells[row, 5].Value = taxId;
 
-                    string branchId = item.BuyerTaxNo.Trim().Substring(item.BuyerTaxNo.Length - 5);
+                    string branchId = item.BuyerTaxNo.Trim().Substring(item.BuyerTaxNo.Trim().Length - 5);
                     worksheet.Cells[row, 6].Value = branchId;
                 }
                 else
