@@ -356,20 +356,22 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
             return new(true);
 
         var company = await _companyRepository.GetByCompanyCode(companyCode);
+        if (company is null)
+            return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.CompanyNotFound, ""));
         // Addresses are split on commas without trimming. The explicit emailAlert wins over the
         // company's stored list.
         string[] email = string.IsNullOrEmpty(emailAlert) ? company.EmailAlert.Split(',') : emailAlert.Split(',');
 
-        var results = false;
+        var results = true;
 
         foreach (var item in email)
         {
             // The body is rebuilt for each recipient from the same data.
             var body = CreateEmailNotificationModel(datas, company);
             var rabbitMailObject = CreateRabbitMailObject(body, company, item);
-            // Each recipient gets a separate email. Only the last send's result decides the
-            // outcome, so an earlier failure is hidden if the last one succeeds.
-            results = await _emailService.SendEmail(rabbitMailObject);
+            // Each recipient gets a separate email. The outcome is success only when every send
+            // succeeds.
+            results &= await _emailService.SendEmail(rabbitMailObject);
         }
 
         if (results)
