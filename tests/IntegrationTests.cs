@@ -115,6 +115,17 @@ public class IntegrationTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaF
         Assert.Null(await shopee.GetOrderDetailAsync([], "access-2", 7002, setting));
     }
 
+    // What the calls write to the external log (Exceptionless) and to the console.
+    private static async Task<string> Logged(Func<Task> calls)
+    {
+        var (logger, previous, console, output) = (new ListLogger(), ExceptionlessClient.Logger, Console.Out, new StringWriter());
+        ExceptionlessClient.Logger = logger;
+        Console.SetOut(output);
+        try { await calls(); }
+        finally { ExceptionlessClient.Logger = previous; Console.SetOut(console); }
+        return string.Join("\n", logger.Lines) + output;
+    }
+
     [Fact]
     public async Task F2_lazada_setting_order_items_transactions_vouchers_signature_and_token_renewal()
     {
@@ -141,7 +152,9 @@ public class IntegrationTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaF
         var lazada = Get<ILazadaService>(scope);
         Assert.Null(await lazada.GetLazadaIntegrationSettingAsync("S-404"));
         var detail = (await lazada.GetLazadaIntegrationSettingAsync("S-100")).IntegrationDetailSettings.Single();
-        Assert.Null(await lazada.GetOrder("501", "S-100", "laz-old"));
+        var log = await Logged(async () => Assert.Null(await lazada.GetOrder("501", "S-100", "laz-old")));
+        Assert.Contains("IllegalAccessToken", log);
+        Assert.DoesNotContain("laz-old", log); // no token in the logs
 
         var renewed = await lazada.RefreshAccessTokenAsync(detail.PlatFormSetting.RefreshToken, detail);
         var tokens = State.Lazada.GetTokens("S-100").Value;
@@ -155,7 +168,9 @@ public class IntegrationTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaF
         Assert.Equal(["Item Price Credit", "Commission"], (await lazada.GetTransacitonDetails("501", tokens.AccessToken)).Select(t => t.FeeName));
         var page = await lazada.GetSellerVoucherList(tokens.AccessToken, "COLLECTIBLE_VOUCHER", 2, 2);
         Assert.Equal((2, 3, "V3"), (page.Current, page.Total, page.DataList.Single().VoucherName));
-        Assert.Null(await lazada.RefreshAccessTokenAsync("unknown-refresh", detail));
+        log = await Logged(async () => Assert.Null(await lazada.RefreshAccessTokenAsync("unknown-refresh", detail)));
+        Assert.Contains("IllegalRefreshToken", log);
+        Assert.DoesNotContain("unknown-refresh", log);
 
         var body = "{\"seller_id\":\"S-100\",\"message_type\":0}";
         Assert.True(lazada.VerifyWebhookSignature(body, Hmac(settings["AppSecret"], settings["AppKey"] + body, upper: true)));

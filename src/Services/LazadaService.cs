@@ -64,7 +64,7 @@ public class LazadaService : ILazadaService
         var signRequestString = AssembleSignRequestString(parameters, apiName);
         var signature = GenerateApiRequestSignature(signRequestString);
 
-        Console.WriteLine($"Sign request string: {signRequestString}");
+        Console.WriteLine($"Sign request string for: {apiName}");
         Console.WriteLine($"Signature param: {signature}");
 
         // The query values are appended without URL encoding, so the signature covers the raw
@@ -85,8 +85,7 @@ public class LazadaService : ILazadaService
             {
                 Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrder API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetOrderResponse")
-                    .AddObject(accessToken, "accessToken")
-                    .AddObject(url, "url")
+                    .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetOrder")
                     .Submit();
                 // A null return covers both an API error and a transport or parse failure; callers
@@ -99,8 +98,7 @@ public class LazadaService : ILazadaService
         catch (Exception ex)
         {
             ex.ToExceptionless().SetMessage($"[Lazada] Failed to call Lazada GetOrder API")
-                .AddObject(accessToken, "accessToken")
-                .AddObject(url, "url")
+                .AddObject($"{baseUrl}{apiName}", "url")
                 .AddTags("LazadaService", "GetOrder")
                 .Submit();
             return null;
@@ -135,8 +133,7 @@ public class LazadaService : ILazadaService
             {
                 Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrderItems API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetOrderItemResponse")
-                    .AddObject(accessToken, "accessToken")
-                    .AddObject(url, "url")
+                    .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetOrderItems")
                     .Submit();
                 return null;
@@ -149,8 +146,7 @@ public class LazadaService : ILazadaService
         catch (Exception ex)
         {
             ex.ToExceptionless().SetMessage($"[Lazada] Failed to call Lazada GetOrderItem API")
-                .AddObject(accessToken, "accessToken")
-                .AddObject(url, "url")
+                .AddObject($"{baseUrl}{apiName}", "url")
                 .AddTags("LazadaService", "GetOrderItems")
                 .Submit();
             return null;
@@ -194,8 +190,7 @@ public class LazadaService : ILazadaService
             {
                 Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetTransactionDetail API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetTransactionDetailResponse")
-                    .AddObject(accessToken, "accessToken")
-                    .AddObject(url, "url")
+                    .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetTransacitonDetails")
                     .Submit();
                 return null;
@@ -205,8 +200,7 @@ public class LazadaService : ILazadaService
         catch (Exception ex)
         {
             ex.ToExceptionless().SetMessage($"[Lazada] Failed to call Lazada GetTransactionDetail API")
-                .AddObject(accessToken, "accessToken")
-                .AddObject(url, "url")
+                .AddObject($"{baseUrl}{apiName}", "url")
                 .AddTags("LazadaService", "GetTransacitonDetails")
                 .Submit();
             return null;
@@ -247,8 +241,7 @@ public class LazadaService : ILazadaService
             {
                 Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetSellerVoucherList API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetSellerVoucherListResponse")
-                    .AddObject(accessToken, "accessToken")
-                    .AddObject(url, "url")
+                    .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetSellerVoucherList")
                     .Submit();
                 return null;
@@ -259,8 +252,7 @@ public class LazadaService : ILazadaService
         catch (Exception ex)
         {
             ex.ToExceptionless().SetMessage($"[Lazada] Failed to call Lazada GetSellerVoucherList API")
-                .AddObject(accessToken, "accessToken")
-                .AddObject(url, "url")
+                .AddObject($"{baseUrl}{apiName}", "url")
                 .AddTags("LazadaService", "GetSellerVoucherList")
                 .Submit();
             return null;
@@ -447,7 +439,6 @@ public class LazadaService : ILazadaService
         if (!response.IsSuccessStatusCode)
         {
             Exceptionless.ExceptionlessClient.Default.CreateLog(responseContent, Exceptionless.Logging.LogLevel.Error)
-                .AddObject(response, "Response")
                 .AddObject(response.StatusCode, "Response status code")
                 .AddTags("Lazada")
                 .Submit();
@@ -477,7 +468,7 @@ public class LazadaService : ILazadaService
         if (string.IsNullOrEmpty(platformSetting?.RefreshToken))
         {
             Exceptionless.ExceptionlessClient.Default.CreateLog($"Validate access token : RefreshToken is null.", Exceptionless.Logging.LogLevel.Warn)
-                .AddObject(detailSetting)
+                .AddObject(detailSetting?.PlatFormSetting?.SellerId, "sellerId")
                 .AddTags("Lazada")
                 .Submit();
         }
@@ -520,8 +511,7 @@ public class LazadaService : ILazadaService
             {
                 Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] RefreshAccessToken API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "result")
-                    .AddObject(refreshToken, "refreshToken")
-                    .AddObject(url, "url")
+                    .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "RefreshAccessTokenAsync")
                     .Submit();
                 return null;
@@ -546,8 +536,7 @@ public class LazadaService : ILazadaService
         catch (Exception ex)
         {
             ex.ToExceptionless()
-                .AddObject(refreshToken, "refreshToken")
-                .AddObject(detailSetting, "detailSetting")
+                .AddObject(detailSetting?.PlatFormSetting?.SellerId, "sellerId")
                 .AddTags("LazadaService", "RefreshAccessTokenAsync")
                 .Submit();
             return null;
