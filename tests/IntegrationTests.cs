@@ -222,6 +222,14 @@ public class IntegrationTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaF
         Assert.False(await Call(s => s.DeleteScenarioAsync("D365CO", first, default)));
         Assert.Equal([rows[1].SubscriptionId], State.BusinessCentral.Subscriptions.Select(h => h.SubscriptionId));
         Assert.Equal([second], (await Call(s => s.GetByCompanyCodeAsync("D365CO", default))).Select(s => s.IntegrationScenarioId));
+
+        // A refused re-subscription leaves the scenario switched off, as its old webhook is gone; no log carries the secret.
+        var log = await Logged(async () => Assert.False(await Call(s => s.UpdateScenarioAsync("D365CO", second, Request("co-unknown", "P-2"), default))));
+        var kept = (await Call(s => s.GetByCompanyCodeAsync("D365CO", default))).Single();
+        Assert.Equal((false, null), (kept.IsActive, kept.SubscriptionId));
+        log += await Logged(async () => Assert.True(await Call(s => s.DeleteScenarioAsync("D365CO", second, default))));
+        Assert.Contains("Failed to delete after unsubscribe", log);
+        Assert.DoesNotContain("bc-secret", log);
     }
 
     [Fact]

@@ -140,7 +140,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             if (isSuccess <= 0)
             {
                 ExceptionlessClient.Default.CreateLog(nameof(AddScenarioAsync), $"Failed to add after create subscription", Exceptionless.Logging.LogLevel.Error)
-                    .AddObject(newScenario, "newSetting")
+                    .AddObject(newScenario.SubscriptionId, "subscriptionId")
                     .AddTags(LogTagGroup.D365BCScenario)
                     .Submit();
                 return -1;
@@ -154,7 +154,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             ex.ToExceptionless()
                 .AddTags(LogTagGroup.D365BCScenario)
                 .AddObject(companyCode, "Company Code")
-                .AddObject(request, "Request Body")
+                .AddObject(request?.D365CompanyId, "D365 Company ID")
                 .Submit();
             return -1;
         }
@@ -231,9 +231,13 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
                 if (hookResponse is null || !hookResponse.IsSuccessStatusCode)
                 {
                     ExceptionlessClient.Default.CreateLog(nameof(UpdateScenarioAsync), $"Failed to update after renew subscription", Exceptionless.Logging.LogLevel.Error)
-                        .AddObject(request, "request")
+                        .AddObject(request.D365CompanyId, "D365 Company ID")
                         .AddTags(LogTagGroup.D365BCScenario)
                         .Submit();
+                    // The old subscription is already removed, so the scenario is stored as inactive.
+                    newScenario.IsActive = false;
+                    _d365IntegrationScenarioRepository.Update(newScenario);
+                    await _d365IntegrationScenarioRepository.SaveChangesAsync();
                     return false;
                 }
 
@@ -250,7 +254,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             if (isSuccess <= 0)
             {
                 ExceptionlessClient.Default.CreateLog(nameof(UpdateScenarioAsync), $"Failed to update after renew subscription", Exceptionless.Logging.LogLevel.Error)
-                    .AddObject(newScenario, "newScenario")
+                    .AddObject(newScenario.IntegrationScenarioId, "Scenario ID")
                     .AddTags(LogTagGroup.D365BCScenario)
                     .Submit();
                 return false;
@@ -263,7 +267,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             ex.ToExceptionless()
                 .AddTags(LogTagGroup.D365BCScenario)
                 .AddObject(companyCode, "Company Code")
-                .AddObject(request, "Request Body")
+                .AddObject(request?.D365CompanyId, "D365 Company ID")
                 .Submit();
             return false;
         }
@@ -372,7 +376,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             if (unsubscribeResult is null || !unsubscribeResult.IsSuccessStatusCode)
             {
                 ExceptionlessClient.Default.CreateLog(nameof(DeleteScenarioAsync), $"Failed to delete after unsubscribe", Exceptionless.Logging.LogLevel.Error)
-                    .AddObject(scenario, "scenario")
+                    .AddObject(scenario.SubscriptionId, "subscriptionId")
                     .AddTags(LogTagGroup.D365BCScenario)
                     .Submit();
             }
@@ -383,7 +387,7 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
         {
             ex.ToExceptionless()
                 .AddTags(LogTagGroup.D365BCScenario)
-                .AddObject(scenario, "Scenario")
+                .AddObject(scenario?.IntegrationScenarioId, "Scenario ID")
                 .Submit();
             return false;
         }
