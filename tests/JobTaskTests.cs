@@ -122,12 +122,14 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
     public async Task B4_a_documents_xml_is_read_locally_or_from_r2()
     {
         var c = await Seed("B04");
-        await AddJob(c, "B04-J1", 9999, ("D1", 9999), ("D2", 9999));
+        await AddJob(c, "B04-J1", 9999, ("D1", 9999), ("D2", 9999), ("D3", 9999));
         var localXml = await Write(Path.Combine(c.BasePath, "D1.xml"), "<local/>");
         await Edit(async db => (await db.JobTaskDetails.FindAsync("B04-J1", "D1")).Xmlpath = localXml);
         var r2 = Path.Combine(fixture.Configuration["StorageSettings:RootPath"], "Static", "B04", "OutBox", "Daily", Now.ToString("yyyyMMdd"));
         await Write(Path.Combine(r2, "XML", "380_D2.xml"), "<r2/>");
         await Write(Path.Combine(r2, "PDF", "D2.pdf"), "r2 pdf");
+        await Write(Path.Combine(r2, "PDF", "D3.pdf"), "r2 pdf");
+        await Write(Path.Combine(r2, "XML", "380_D31.xml"), "<D31/>"); // another document's XML
 
         await using var scope = fixture.Scope();
         var jobs = Jobs(scope);
@@ -138,6 +140,7 @@ public class JobTaskTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         var file = await cloud.GetCloudFlareFile("B04-J1", "D2", "B04");
         Assert.Equal(("380_D2.xml", "r2 pdf"), (file.XmlFilename, Encoding.UTF8.GetString(file.PdfContent)));
         Assert.Null(await cloud.GetCloudFlareFile("B04-J1", "D1", "B04")); // no R2 files for D1
+        Assert.Null(await cloud.GetCloudFlareFile("B04-J1", "D3", "B04")); // no XML of D3
     }
 
     [Fact]

@@ -149,12 +149,13 @@ namespace valdaRia.Core.Application.Services
                     
                     if (allFilesInDate != null && allFilesInDate.Any())
                     {
-                        // Tìm file nào chứa tên candidate hoặc khớp hoàn toàn
+                        // A file whose name is a candidate in any case or with any extension. A name
+                        // that only contains a candidate belongs to another document.
                         var match = allFilesInDate.FirstOrDefault(f => 
                             xmlCandidates.Contains(f.Name) || 
                             xmlCandidates.Contains(f.FileNameWithoutExtension + f.FileExtension) ||
                             xmlCandidates.Contains(f.FileNameWithoutExtension + ".xml") ||
-                            xmlCandidates.Any(c => f.Name.IndexOf(Path.GetFileNameWithoutExtension(c), StringComparison.OrdinalIgnoreCase) >= 0));
+                            xmlCandidates.Any(c => string.Equals(f.FileNameWithoutExtension, Path.GetFileNameWithoutExtension(c), StringComparison.OrdinalIgnoreCase)));
 
                         if (match != null)
                         {
