@@ -341,6 +341,9 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
 
         Assert.Equal(Status.V6InvalidInput, (await certificates.AddCompanyCertificate("0105500000001", new[] { File("cert.txt") }, default)).status.Code);
         Assert.Equal(Status.DocumentNotFinds, (await certificates.CancelCertificateAsync(Guid.NewGuid(), default)).status.Code);
+        // A name sent with folders is stored by its file name, in the tax id's folder.
+        Assert.Equal("cert2.cer", Assert.Single(Assert.IsType<List<CompanyCertificate>>((await certificates.AddCompanyCertificate("0105500000001", new[] { File("scans/cert2.cer") }, default)).Data)).FileName);
+        Assert.True(System.IO.File.Exists(Path.Combine(fixture.Configuration["StorageSettings:RootPath"], "CompanyCert", "0105500000001", "cer", "cert2.cer")));
     }
 
     [Fact]

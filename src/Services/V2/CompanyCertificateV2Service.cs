@@ -89,12 +89,12 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
             }
             if (Path.GetExtension(file.FileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             {
-                path = Path.Combine($"{taxId}/pp20", file.FileName);
+                path = Path.Combine($"{taxId}/pp20", Path.GetFileName(file.FileName));
                 contentType = "application/pdf";
             }
             else
             {
-                path = Path.Combine($"{taxId}/cer", file.FileName);
+                path = Path.Combine($"{taxId}/cer", Path.GetFileName(file.FileName));
                 contentType = "application/x-x509-ca-cert";
             }
             if (certificateUploaded && file.Length > 0)
@@ -112,7 +112,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
 
                 model.Add(new CompanyCertificate
                 {
-                    FileName = file.FileName,
+                    FileName = Path.GetFileName(file.FileName),
                     DateCreated = currentTime,
                     TaxId = taxId,
                     CreatedBy = systemUser.Username,
