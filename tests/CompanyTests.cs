@@ -162,7 +162,6 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         var db = Db(scope);
         var entity = await db.CompanyProfiles.SingleAsync(p => p.CompanyCode == "T050002");
         (entity.ReplyEmail, entity.IsUseCustomTemplate) = ("reply@t05.example.com", true);
-        (await db.Products.SingleAsync(p => p.ProductCode == "T050002")).ProductName = null;
         await db.SaveChangesAsync();
         var service = Get<ICompanyProfileService>(scope);
 
@@ -179,6 +178,12 @@ public class CompanyTests(ValdaRiaFixture fixture) : IClassFixture<ValdaRiaFixtu
         Assert.Equal("Renamed product", (await db.Products.SingleAsync(p => p.ProductCode == "T050002")).ProductName);
         Assert.Equal("reply@t05.example.com", ToneState.Instance.GetReplyTo("CUS-T05"));
         Assert.Single(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "storage", "profile-images"), $"{id}-T050002.*"));
+
+        // A profile without a product record is still updated.
+        db.Products.Remove(await db.Products.SingleAsync(p => p.ProductCode == "T050003"));
+        await db.SaveChangesAsync();
+        var third = await db.CompanyProfiles.SingleAsync(p => p.CompanyCode == "T050003");
+        Assert.Equal(third.CompanyProfileId, await service.UpdateProfile(new CompanyProfileViewModel { CompanyProfileId = third.CompanyProfileId, CompanyName = "Third", TaxId = third.TaxId, ProductName = "P3", IsSendSms = true }));
     }
 
     [Fact]

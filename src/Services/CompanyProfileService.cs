@@ -540,18 +540,21 @@ namespace valdaRia.Core.Application.Services
             if (profileData.IsSendSms == true || !string.IsNullOrEmpty(profileData.ProductName))
             {
                 var product = await productRepository.GetProductByCompanyProfileCode(this.systemUser.CompanyCode, companyProfile.CompanyCode);
-                if (!string.IsNullOrEmpty(profileData.ProductName))
+                if (product != null)
                 {
-                    product.ProductName ??= profileData.ProductName;
-                }
+                    if (!string.IsNullOrEmpty(profileData.ProductName))
+                    {
+                        product.ProductName = profileData.ProductName;
+                    }
 
-                if (profileData.IsSendSms == true)
-                {
-                    product.SmstemplateId ??= AppSettings.DefaultSmsDeliveryTemplate.TemplateId;
-                    product.SmsSenderId ??= AppSettings.DefaultSmsDeliveryTemplate.SenderId;
+                    if (profileData.IsSendSms == true)
+                    {
+                        product.SmstemplateId ??= AppSettings.DefaultSmsDeliveryTemplate.TemplateId;
+                        product.SmsSenderId ??= AppSettings.DefaultSmsDeliveryTemplate.SenderId;
+                    }
+                    productRepository.Update(product);
+                    await productRepository.SaveChangesAsync();
                 }
-                productRepository.Update(product);
-                await productRepository.SaveChangesAsync();
             }
 
             if (!string.IsNullOrWhiteSpace(companyProfile.ReplyEmail) && companyProfile.IsUseCustomTemplate == true)
