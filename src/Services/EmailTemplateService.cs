@@ -174,6 +174,12 @@ namespace valdaRia.Core.Application.Services
                     return null;
                 }
 
+                // The display id lives only in the contents, so a template without contents could not be found again
+                if (request.Contents?.Any() != true)
+                {
+                    return null;
+                }
+
                 // ดึง DisplayTemplateId ถัดไปโดย query ผ่าน EmailTemplateContent ที่มี DisplayTemplateId
                 var existingTemplates = await _emailTemplateRepository.GetByCompanyCodeAsync(companyCode);
                 var maxDisplayTemplateId = existingTemplates
@@ -306,8 +312,8 @@ namespace valdaRia.Core.Application.Services
                     .Where(c => c.IsActive)
                     .ToList();
 
-                // ปิด isActive ของ content เก่าก่อน
-                if (activeContents?.Any() == true)
+                // ปิด isActive ของ content เก่าก่อน, only when new contents replace them
+                if (activeContents?.Any() == true && request.Contents?.Any() == true)
                 {
                     foreach (var oldContent in activeContents)
                     {
@@ -345,8 +351,8 @@ namespace valdaRia.Core.Application.Services
                         };
                         existingTemplate.EmailTemplateContents.Add(newContent);
                     }
-                    await _emailTemplateRepository.SaveChangesAsync();
                 }
+                await _emailTemplateRepository.SaveChangesAsync();
 
                 var templateId = $"ET{displayTemplateId:D3}";
 
