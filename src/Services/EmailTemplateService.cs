@@ -361,7 +361,7 @@ namespace valdaRia.Core.Application.Services
                     TemplateId = templateId,
                     TemplateName = request.TemplateName,
                     IsActive = request.IsActive,
-                    IsDefault = request.IsDefault,
+                    IsDefault = existingTemplate.IsDefault,
                     Version = newVersion
                 };
             }
