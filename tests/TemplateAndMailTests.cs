@@ -97,6 +97,23 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
     }
 
     [Fact]
+    public async Task E1_a_template_needs_contents_and_a_header_only_update_is_saved_with_its_contents_kept()
+    {
+        await using var scope = fixture.Scope();
+        var db = scope.ServiceProvider.GetRequiredService<ValdaRiaDbContext>();
+        db.Add(new Company { CompanyCode = "TM0003", CompanyName = "Third Co", GuId = Guid.NewGuid(), IsActive = true });
+        db.Add(new User { UserId = "u-tm3", CompanyCode = "TM0003", DisplayName = "Tam" });
+        await db.SaveChangesAsync();
+        var templates = SignIn(scope, "u-tm3").GetRequiredService<IEmailTemplateService>();
+
+        Assert.Null(await templates.CreateEmailTemplateAsync(new() { TemplateName = "Empty", IsActive = true }));
+        Assert.Equal("ET002", (await templates.CreateEmailTemplateAsync(new() { TemplateName = "Full", IsActive = true, Contents = Mjml("full") })).TemplateId);
+        Assert.NotNull(await templates.UpdateEmailTemplateAsync(new() { TemplateId = "ET002", TemplateName = "Full 2", IsActive = true }));
+        Assert.Equal(new[] { "Default", "Full 2" }, (await templates.GetAllEmailTemplatesAsync()).Select(t => t.TemplateName));
+        Assert.Contains("EN full", (await templates.GetEmailTemplateDetailByTemplateIdAsync("ET002")).Contents[1].RawContent);
+    }
+
+    [Fact]
     public async Task E2_email_template_per_document_code_of_a_profile()
     {
         await using var scope = fixture.Scope();
