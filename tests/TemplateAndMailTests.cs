@@ -221,6 +221,7 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
 
         Assert.Equal("ET002", (await pdf.CreatePdfTemplateAsync(new() { TemplateName = "Plain", IsActive = true, Contents = contents })).TemplateId);
         Assert.Equal("ET003", (await pdf.CreatePdfTemplateAsync(new() { TemplateName = "Fancy", IsActive = true, Contents = contents })).TemplateId);
+        Assert.Null(await pdf.CreatePdfTemplateAsync(new() { TemplateName = "Empty", IsActive = true }));
         Assert.Equal(new[] { "ET001", "ET002", "ET003" }, (await pdf.GetAllPdfTemplatesAsync()).Select(t => t.TemplateId));
 
         var updated = await pdf.UpdatePdfTemplateAsync("ET003", new() { TemplateName = "Fancy 2", IsActive = true, Contents = new() { new() { LanguageId = 1, RawContent = "<p>en 2</p>" } } });
@@ -234,6 +235,11 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
         Assert.Null(await pdf.GetPdfTemplateByIdAsync("ET099"));
         Assert.Null(await pdf.UpdatePdfTemplateAsync("ET001", new() { TemplateName = "No" }));
         Assert.Null(await pdf.UpdatePdfTemplateAsync("ETxx", new() { TemplateName = "No" }));
+
+        // A header-only update keeps the contents.
+        Assert.NotNull(await pdf.UpdatePdfTemplateAsync("ET002", new() { TemplateName = "Plain 2", IsActive = true }));
+        var plain = await pdf.GetPdfTemplateByIdAsync("ET002");
+        Assert.Equal(("Plain 2", 2), (plain.TemplateName, plain.Contents.Count));
     }
 
     [Fact]

@@ -220,7 +220,7 @@ namespace valdaRia.Core.Application.Services
             // Get contents from the latest version
             var displayTemplateId = template.PdfTemplateContents?.FirstOrDefault(c => c.DisplayTemplateId > 0)?.DisplayTemplateId;
             var latestVersion = template.PdfTemplateContents?.Where(c => c.DisplayTemplateId == displayTemplateId)
-                .Max(c => c.Version) ?? 1;
+                .Max(c => (int?)c.Version) ?? 1;
             var contents = template.PdfTemplateContents?.Where(c =>
                 c.DisplayTemplateId == displayTemplateId && c.Version == latestVersion).ToList()
                 ?? new List<PdfTemplateContent>();
@@ -270,6 +270,12 @@ namespace valdaRia.Core.Application.Services
                 var userId = _systemUser.UserId;
 
                 if (string.IsNullOrEmpty(companyCode) || string.IsNullOrEmpty(userId))
+                {
+                    return null;
+                }
+
+                // The display id lives only in the contents, so a template without contents could not be found again
+                if (createModel.Contents?.Any() != true)
                 {
                     return null;
                 }
@@ -410,8 +416,9 @@ namespace valdaRia.Core.Application.Services
 
                 var newVersion = maxVersion + 1;
 
-                // Remove old content versions (keep only new version)
-                existingTemplate.PdfTemplateContents.Clear();
+                // Remove old content versions (keep only new version) when new contents are sent
+                if (updateModel.Contents?.Any() == true)
+                    existingTemplate.PdfTemplateContents.Clear();
 
                 // Add new full template content (not parts) - create new version
                 foreach (var contentModel in updateModel.Contents)
