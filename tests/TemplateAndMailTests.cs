@@ -371,5 +371,12 @@ public class TemplateAndMailTests(ValdaRiaFixture fixture) : IClassFixture<Valda
         Assert.True(await settings.IsPrefixInUseAsync("NEW", "380", "XX9999"));
         Assert.Equal(HttpStatusCode.INVALID, (await settings.GetRunningNumberSettings("XX9999")).status.Code);
         Assert.Equal(HttpStatusCode.INVALID, (await settings.CreateOrUpdateRunningNumberSettings(new() { CompanyCode = "" })).status.Code);
+
+        // A company whose stored settings are all for unknown document codes reads back with no configs.
+        var db = sp.GetRequiredService<ValdaRiaDbContext>();
+        db.Add(new CompanyProfile { CompanyCode = CompanyCode + "0002", TenantId = Tenant, CompanyName = "Mail Co 2", BranchNo = "00000", IsActive = true });
+        db.Add(new RunningNumberSetting { CompanyCode = CompanyCode + "0002", DocumentCode = "999", Prefix = "X", StartNumber = 1, SuffixSize = 1, IsActive = true, DateCreated = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+        Assert.Empty(((RunningNumberSettingRequestModel)(await settings.GetRunningNumberSettings(CompanyCode + "0002")).Data).Configs);
     }
 }

@@ -91,9 +91,7 @@ namespace valdaRia.Core.Application.Services
                         continue;
                     }
                     var startNumber = ParseStartNumber(config.StartNumber);
-                    // AddRange takes a single row here and treats it as a one-item sequence; the
-                    // same applies to the other CreateNewRunningNumberSettingModel calls.
-                    runningNumberSettings.AddRange(CreateNewRunningNumberSettingModel(config, payload.RunningType, startNumber, companyCode, payload.IsActive, _systemUser.UserId));
+                    runningNumberSettings.Add(CreateNewRunningNumberSettingModel(config, payload.RunningType, startNumber, companyCode, payload.IsActive, _systemUser.UserId));
                 }
                 await _runningNumberSettingRepository.AddRangeAsync(runningNumberSettings);
             }
@@ -138,7 +136,7 @@ namespace valdaRia.Core.Application.Services
                         var startNumber = ParseStartNumber(newSetting.StartNumber);
                         if (activeSetting == null && alreadyCancelledSetting == null && newSetting != null)
                         {
-                            newRunningNumberSettings.AddRange(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
+                            newRunningNumberSettings.Add(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
                             continue;
                         }
                         if (alreadyCancelledSetting != null)
@@ -171,7 +169,7 @@ namespace valdaRia.Core.Application.Services
                                 // ถ้า Prefix หรือ RunningType เปลี่ยน -> ตั้งเลขใหม่
                                 if (activeSetting.Prefix != newSetting.Prefix || activeSetting.RunningType != payload.RunningType)
                                 {
-                                    newRunningNumberSettings.AddRange(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
+                                    newRunningNumberSettings.Add(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
                                     continue;
                                 }
                             }
@@ -195,7 +193,7 @@ namespace valdaRia.Core.Application.Services
                             else
                             {
                                 // ไม่มี active เดิม → สร้างใหม่
-                                newRunningNumberSettings.AddRange(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
+                                newRunningNumberSettings.Add(CreateNewRunningNumberSettingModel(newSetting, payload.RunningType, startNumber, companyCode, true, _systemUser.UserId));
                             }
                         }
                     }
@@ -318,7 +316,7 @@ namespace valdaRia.Core.Application.Services
             new RunningNumberSettingRequestModel
             {
                 CompanyCode = companyCode,
-                RunningType = filteredSettings.FirstOrDefault().RunningType,
+                RunningType = filteredSettings.FirstOrDefault()?.RunningType ?? 0,
                 IsActive = filteredSettings.All(a => a.IsActive),
                 Configs = filteredSettings.Select(s => new NumberConfig
                 {
