@@ -454,6 +454,6 @@ public class CoinAndSmallServiceTests(ValdaRiaFixture fixture) : IClassFixture<V
 
         Assert.Equal(new[] { ("Name P1", "P1"), ("Name P2", "P2") }, (await products.GetProductTextValuesAsync("GO00691")).Select(t => (t.Text, t.Value)).OrderBy(t => t.Value));
         Assert.Equal(new[] { ("A", "Q1,Q3"), ("B", "Q2") }, (await products.GetProductTextValuesAsync("GO00692")).Select(t => (t.Text, t.Value)).OrderBy(t => t.Text));
-        await Assert.ThrowsAsync<NullReferenceException>(() => products.GetProductTextValuesAsync("NOPE9"));
+        Assert.Empty(await products.GetProductTextValuesAsync("NOPE9"));
     }
 }

@@ -712,8 +712,9 @@ namespace valdaRia.Core.Application.Services
             {
                 companyProfiles = await companyProfileRepository.GetProfilesByTenantAndTaxId(existBranch.TenantId.Value, existBranch.TaxId);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ex.ToExceptionless().Submit();
             }
             return await MapToViewModels(companyProfiles);
         }
@@ -728,7 +729,7 @@ namespace valdaRia.Core.Application.Services
             // decided to exclude the parent if requested
             if (!includeParent)
             {
-                companyProfiles = companyProfiles.Slice(1,companyProfiles.Count -1);
+                companyProfiles = companyProfiles.Skip(1).ToList();
             }
             var companyViewModels = await MapToViewModels(companyProfiles);
 

@@ -30,9 +30,8 @@ namespace valdaRia.Core.Application.Services
             var company = await companyRepository.GetByCompanyCode(companyCode);
 
             var products = await productRepository.GetAll().AsNoTracking().Where(it => it.CompanyCode == companyCode).ToListAsync(cancellationToken);            
-            // HasFlag throws if company is null, so an unknown company code fails here after the
-            // product query has already run.
-            if (company.EnabledFeatures.HasFlag(EnabledFeatures.IsOnlyOneInvoiceConvert))
+            // An unknown company code has no company row and gets the per-product list.
+            if (company?.EnabledFeatures.HasFlag(EnabledFeatures.IsOnlyOneInvoiceConvert) == true)
             {
                 var productTextValues = new List<valdaRia.Domain.Core.ViewModels.TextValue>();                
                 // A null group name counts as its own group and matches products whose group name
