@@ -93,15 +93,15 @@ public class CoreRunOnServiceStartup : IRunOnServiceStartup
     public async Task ConfigureDelayEventBus()
     {
         var groupName = "-Delay";
-        var targetQuqueName = "valdaRia.API-Common";
+        var targetQueueName = "valdaRia.API-Common";
         
-        await eventBus.SubscribeTTLAsync<TestDelayMsgEvent, IIntegrationEventHandler<TestDelayMsgEvent>>(groupName + "5-minutes", TimeSpan.FromMinutes(5), targetQuqueName);
+        await eventBus.SubscribeTTLAsync<TestDelayMsgEvent, IIntegrationEventHandler<TestDelayMsgEvent>>(groupName + "5-minutes", TimeSpan.FromMinutes(5), targetQueueName);
 
         // Core Event
-        await eventBus.SubscribeTTLAsync<HandleRDResponseOneHoursEvent, IIntegrationEventHandler<HandleRDResponseOneHoursEvent>>(groupName + "1-hour", TimeSpan.FromHours(1), targetQuqueName);
+        await eventBus.SubscribeTTLAsync<HandleRDResponseOneHoursEvent, IIntegrationEventHandler<HandleRDResponseOneHoursEvent>>(groupName + "1-hour", TimeSpan.FromHours(1), targetQueueName);
         // The group name is concatenated without a separator, giving "-Delay8-hours"; changing it
         // creates a new queue and leaves the old one behind.
-        await eventBus.SubscribeTTLAsync<HandleRDResponseEightHoursEvent, IIntegrationEventHandler<HandleRDResponseEightHoursEvent>>(groupName +"8-hours", TimeSpan.FromHours(8), targetQuqueName);
+        await eventBus.SubscribeTTLAsync<HandleRDResponseEightHoursEvent, IIntegrationEventHandler<HandleRDResponseEightHoursEvent>>(groupName +"8-hours", TimeSpan.FromHours(8), targetQueueName);
         
         
 

@@ -24,13 +24,13 @@ namespace valdaRia.Core.Application.Services
           private readonly ICompanyRepository _companyRepository;
           private readonly IProductRepository _productRepository;
           private readonly IConfigurationService configurationService;
-          private readonly HttpClient Client;
+          private readonly HttpClient httpClient;
 
-          public FileUploadService(ICompanyRepository companyRepository, IProductRepository productRepository, IConfigurationService configurationService, IHttpClientFactory HttpClientFactory)
+          public FileUploadService(ICompanyRepository companyRepository, IProductRepository productRepository, IConfigurationService configurationService, IHttpClientFactory httpClientFactory)
           {
                _companyRepository = companyRepository;
                this.configurationService = configurationService;
-               Client = HttpClientFactory.CreateClient();
+               httpClient = httpClientFactory.CreateClient();
                _productRepository = productRepository;
           }
 
@@ -79,7 +79,7 @@ namespace valdaRia.Core.Application.Services
                          {
                               // The response status is only logged, so a non-success reply still
                               // counts as a successful upload.
-                              var response = await Client.PostAsync(valdaRiaHangFire + "/ScheduleAnyJobs/trigger-Job/" + jobId, null);
+                              var response = await httpClient.PostAsync(valdaRiaHangFire + "/ScheduleAnyJobs/trigger-Job/" + jobId, null);
 
                               ExceptionlessClient.Default.CreateLog("Trigger job", Exceptionless.Logging.LogLevel.Info)
                               .AddTags("Upload", companyCode)
@@ -151,10 +151,10 @@ namespace valdaRia.Core.Application.Services
                {
                     return string.Empty;
                }
-               var flag = (Workings)(product.WorkingFlag);
+               var workings = (Workings)product.WorkingFlag;
                // The nested if has no braces, so the else binds to the inner SYSTEMPRE check.
-               if (flag.HasFlag(Workings.DownloadPhase2) || flag.HasFlag(Workings.DAEXPORT))
-                    if (flag.HasFlag(Workings.SYSTEMPRE))
+               if (workings.HasFlag(Workings.DownloadPhase2) || workings.HasFlag(Workings.DAEXPORT))
+                    if (workings.HasFlag(Workings.SYSTEMPRE))
                     {
                          return $"PreProcess-{company.CompanySymbol}-{product.ProductCode}-T{product.TemplateNo}";
                     }
