@@ -3,6 +3,7 @@ using valdaRia.Core.Domain.ViewModels;
 using valdaRia.Core.Domain.Helpers;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Core.Domain.Models.Enums;
+using valdaRia.Domain.Core.Enums;
 using valdaRia.Core.Generator.Models;
 using AutoMapper;
 using Microsoft.Extensions.Configuration;
@@ -68,7 +69,7 @@ namespace valdaRia.Core.Application.AutoMapper
                     dest.Xmlpath = $"{src.BasePath}\\temp\\{src.DateFolder}\\XML\\{src.JobTask.TemplateNo}\\{documentType}\\{StringFormatHelper.ToSafeFileName(documentNo)}.xml";
 
                     // Every transaction created through this map starts at status 1001.
-                    dest.StatusId = 1001;
+                    dest.StatusId = (int)JobStatus.Start;
                     dest.DateCreated = ZonedDateTime.ZonedDateTimeHelper.Now;
                     // RefDocumentNo is filled from the context's ETaxNo, so it is kept only when
                     // it differs from this document's number; a document equal to its own
@@ -137,7 +138,7 @@ namespace valdaRia.Core.Application.AutoMapper
                .ForMember(dest => dest.IsSuccess, opt => opt.MapFrom(src => true))
                .AfterMap((src, dest, context) =>
                {
-                   var meta = context.Items["Document"] as Document;
+                   var document = context.Items["Document"] as Document;
                    var delivery = context.Items["DeliveryInfo"] as DeliveryInfo;
                    var groupId = context.Items["GroupId"] as string;
 
@@ -146,13 +147,13 @@ namespace valdaRia.Core.Application.AutoMapper
                    // RawData is written only when both the document and the delivery info are
                    // supplied; otherwise it keeps its default. The JSON wraps one delivery holding
                    // that single document, in the DataImportModel shape.
-                   if (meta != null && delivery != null)
+                   if (document != null && delivery != null)
                    {
                        var payload = new DataImportModel();
                        payload.DeliveryModels.Add(new DeliveryModel
                        {
                            DeliveryInfo = delivery,
-                           Documents = new List<Document> { meta }
+                           Documents = new List<Document> { document }
                        });
 
                        dest.RawData = System.Text.Json.JsonSerializer.Serialize(payload);
