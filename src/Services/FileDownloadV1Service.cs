@@ -54,7 +54,7 @@ namespace valdaRia.Core.Application.Services
                     return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(HttpStatusCode.TemplateFileNotFound, ""));
                }
 
-               byte[] excelBytes;
+               byte[] templateBytes;
                byte[] csvFileContents;
 
                if (isExcel)
@@ -90,19 +90,19 @@ namespace valdaRia.Core.Application.Services
                               ws.DataValidations.RemoveAll(_ => true);
                          }
 
-                         excelBytes = excel.GetAsByteArray();
+                         templateBytes = excel.GetAsByteArray();
                     }
 
                }
                else
                {
-                    excelBytes = await File.ReadAllBytesAsync(filePath);
+                    templateBytes = await File.ReadAllBytesAsync(filePath);
                }
 
                // This runs for both paths, and the result is only returned for CSV. It decodes
                // with the platform default encoding and re-encodes to UTF-8, so the output bytes
                // depend on that default.
-               csvFileContents = Encoding.UTF8.GetBytes(Encoding.Default.GetString(excelBytes));
+               csvFileContents = Encoding.UTF8.GetBytes(Encoding.Default.GetString(templateBytes));
 
 
                if (string.IsNullOrEmpty(fileExtension) || fileExtension.Equals("csv"))
@@ -123,8 +123,8 @@ namespace valdaRia.Core.Application.Services
                          AttachmentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
                          Filename = templateFileName,
                          Extension = Path.GetExtension(templateFileName),
-                         FileSize = excelBytes.Length,
-                         BinaryFile = excelBytes
+                         FileSize = templateBytes.Length,
+                         BinaryFile = templateBytes
 
                     });
                }
