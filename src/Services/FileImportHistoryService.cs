@@ -46,8 +46,8 @@ namespace valdaRia.Core.Application.Services
                {
                     // The file name must parse as a non-empty GUID. This keeps the storage key to
                     // the fixed pattern below, so the name cannot alter the path.
-                    var isSuccess = Guid.TryParse(r2FileName, out var filename);
-                    if (!isSuccess || filename == Guid.Empty)
+                    var isGuid = Guid.TryParse(r2FileName, out var fileId);
+                    if (!isGuid || fileId == Guid.Empty)
                          return null;
 
 
@@ -55,7 +55,7 @@ namespace valdaRia.Core.Application.Services
                     // This line throws if no company matches the code. The catch below turns that
                     // into a null result.
                     var storageService = await storageProviderFactory.CreateCloudFlareStorageProviderAsync(company, company.TaxId);
-                    var storageLocation = $"{StorageR2PreFix.EXCELIMPORTHISTORY}/{company.TaxId}/excelHistory/{filename}.xlsx";
+                    var storageLocation = $"{StorageR2PreFix.EXCELIMPORTHISTORY}/{company.TaxId}/excelHistory/{fileId}.xlsx";
                     var fileInfo = new StorageFileInfo(storageLocation);
                     // The file is read into an empty buffer, and the content is taken from
                     // fileInfo afterwards. The code relies on ReadFileAsync filling fileInfo
