@@ -58,9 +58,7 @@ public static class ApplicationBootStrapper
         services.AddScoped<IEmailDeliveryReportV2Service, EmailDeliveryReportV2Service>();
         services.AddScoped<ISmsDeliveryReportV2Service, SmsDeliveryReportV2Service>();
         services.AddScoped<ITransferV2Service, TransferV2Service>();
-        // The fully qualified interface name keeps this V2 company contract apart from any
-        // same-named type reachable through the other using directives.
-        services.AddScoped<valdaRia.Core.Domain.Interfaces.V2.ICompanyV2Service, CompanyV2Service>();
+        services.AddScoped<ICompanyV2Service, CompanyV2Service>();
         services.AddScoped<IProductService, ProductService>();
         services.AddScoped<IFileUploadService, FileUploadService>();
         // The interface is served by the V1 implementation; switching it to another class changes
@@ -70,13 +68,11 @@ public static class ApplicationBootStrapper
         services.AddScoped<ITraderRegistrationsV2Service, TraderRegistrationsV2Service>();
         services.AddScoped<IAddressV2Service, AddressV2Service>();
         services.AddScoped<ILineLiffAddressService, LineLiffAddressService>();
-        // Qualified by namespace because a certificate service interface with this name may
-        // resolve ambiguously from the imported namespaces.
-        services.AddScoped<valdaRia.Core.Application.Services.V2.ICompanyCertificateV2Service, CompanyCertificateV2Service>();
+        services.AddScoped<ICompanyCertificateV2Service, CompanyCertificateV2Service>();
         services.AddScoped<ICoinService, CoinService>();
         services.AddScoped<IDashboardService, DashboardService>();
         
-        // Intergration Scenario Service
+        // Integration Scenario Service
         services.AddScoped<ID365IntegrationScenarioService, D365IntegrationScenarioService>();
         
         // FlowAccount Integration Service
@@ -107,7 +103,7 @@ public static class ApplicationBootStrapper
         services.AddSingleton<IJsonService, NodeJsonService>();
         
         // v2 Basic
-        services.AddScoped<ICustomerService, Application.Services.V2.CustomerService>();
+        services.AddScoped<ICustomerService, CustomerService>();
         // Job task request handling is scoped so each request sees its own data context.
         services.AddScoped<IJobTaskRequestsService, JobTaskRequestsService>();
         
