@@ -20,7 +20,7 @@ namespace valdaRia.Core.Application.Configurations.DependencyInjection
             #region Bus
             // Scoped, so each request or scope gets its own bus and system user.
             services.TryAddScoped<IMediatorHandler, InMemoryBus>();
-            services.TryAddScoped<valdaRia.Domain.Core.Interfaces.ISystemUser, SystemUser>();
+            services.TryAddScoped<ISystemUser, SystemUser>();
             #endregion
 
             #region Application, Domain and Integration Events Handlers
