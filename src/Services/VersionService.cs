@@ -51,14 +51,14 @@ public class VersionService : IVersionService
 
     public async Task<VersionDto> UpdateVersion( string versionNumber)
     {
-        var dataResult = new VersionDto();
+        var versionDto = new VersionDto();
         var versionUpdate = await versionRepository.UpdateVersion(versionNumber);
 
-        dataResult.version = versionUpdate.VersionNumber;
+        versionDto.version = versionUpdate.VersionNumber;
         var cacheKey = "version_number";
         // The cache is cleared only after a successful update; the next GetVersion reloads it from
         // the repository.
         memoryCache.Remove(cacheKey);
-        return dataResult;
+        return versionDto;
     }
 }
