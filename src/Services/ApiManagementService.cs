@@ -30,7 +30,7 @@ public class ApiManagementService
     /// <summary>
     /// Cached signature and its expiry; MinValue forces a fresh signature on first use.
     /// </summary>
-    private string AccessToken = null;
+    private string accessToken;
     /// <summary>
     /// Each access creates a new client from the factory, configured under this name.
     /// </summary>
@@ -109,7 +109,7 @@ public class ApiManagementService
     {
         //Re-use existing token before its expiry
         if (DateTime.UtcNow < this.expiresAt)
-            return AccessToken;
+            return accessToken;
         var sasKey = this.apiManagementSettingsOption.Value.EncryptionKey;
         // Ten days ahead; until then the cached token is reused.
         this.expiresAt = DateTime.UtcNow.AddDays(10);
@@ -119,9 +119,9 @@ public class ApiManagementService
         var sasValue = $"{TokenIdentity}\n{expiresAt.ToString("O", System.Globalization.CultureInfo.InvariantCulture)}";
         var hashedSasValue = Convert.ToBase64String(hasher.ComputeHash(Encoding.UTF8.GetBytes(sasValue)));
         // Token shape: integration&<expiry>&<Base64 HMAC>.
-        this.AccessToken = string.Format(SasTokenFormat,
+        this.accessToken = string.Format(SasTokenFormat,
             TokenIdentity, this.expiresAt, hashedSasValue);
 
-        return AccessToken;
+        return accessToken;
     }
 }
