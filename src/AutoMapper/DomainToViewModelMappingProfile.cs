@@ -13,7 +13,7 @@ namespace valdaRia.Core.Application.AutoMapper
     /// This profile holds every mapping between stored records, DTOs and screen models in this
     /// layer. AutoMapper reads the maps once, when the profile is registered.
     /// </summary>
-    internal partial class DomainToViewModelMappingProfile : Profile
+    internal class DomainToViewModelMappingProfile : Profile
     {
         /// <summary>
         /// All maps are declared in the constructor, so they exist as soon as AutoMapper registers
@@ -450,13 +450,13 @@ namespace valdaRia.Core.Application.AutoMapper
                    }));
 
             // This is the reverse direction for recording a new history entry. The request's user
-            // type is stored in CreatedByUserType, and the event id is cast to EventHistoryType
-            // before it is assigned.
+            // type is stored in CreatedByUserType, and the EventHistoryType event id is stored as
+            // its number.
             CreateMap<Core.Domain.ViewModels.JobTaskDetailHistory.JobTaskDetailHistoryRequestDto, valdaRia.Domain.Core.Models.JobTaskDetailHistory>()
                 .ForMember(dest => dest.CreatedByUserType, otp =>
                    otp.ResolveUsing(mr => mr.CreatedUserType))
                 .ForMember(dest => dest.EventId, otp =>
-                   otp.ResolveUsing(mr => (Core.Domain.Models.Enums.EventHistoryType)mr.EventId));
+                   otp.ResolveUsing(mr => mr.EventId));
 
 
             // A user taken from the user table is always tagged as the User history type, whatever
