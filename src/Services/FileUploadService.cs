@@ -43,7 +43,7 @@ namespace valdaRia.Core.Application.Services
 
                // All files are checked before any is written, so one non-CSV file rejects the
                // whole batch.
-               var responseMessage = FilesIsInvalid(files, company.InputPath);
+               var responseMessage = ValidateFiles(files, company.InputPath);
                if (responseMessage != null)
                {
                     return responseMessage;
@@ -70,9 +70,9 @@ namespace valdaRia.Core.Application.Services
                // Products are tried in ascending WorkingFlag order. The loop stops after the first
                // product that yields a job id, whether the trigger succeeds or throws, so at most
                // one job is triggered.
-               foreach (var p in products.OrderBy(c => c.WorkingFlag))
+               foreach (var product in products.OrderBy(p => p.WorkingFlag))
                {
-                    var jobId = GetJobId(company, p);
+                    var jobId = GetJobId(company, product);
                     if (!string.IsNullOrEmpty(jobId))
                     {
                          try
@@ -119,7 +119,7 @@ namespace valdaRia.Core.Application.Services
                }
           }
 
-          private ResponseMessage FilesIsInvalid(List<IFormFile> files, string path)
+          private ResponseMessage ValidateFiles(List<IFormFile> files, string path)
           {
                if (!Directory.Exists(path))
                {
