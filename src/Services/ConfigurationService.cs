@@ -17,7 +17,7 @@ namespace valdaRia.Core.Application.Services
     /// </summary>
     public Task<string?> GetBackgroundServiceApiEndpointAsync()
     {
-      return configurationRepository.GetValueByIdAsync(ConfigType.BackgroundServiceApiEndPoint); // 1012;
+      return configurationRepository.GetValueByIdAsync(ConfigType.BackgroundServiceApiEndPoint);
     }
   }
 }
