@@ -33,6 +33,7 @@ using DnsClientX;
 using Gofive.RabbitMail.Client;
 using valdaRia.Core.Domain.ViewModels.JobTaskDetailHistory;
 using valdaRia.Core.Domain.DTOs;
+using valdaRia.Core.Domain.Models.Etax;
 using Exceptionless;
 using Microsoft.Extensions.Logging;
 
@@ -290,7 +291,7 @@ namespace valdaRia.Core.Application.Services
             var companyStorageProvider = await companyStorageProviderRepository.GetByCompanyCodeAsync(company.CompanyCode).ConfigureAwait(false);
             // The storage provider of type 4 is handled as R2 storage. Any other type, or no
             // provider row at all, means local storage.
-            return companyStorageProvider?.Type == 4;
+            return companyStorageProvider?.Type == (int)StorageProviderType.CloudFlareR2Storage;
         }
 
         private Task<JobTaskDetail> GetJobTaskDetail(string eTaxNo, string documentNo, string companyCode)
@@ -539,7 +540,7 @@ namespace valdaRia.Core.Application.Services
         private static void SkipRd(JobTaskDetail detail)
         {
             // RD Skip before valid
-            detail.RdstatusId = 4009;
+            detail.RdstatusId = (int)TransferRdStatus.Skip;
             detail.Xmlpath = null;
         }
         public async Task<JobTask> AddTask(DataImportModel dataImport, bool isBatchProcessing = false, bool skipSignPdfPrinting = false, Workings workingFlag = default,
@@ -1104,7 +1105,7 @@ namespace valdaRia.Core.Application.Services
 
             var dateNow = ZonedDateTime.ZonedDateTimeHelper.Now;
             // Only update while the job has not reached a final status
-            if (jobTask.StatusId < 9100)
+            if (jobTask.StatusId < (int)JobStatus.RejectedByRd)
             {
                 jobTask.StatusId = Convert.ToInt32(status);
                 if (!string.IsNullOrEmpty(errorMessage))
@@ -1140,7 +1141,7 @@ namespace valdaRia.Core.Application.Services
             await Task.Yield();
             var dateNow = ZonedDateTime.ZonedDateTimeHelper.Now;
             // Only update while the detail has not reached a final status
-            if (detail.StatusId < 9100)
+            if (detail.StatusId < (int)JobStatus.RejectedByRd)
             {
                 detail.StatusId = Convert.ToInt32(status);
                 detail.DateModified = dateNow;
@@ -1166,12 +1167,12 @@ namespace valdaRia.Core.Application.Services
                 await eventBus.PublishAsync(new UpdateJobTaskDetailStatusEvent(detail, dateNow, errorMessage));
 
                 // 9999 - success
-                if ((int)status > 9100 && (int)status != 9999)
+                if (status > JobStatus.RejectedByRd && status != JobStatus.Success)
                 {
                     // Fail
                     await eventBus.PublishAsync(new UpdateJobTaskStatEvent(detail.EtaxNo, false));
                 }
-                else if ((int)status == 9999)
+                else if (status == JobStatus.Success)
                 {
                     // Success
                     await eventBus.PublishAsync(new UpdateJobTaskStatEvent(detail.EtaxNo, true));
@@ -1275,16 +1276,15 @@ namespace valdaRia.Core.Application.Services
             // details is set as well, before a single save.
             jobTasks.ForEach(f =>
             {
-                f.StatusId = 9990;
+                f.StatusId = (int)JobStatus.Canceled;
                 f.DateModified = dateNow;
             });
 
-            int rdStatus = 4009;
             jobTasks.SelectMany(s => s.JobTaskDetails).ToList().ForEach(f =>
             {
-                f.StatusId = 9990;
+                f.StatusId = (int)JobStatus.Canceled;
                 f.DateModified = dateNow;
-                f.RdstatusId = rdStatus;
+                f.RdstatusId = (int)TransferRdStatus.Skip;
             });
 
             await dbContext.SaveChangesAsync();
@@ -1652,7 +1652,7 @@ namespace valdaRia.Core.Application.Services
                     _ => userImportModel?.UserId ?? systemName
                 };
             }
-            else if (systemUser.AccessLevel == 99)
+            else if (systemUser.AccessLevel == (int)AccessLevel.Admin)
             {
                 createdByUser = systemName;
             }
