@@ -216,7 +216,7 @@ namespace valdaRia.Core.Application.Services
                 ExceptionlessClient.Default.CreateLog($"[GetTaskDetailPdfFilePath] Get PDF from existing path in JobTaskDetail - {detail.DocumentNo}", Exceptionless.Logging.LogLevel.Info)
                         .SetProperty("Path", path)
                         .AddTags("PdfFilePath")
-                        .Submit(); ;
+                        .Submit();
 
                 return (path, null);
             }
@@ -236,7 +236,7 @@ namespace valdaRia.Core.Application.Services
                 ExceptionlessClient.Default.CreateLog($"[GetTaskDetailPdfFilePath] Get PDF from Local Storage - {detail.DocumentNo}", Exceptionless.Logging.LogLevel.Info)
                         .SetProperty("Path", pdfFilePath)
                         .AddTags("PdfFilePath")
-                        .Submit(); ;
+                        .Submit();
 
                 return (pdfFilePath, null);
             }
@@ -440,8 +440,8 @@ namespace valdaRia.Core.Application.Services
             {
                 // This is one extra query per detail on the page, only to read DateCreated for the
                 // keep-file check.
-                var histories = await jobTaskDetailRepository.GetTaskDetail(eTaxNo, detail.DocumentNo, companyCode);
-                if ((ZonedDateTime.ZonedDateTimeHelper.Now - histories.DateCreated).TotalDays > company.DayOfKeepFile)
+                var taskDetail = await jobTaskDetailRepository.GetTaskDetail(eTaxNo, detail.DocumentNo, companyCode);
+                if ((ZonedDateTime.ZonedDateTimeHelper.Now - taskDetail.DateCreated).TotalDays > company.DayOfKeepFile)
                 {
                     detail.IsDowloadPdf = false;
                     detail.IsDowloadXml = false;
@@ -502,7 +502,7 @@ namespace valdaRia.Core.Application.Services
             }
             catch (Exception e)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog("Cloud lookup failed")
+                ExceptionlessClient.Default.CreateLog("Cloud lookup failed")
                                 .SetProperty("Ex", e.Message)
                                 .Submit();
 
@@ -557,8 +557,8 @@ namespace valdaRia.Core.Application.Services
             // null.
             if (string.IsNullOrEmpty(companyProfileCode) && !string.IsNullOrEmpty(sellerTaxid) && sellerTaxid.Length == 18)
             {
-                var cc = await companyProfileRepository.GetByBranchNo(sellerTaxid.Substring(0, 13), sellerTaxid.Substring(sellerTaxid.Length - 5, sellerTaxid.Length - (sellerTaxid.Length - 5)));
-                companyProfileCode = cc?.CompanyCode;
+                var companyProfile = await companyProfileRepository.GetByBranchNo(sellerTaxid.Substring(0, 13), sellerTaxid.Substring(sellerTaxid.Length - 5, sellerTaxid.Length - (sellerTaxid.Length - 5)));
+                companyProfileCode = companyProfile?.CompanyCode;
             }
 
             var template = await templateTokenRepository.GetByToken(token);
@@ -622,9 +622,9 @@ namespace valdaRia.Core.Application.Services
             // afterwards, the request still reads as complete.
             if (jobTaskRequestId != Guid.Empty)
             {
-                var jobreques = await jobTaskRequestsService.GetJobRequestByRequestId(jobTaskRequestId)
+                var jobRequest = await jobTaskRequestsService.GetJobRequestByRequestId(jobTaskRequestId)
                     ?? throw new InvalidOperationException($"Job request `{dataImport.DeliveryModels[0].DeliveryInfo.JobTaskRequestId}` not found.");
-                await jobTaskRequestsService.UpdateJobRequestStatus((int)JobRequestStatus.Complete, jobreques);
+                await jobTaskRequestsService.UpdateJobRequestStatus((int)JobRequestStatus.Complete, jobRequest);
             }
 
             if (existingTask == null)
@@ -657,10 +657,10 @@ namespace valdaRia.Core.Application.Services
                 if (!string.IsNullOrWhiteSpace(detail.RefDocumentNo))
                 {
                     eventType = EventHistoryType.Revise;
-                    var refJobTask = await jobTaskDetailRepository.GetByDocumentNoAsync(detail.RefDocumentNo, task.CompanyCode);
-                    if (refJobTask != null)
+                    var refDetail = await jobTaskDetailRepository.GetByDocumentNoAsync(detail.RefDocumentNo, task.CompanyCode);
+                    if (refDetail != null)
                     {
-                        await jobTaskDetailHistoryService.InsertTimelineAsync(refJobTask.EtaxNo, refJobTask.DocumentNo, refJobTask.DocumentType, refJobTask.CompanyCode, EventHistoryType.Revised, UserHistoryType.System, null, null, detail.EtaxNo, detail.DocumentNo, userImportModel);
+                        await jobTaskDetailHistoryService.InsertTimelineAsync(refDetail.EtaxNo, refDetail.DocumentNo, refDetail.DocumentType, refDetail.CompanyCode, EventHistoryType.Revised, UserHistoryType.System, null, null, detail.EtaxNo, detail.DocumentNo, userImportModel);
                     }
                 }
 
@@ -884,13 +884,13 @@ namespace valdaRia.Core.Application.Services
                         // Each flag uses one id. With a start of 100 and both Pdf and Xml set, the
                         // first document gets 100 and 101 and the second gets 102 and 103. With no
                         // start, the ids stay null but the counter still advances.
-                        detail.PdfDocOneFileId = docOneIdStart == null ? null : (long?)docOneIdStart + docOneIdUsedQty;
+                        detail.PdfDocOneFileId = docOneIdStart == null ? null : docOneIdStart + docOneIdUsedQty;
                         docOneIdUsedQty++;
                     }
 
                     if (workingFlag.HasFlag(Workings.Xml))
                     {
-                        detail.XmlDocOneFileId = docOneIdStart == null ? null : (long?)docOneIdStart + docOneIdUsedQty;
+                        detail.XmlDocOneFileId = docOneIdStart == null ? null : docOneIdStart + docOneIdUsedQty;
                         docOneIdUsedQty++;
                     }
                 }
@@ -1176,7 +1176,7 @@ namespace valdaRia.Core.Application.Services
                 {
                     // Success
                     await eventBus.PublishAsync(new UpdateJobTaskStatEvent(detail.EtaxNo, true));
-                    await eventBus.PublishAsync(new WebhookNotificationEvent(detail.EtaxNo, detail.DocumentNo, detail.CompanyCode, TransferEventType: valdaRia.Domain.Core.Enums.WebhookEventType.Success), true); // for webhook
+                    await eventBus.PublishAsync(new WebhookNotificationEvent(detail.EtaxNo, detail.DocumentNo, detail.CompanyCode, TransferEventType: WebhookEventType.Success), true); // for webhook
 
                 }
             }
@@ -1244,15 +1244,15 @@ namespace valdaRia.Core.Application.Services
             var details = task.JobTaskDetails;
             if (details?.Count > 0)
             {
-                var detail = mapper.Map<List<JobTaskDetail>>(details);
-                await dbContext.JobTaskDetails.AddRangeAsync(detail);
+                var mappedDetails = mapper.Map<List<JobTaskDetail>>(details);
+                await dbContext.JobTaskDetails.AddRangeAsync(mappedDetails);
 
                 // Map State
                 var states = details.Where(w => w.JobTaskDetailStates != null).SelectMany(s => s.JobTaskDetailStates).ToList();
                 if (states?.Count > 0)
                 {
-                    var state = mapper.Map<List<JobTaskDetailState>>(states);
-                    await dbContext.JobTaskDetailStates.AddRangeAsync(state);
+                    var mappedStates = mapper.Map<List<JobTaskDetailState>>(states);
+                    await dbContext.JobTaskDetailStates.AddRangeAsync(mappedStates);
                 }
             }
 
@@ -1627,7 +1627,7 @@ namespace valdaRia.Core.Application.Services
                 }
             }
 
-            if (ctx.Company.EnabledFeatures.HasFlag(valdaRia.Domain.Core.Enums.EnabledFeatures.ImportCustomData))
+            if (ctx.Company.EnabledFeatures.HasFlag(EnabledFeatures.ImportCustomData))
             {
                 detail.Custom = JsonConvertNoNull.SerializeObject(header.Custom, Formatting.None);
             }
