@@ -557,7 +557,7 @@ namespace valdaRia.Core.Application.Services
             // null.
             if (string.IsNullOrEmpty(companyProfileCode) && !string.IsNullOrEmpty(sellerTaxid) && sellerTaxid.Length == 18)
             {
-                var companyProfile = await companyProfileRepository.GetByBranchNo(sellerTaxid.Substring(0, 13), sellerTaxid.Substring(sellerTaxid.Length - 5, sellerTaxid.Length - (sellerTaxid.Length - 5)));
+                var companyProfile = await companyProfileRepository.GetByBranchNo(sellerTaxid.Substring(0, 13), sellerTaxid.Substring(sellerTaxid.Length - 5, 5));
                 companyProfileCode = companyProfile?.CompanyCode;
             }
 
@@ -764,8 +764,7 @@ namespace valdaRia.Core.Application.Services
 
                 // Seller and buyer
                 var companyProfile = companyProfiles.FirstOrDefault(f => f.TaxId == header.SellerTradeParty.TaxId.Substring(0, 13)
-                    && f.BranchNo == header.SellerTradeParty.TaxId.Substring(header.SellerTradeParty.TaxId.Length - 5,
-                    header.SellerTradeParty.TaxId.Length - (header.SellerTradeParty.TaxId.Length - 5)))
+                    && f.BranchNo == header.SellerTradeParty.TaxId.Substring(header.SellerTradeParty.TaxId.Length - 5, 5))
                     ?? companyProfiles.FirstOrDefault(f => f.TaxId == header.SellerTradeParty.TaxId.Substring(0, 13));
                 var dateDocument = Convert.ToDateTime(header.ExchangedDocument.IssueDateTime, CultureInfoHelper.CultureInfoEN);
                 // The auto-send date is computed only for auto-send companies with a matched
@@ -1475,7 +1474,7 @@ namespace valdaRia.Core.Application.Services
                 // and under 5 characters the branch is empty, which matches any branch.
                 string sellerTaxIdMain = sellerTaxId.Length >= 13 ? sellerTaxId.Substring(0, 13) : sellerTaxId;
                 string sellerBranchCode = sellerTaxId.Length < 5 ? string.Empty :
-                                          sellerTaxId.Substring(sellerTaxId.Length - 5, sellerTaxId.Length - (sellerTaxId.Length - 5));
+                                          sellerTaxId.Substring(sellerTaxId.Length - 5, 5);
 
                 var companyProfile = creationContext.CompanyProfiles.FirstOrDefault(f =>
                     f.TaxId == sellerTaxIdMain && (string.IsNullOrEmpty(sellerBranchCode) || f.BranchNo == sellerBranchCode))
