@@ -5,6 +5,7 @@ using valdaRia.Core.Domain.ViewModels;
 using valdaRia.Core.Data.Repository;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
+using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using OfficeOpenXml;
@@ -57,8 +58,8 @@ namespace valdaRia.Core.Application.Services
             // Reads the working flags of the first job with this number; if none exists the
             // default 0 is cast, so neither PDF nor XML is flagged and every item becomes
             // non-downloadable.
-            var workingJobTypes = await jobTaskV2Repository.GetAll().AsNoTracking().Where(it => it.EtaxNo == eTaxNo).Select(x => x.WorkingFlag).FirstOrDefaultAsync();
-            var workingJobType = (Workings)workingJobTypes;
+            var workingFlag = await jobTaskV2Repository.GetAll().AsNoTracking().Where(it => it.EtaxNo == eTaxNo).Select(x => x.WorkingFlag).FirstOrDefaultAsync();
+            var workingJobType = (Workings)workingFlag;
 
             foreach (var item in details.Result)
             {
@@ -102,7 +103,7 @@ namespace valdaRia.Core.Application.Services
         public async Task<ResponseMessage> GetDailyJobTask(string companyCode, string productCode, string templateNo, string dateString, MuiDataGridQueryOption query)
         {
             var result = await jobTaskDetailV2Repository.GetJobTaskDetailsForDate(companyCode, productCode, templateNo, dateString, query);
-            var refByDoc = result.Result.Where(it => it.DataType == "Reference" && it.StatusId == 9999).Select(it => new
+            var refByDoc = result.Result.Where(it => it.DataType == "Reference" && it.StatusId == (int)JobStatus.Success).Select(it => new
             {
                 it.RefDocumentNo,
                 it.DocumentType,
@@ -111,7 +112,7 @@ namespace valdaRia.Core.Application.Services
             // Keeps only finished base documents (status 9999) that no finished reference row
             // points back to by the same document number and type; a base document with such a
             // reference is dropped from the daily list.
-            result.Result = result.Result.Where(it => it.DataType == "Base" && it.StatusId == 9999 &&
+            result.Result = result.Result.Where(it => it.DataType == "Base" && it.StatusId == (int)JobStatus.Success &&
                                 !refByDoc.Any(r => r.RefDocumentNo == it.DocumentNo && r.DocumentType == it.DocumentType)).ToList();
 
             result.Result.ForEach(it =>
@@ -131,7 +132,7 @@ namespace valdaRia.Core.Application.Services
 
         private async Task<Stream> CreateXlsx(List<JobTaskDetailSummary> datas, List<Document> documents, List<Status> statuses)
         {
-            using ExcelPackage pck = new OfficeOpenXml.ExcelPackage();
+            using ExcelPackage pck = new ExcelPackage();
             var ws = pck.Workbook.Worksheets.Add("Datas");
             ws.TabColor = Color.Black;
             ws.DefaultRowHeight = 12;
@@ -153,21 +154,20 @@ namespace valdaRia.Core.Application.Services
             {
                 ws.Cells[row, 1].Value = data.DocumentNo;
                 ws.Cells[row, 2].Value = data.BuyerName;
-                ws.Cells[row, 3].Value = statuses.FirstOrDefault(c => c.StatusId == (int)data.XmlStatus)?.StatusName;
-                ws.Cells[row, 4].Value = statuses.FirstOrDefault(c => c.StatusId == (int)data.PdfStatus)?.StatusName;
+                ws.Cells[row, 3].Value = statuses.FirstOrDefault(c => c.StatusId == data.XmlStatus)?.StatusName;
+                ws.Cells[row, 4].Value = statuses.FirstOrDefault(c => c.StatusId == data.PdfStatus)?.StatusName;
                 // Delivery and transfer columns fall back to "NoData" when the id has no matching
                 // status, while the XML and PDF columns are left blank instead.
-                ws.Cells[row, 5].Value = statuses.FirstOrDefault(c => c.StatusId == (int)data.EmailDeliveryStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
-                ws.Cells[row, 6].Value = statuses.FirstOrDefault(c => c.StatusId == (int)data.SmsDeliveryStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
-                ws.Cells[row, 7].Value = statuses.FirstOrDefault(c => c.StatusId == (int)data.TransferRdStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
+                ws.Cells[row, 5].Value = statuses.FirstOrDefault(c => c.StatusId == data.EmailDeliveryStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
+                ws.Cells[row, 6].Value = statuses.FirstOrDefault(c => c.StatusId == data.SmsDeliveryStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
+                ws.Cells[row, 7].Value = statuses.FirstOrDefault(c => c.StatusId == data.TransferRdStatus)?.StatusName ?? DeliveryStatus.NoData.ToString();
                 row += 1;
             }
 
 
             // The package is disposed when the method returns, so its bytes are copied into a
             // fresh stream first; the caller owns that stream.
-            var memoryStream = new MemoryStream(pck.GetAsByteArray());
-            return memoryStream;
+            return new MemoryStream(pck.GetAsByteArray());
         }
 
         public async Task<ResponseMessage> GetLatestJobTaskDetailsByDocumentNo(string companyCode, DocumentSearchRequest request, CancellationToken cancellationToken)
