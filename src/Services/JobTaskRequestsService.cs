@@ -99,7 +99,7 @@ namespace valdaRia.Core.Application.Services
 
                 // Only requests with status 1008 are removed. That is the status AddJobRequest
                 // gives new requests, so requests at any other status are kept.
-                var dataToDelete = data.Where(item => item.StatusId == 1008);
+                var dataToDelete = data.Where(item => item.StatusId == (int)JobRequestStatus.New);
 
                 // Returns true when requests exist for this LIFF id but none are at status 1008.
                 // Nothing is deleted in that case.
@@ -145,7 +145,7 @@ namespace valdaRia.Core.Application.Services
             }
         }
 
-        public async Task<JobTaskRequests> UpdateJobRequestStatus(int statusId, valdaRia.Domain.Core.Models.JobTaskRequests currentData)
+        public async Task<JobTaskRequests> UpdateJobRequestStatus(int statusId, JobTaskRequests currentData)
         {
             return await jobTaskRequestsRepository.UpdateStatus(statusId, currentData);
         }
@@ -163,7 +163,7 @@ namespace valdaRia.Core.Application.Services
                 }
 
                 // Address codes are filled in below from the stored names.
-                var address = JsonConvert.DeserializeObject<valdaRia.Domain.Core.Models.Address>(jobTaskDetailRequest.Details);
+                var address = JsonConvert.DeserializeObject<Address>(jobTaskDetailRequest.Details);
                 
                 // Logic เดิม จะไม่มี Address code เลยต้อง map ค้น
                 if (!string.IsNullOrWhiteSpace(address.ProvinceName))
@@ -259,7 +259,7 @@ namespace valdaRia.Core.Application.Services
                 Total = data.Total,
                 DateRequest = data.DateRequest,
                 JobType = data.JobType,
-                StatusId = 1008,
+                StatusId = (int)JobRequestStatus.New,
 
                 //eTax Audit
                 DateCreated = ZonedDateTimeHelper.Now,
