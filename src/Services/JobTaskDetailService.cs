@@ -273,7 +273,7 @@ namespace valdaRia.Core.Application.Services
                             StatusId = (int)DeliveryStatus.QueuedAtEmailProvider,
                             EmailTemplateId = 0,
                             Message = result.Message,
-                            DateSent = ZonedDateTime.ZonedDateTimeHelper.Now
+                            DateSent = ZonedDateTimeHelper.Now
                         };
                         emailDeliveryReportRepository.Add(emailDeliveryReport);
                         await emailDeliveryReportRepository.SaveChangesAsync();
@@ -303,7 +303,7 @@ namespace valdaRia.Core.Application.Services
                             EmailTemplateId = 0,
                             Message = result.Message,
                             SendCount = 1,
-                            DateSent = ZonedDateTime.ZonedDateTimeHelper.Now
+                            DateSent = ZonedDateTimeHelper.Now
                         };
                         emailDeliveryReportRepository.Add(emailDeliveryReport);
                         await emailDeliveryReportRepository.SaveChangesAsync();
@@ -360,14 +360,7 @@ namespace valdaRia.Core.Application.Services
             // Takes the first 13 characters of the seller tax number. A value shorter than 13
             // throws ArgumentOutOfRangeException, and a null one throws NullReferenceException.
             var taxId = job.SellerTaxNo.Substring(0, 13);
-            var companyProfile = await companyProfileRepository.GetbyTaxId(taxId);
-
-            if (companyProfile == null)
-            {
-                return null;
-            }
-
-            return companyProfile;
+            return await companyProfileRepository.GetbyTaxId(taxId);
         }
 
         /// <summary>
@@ -648,7 +641,7 @@ namespace valdaRia.Core.Application.Services
             }
 
             // 9990 is the cancelled status value stored on the job.
-            detail.StatusId = 9990;
+            detail.StatusId = (int)JobStatus.Canceled;
             detail.DateModified = ZonedDateTimeHelper.Now;
             detail.ModifiedBy = systemUser.UserId;
             jobTaskDetailRepository.Update(detail);
@@ -709,7 +702,7 @@ namespace valdaRia.Core.Application.Services
                     email, subject, null, null, sender, null, senderName);
                 if (!result.IsSuccess)
                 {
-                    Exceptionless.ExceptionlessClient.Default
+                    ExceptionlessClient.Default
                           .CreateLog("SendEmailCancelAsync failed", Exceptionless.Logging.LogLevel.Error)
                           .AddObject(data, "data")
                           .AddObject(jobTaskDetail, "JobTaskDetail")
@@ -738,7 +731,7 @@ namespace valdaRia.Core.Application.Services
             // recipient address.
             if (callback.Data == null || string.IsNullOrWhiteSpace(callback.Data.RecipientEmail))
             {
-                Exceptionless.ExceptionlessClient.Default
+                ExceptionlessClient.Default
                      .CreateLog("RabbitMail callback missing data", Exceptionless.Logging.LogLevel.Warn)
                      .AddObject(callback, "callback")
                      .AddObject(eTaxNo, "eTaxNo")
@@ -1031,7 +1024,7 @@ namespace valdaRia.Core.Application.Services
                     throw new InvalidOperationException($"Content for template {templateId} and language {languageId} not found");
                 }
 
-                Exceptionless.ExceptionlessClient.Default
+                ExceptionlessClient.Default
                     .CreateLog("MJML compiled successfully", Exceptionless.Logging.LogLevel.Info)
                     .SetProperty("TemplateId", templateId)
                     .SetProperty("LanguageId", languageId)
@@ -1055,7 +1048,7 @@ namespace valdaRia.Core.Application.Services
             {
                 var results = new List<string>();
 
-                Exceptionless.ExceptionlessClient.Default
+                ExceptionlessClient.Default
                     .CreateLog("CompileAllMjmlTemplates called", Exceptionless.Logging.LogLevel.Info)
                     .AddTags("JobTaskDetailService", "CompileAllMjmlTemplates")
                     .Submit();
