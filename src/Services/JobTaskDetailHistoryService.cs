@@ -3,6 +3,7 @@ using valdaRia.Core.Domain.Constants;
 using valdaRia.Core.Domain.DTOs;
 using valdaRia.Core.Domain.Helpers;
 using valdaRia.Core.Domain.Interfaces;
+using valdaRia.Core.Domain.Models.Etax;
 using valdaRia.Core.Domain.Models.Enums;
 using valdaRia.Core.Domain.ViewModels;
 using valdaRia.Core.Domain.ViewModels.JobTaskDetailHistory;
@@ -12,7 +13,6 @@ using Exceptionless;
 using Newtonsoft.Json;
 using System.Linq;
 using ZonedDateTime;
-using UserHistoryModel = valdaRia.Core.Domain.ViewModels.JobTaskDetailHistory.UserHistoryDto;
 
 namespace valdaRia.Core.Application.Services
 {
@@ -52,7 +52,7 @@ namespace valdaRia.Core.Application.Services
             if (data == null) return null;
 
             // Case re-approve: Set approve with new timeline
-            var lastestApproved = data.Where(i => i.EventId == (int)EventHistoryType.Accepted).OrderByDescending(i => i.DateCreated).FirstOrDefault();
+            var latestApproved = data.Where(i => i.EventId == (int)EventHistoryType.Accepted).OrderByDescending(i => i.DateCreated).FirstOrDefault();
             // Every Accepted entry is dropped here and only the newest one is added back after the
             // filter. So after a re-approval the timeline shows just one acceptance. When any
             // acceptance exists, all SentToTaxAuthority entries are also hidden.
@@ -63,13 +63,13 @@ namespace valdaRia.Core.Application.Services
 
                 // Cases re-approve by customer or resolve error
                 // Set approve with the old timeline
-                if (lastestApproved != null && i.EventId == (int)EventHistoryType.SentToTaxAuthority) return false;
+                if (latestApproved != null && i.EventId == (int)EventHistoryType.SentToTaxAuthority) return false;
 
                 return true;
             }).ToList();
             // The kept acceptance is appended at the end of the list. Its position is fixed later
             // by the sort on DateCreated, not by where it is added.
-            if (lastestApproved != null) data.Add(lastestApproved);
+            if (latestApproved != null) data.Add(latestApproved);
 
             var historyDto = mapper.Map<List<JobTaskDetailHistoryDto>>(data);
 
@@ -79,11 +79,7 @@ namespace valdaRia.Core.Application.Services
 
             // ToDictionary throws on duplicate keys. This relies on GetUserByIdsAsync returning
             // each UserId at most once, even though userIds itself may repeat.
-            var userDict = users.ToDictionary(k => k.UserId, v =>
-            {
-                var user = mapper.Map<UserHistoryModel>(v);
-                return user;
-            });
+            var userDict = users.ToDictionary(k => k.UserId, v => mapper.Map<UserHistoryDto>(v));
 
             // No is the 1-based rank in newest-first order. For example, three entries created at
             // 10:00, 11:00 and 12:00 get No 3, 2 and 1. The final OrderBy on No then gives the
@@ -102,7 +98,7 @@ namespace valdaRia.Core.Application.Services
                         // This copies the stored user's fields onto the existing User object of
                         // the history entry instead of replacing it. Entries whose user is not
                         // found keep what the first mapping gave them.
-                        mapper.Map<UserHistoryModel, UserHistoryModel>(user, orderedList[i].User);
+                        mapper.Map<UserHistoryDto, UserHistoryDto>(user, orderedList[i].User);
                     }
                 }
 
@@ -175,7 +171,7 @@ namespace valdaRia.Core.Application.Services
                 model.UserType = userImportModel.UserType;
                 await InsertTimelineAsync(model);
             }
-            else if (systemUser.User != null && userType == UserHistoryType.User && systemUser.AccessLevel != 99)
+            else if (systemUser.User != null && userType == UserHistoryType.User && systemUser.AccessLevel != (int)AccessLevel.Admin)
             {
                 await InsertTimelineFromUserAsync(model);
             }
@@ -203,7 +199,7 @@ namespace valdaRia.Core.Application.Services
                 return;
             }
 
-            model.CreatedBy = new UserHistoryModel()
+            model.CreatedBy = new UserHistoryDto()
             {
                 UserId = user.UserId,
                 Url = user.PictureUrl
@@ -219,7 +215,7 @@ namespace valdaRia.Core.Application.Services
                 return;
             }
 
-            model.CreatedBy = new UserHistoryModel()
+            model.CreatedBy = new UserHistoryDto()
             {
                 UserId = systemUser.UserId,
                 Url = systemUser.PictureUrl
@@ -518,7 +514,7 @@ namespace valdaRia.Core.Application.Services
                 if (user != null)
                 {
                     model.UserType = UserHistoryType.User;
-                    model.CreatedBy = new UserHistoryModel
+                    model.CreatedBy = new UserHistoryDto
                     {
                         UserId = user.UserId,
                         Url = user.PictureUrl
@@ -528,9 +524,9 @@ namespace valdaRia.Core.Application.Services
             }
 
             // Context Lăcl (Nếu không import từ user)
-            if (systemUser.User != null && entry.UserType == UserHistoryType.User && systemUser.AccessLevel != 99)
+            if (systemUser.User != null && entry.UserType == UserHistoryType.User && systemUser.AccessLevel != (int)AccessLevel.Admin)
             {
-                model.CreatedBy = new UserHistoryModel
+                model.CreatedBy = new UserHistoryDto
                 {
                     UserId = systemUser.UserId,
                     Url = systemUser.PictureUrl
