@@ -47,7 +47,7 @@ namespace valdaRia.Core.Application.Services
             // A null result means the query itself failed, unlike an empty page, which is returned
             // as a normal response below.
             if (details.Result == null)
-                return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.Error412_InvalidData, ""));
+                return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(HttpStatusCode.Error412_InvalidData, ""));
 
             if (details.Count == 0)
                 return new ResponseMessage(details);
@@ -179,7 +179,7 @@ namespace valdaRia.Core.Application.Services
             // Both a null and an empty result are reported as invalid data rather than an empty
             // success.
             if (result == null || result.Count == 0)
-                return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.Error412_InvalidData, ""));
+                return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(HttpStatusCode.Error412_InvalidData, ""));
 
 
             return new ResponseMessage(result); 
