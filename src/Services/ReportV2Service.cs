@@ -461,13 +461,13 @@ namespace valdaRia.Core.Application.Services
             // line, starting at row 6.
             foreach (var taxId in resultData.Select(it => it.TaxId).Distinct())
             {
-                var dummy = resultData.FirstOrDefault(it => it.TaxId == taxId);
+                var summary = resultData.FirstOrDefault(it => it.TaxId == taxId);
 
-                workSheet.Cells[row, 1].Value = dummy.Name;
-                workSheet.Cells[row, 2].Value = dummy.BranchNo;
-                workSheet.Cells[row, 3].Value = dummy.Price;
-                workSheet.Cells[row, 4].Value = dummy.Vat;
-                workSheet.Cells[row, 5].Value = dummy.Total;
+                workSheet.Cells[row, 1].Value = summary.Name;
+                workSheet.Cells[row, 2].Value = summary.BranchNo;
+                workSheet.Cells[row, 3].Value = summary.Price;
+                workSheet.Cells[row, 4].Value = summary.Vat;
+                workSheet.Cells[row, 5].Value = summary.Total;
 
                 // formatting
                 workSheet.Cells[row, 3].Style.Numberformat.Format = "#,##0.00_);(#,##0.00)";
@@ -655,7 +655,7 @@ namespace valdaRia.Core.Application.Services
         {
             // Rows with StatusId 9990 show zero in every amount column, whatever the stored value
             // is.
-            if (d.StatusId == 9990) return decimal.Zero;
+            if (d.StatusId == (int)JobStatus.Canceled) return decimal.Zero;
             else return prop(d);
         }
 
@@ -825,7 +825,7 @@ namespace valdaRia.Core.Application.Services
                 {
                     // Rows with StatusId 9990 get no reference note here, because the final step
                     // overwrites their note anyway.
-                    if (!string.IsNullOrWhiteSpace(it.baseGroup.RefDocumentNo) && it.baseGroup.StatusId != 9990)
+                    if (!string.IsNullOrWhiteSpace(it.baseGroup.RefDocumentNo) && it.baseGroup.StatusId != (int)JobStatus.Canceled)
                     {
                         it.baseGroup.Note = GenerateBlsReferenceNote(it.baseGroup, it.r);
                     }
@@ -839,7 +839,7 @@ namespace valdaRia.Core.Application.Services
                 // a clone. They must also match a reference row on both document number and
                 // document type, so a reference of a different type adds nothing.
                 var cancelReportDatas = resultData
-                    .Where(w => !string.IsNullOrWhiteSpace(w.RefDocumentNo) && w.StatusId != 9990)
+                    .Where(w => !string.IsNullOrWhiteSpace(w.RefDocumentNo) && w.StatusId != (int)JobStatus.Canceled)
                     .Join(
                         referenceData,
                         b => new { b.RefDocumentNo, b.DocumentType },
@@ -852,14 +852,14 @@ namespace valdaRia.Core.Application.Services
                             // of 1,000.00 gives a clone with -1,000.00. It shares the base row's
                             // Ordering and has SubOrdering 1, so the final sort places it next to
                             // the row that replaced it.
-                            var filtered = r.Clone();
-                            filtered.Price = b.Price * -1;
-                            filtered.Vat = b.Vat * -1;
-                            filtered.Total = b.Total * -1;
-                            filtered.Ordering = b.Ordering;
-                            filtered.SubOrdering = 1;
-                            filtered.Note = "ยกเลิก";
-                            return filtered;
+                            var cancelRow = r.Clone();
+                            cancelRow.Price = b.Price * -1;
+                            cancelRow.Vat = b.Vat * -1;
+                            cancelRow.Total = b.Total * -1;
+                            cancelRow.Ordering = b.Ordering;
+                            cancelRow.SubOrdering = 1;
+                            cancelRow.Note = "ยกเลิก";
+                            return cancelRow;
                         })
                     .ToList();
                 resultData.AddRange(cancelReportDatas);
@@ -880,7 +880,7 @@ namespace valdaRia.Core.Application.Services
             }
 
             // unless the report holds only 81, invert 81 values with -1
-            if (!(documentTypes?.Count == 1 && documentTypes.Contains("81".ToString())))
+            if (!(documentTypes?.Count == 1 && documentTypes.Contains("81")))
             {
                 resultData.Where(w => w.DocumentType == "81")
                 .ForEach(f =>
@@ -892,7 +892,7 @@ namespace valdaRia.Core.Application.Services
             }
 
             // Check status 9990 and set values to zero and ยกเลิกโดย  + DisplayName @note
-            resultData.Where(w => w.StatusId == 9990)
+            resultData.Where(w => w.StatusId == (int)JobStatus.Canceled)
             .ForEach(s =>
             {
                 s.Price = decimal.Zero;
@@ -947,18 +947,18 @@ namespace valdaRia.Core.Application.Services
         /// </summary>
         private string FormatSheetName(string sellerName, string sellerTaxNo)
         {
-            var truncatedSellerName = sellerTaxNo.Length > 13
+            var branchSuffix = sellerTaxNo.Length > 13
                                         ? " - " + sellerTaxNo.Substring(13, sellerTaxNo.Length - 13)
                                         : string.Empty;
 
-            int limit = LimitSheetSize - truncatedSellerName.Length;
+            int limit = LimitSheetSize - branchSuffix.Length;
             // Check the length of sellerName
             if (sellerName.Length > limit)
             {
                 sellerName = sellerName.Substring(0, limit);
             }
 
-            return sellerName + truncatedSellerName;
+            return sellerName + branchSuffix;
         }
 
         /// <summary>
@@ -1064,7 +1064,7 @@ namespace valdaRia.Core.Application.Services
             // Only rows with StatusId 9999 are added to the summary. The per-company sheets list
             // every row, so their totals can differ from this sheet.
             var resultData = reports
-                .Where(w => w.StatusId == 9999)
+                .Where(w => w.StatusId == (int)JobStatus.Success)
                 .Select(it => new
                 {
                     SellerName = it.SellerName,
@@ -1120,10 +1120,10 @@ namespace valdaRia.Core.Application.Services
             // Any type other than 80 or 81 is worded as a new document that replaces the old one.
             // So is a note whose reference row has the same type as the base row. Types 80 and 81
             // that point at a different type are worded as referring to a tax invoice.
-            var is83to80 = baseData.DocumentType != "81" && baseData.DocumentType != "80";
+            var isNotDebitOrCreditNote = baseData.DocumentType != "81" && baseData.DocumentType != "80";
             var isReplaced = baseData.DocumentType == refData?.DocumentType;
 
-            if (is83to80 || isReplaced)
+            if (isNotDebitOrCreditNote || isReplaced)
             {
                 helperRefNo.Append($"ฉบับใหม่ทดแทนฉบับเดิม");
             }
