@@ -4,6 +4,7 @@ using valdaRia.Core.Data.Repository;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Core.Domain.Models.Enums;
+using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using valdaRia.Domain.Core.ViewModels;
@@ -28,8 +29,6 @@ namespace valdaRia.Core.Application.Services
     /// </summary>
     public class ReportService : IReportService
     {
-        const int PIXEL_SIZE = 20;
-
         private readonly IMapper mapper;
         private readonly IStoreProcedureRepository storeProcedureRepository;
         private readonly IReportRepository reportRepository;
@@ -136,7 +135,7 @@ namespace valdaRia.Core.Application.Services
             var dateEnd = vatReport.DateCycle.AddDays(1);
             var jobs = await jobTaskDetailRepository.GetAll()
                 .Where(w => w.CompanyCode == company.CompanyCode && w.ProductCode == vatReport.ProductCode && w.TemplateNo == vatReport.TemplateNo && w.DateCreated >= vatReport.DateCycle && w.DateCreated < dateEnd
-                    && w.StatusId == 9999)
+                    && w.StatusId == (int)JobStatus.Success)
                 .OrderBy(o => o.DateCreated)
                 .ToListAsync();
 
@@ -149,12 +148,12 @@ namespace valdaRia.Core.Application.Services
 
             var font = workbook.CreateFont();
             font.IsBold = true;
-            var cellStyleFontBlod = workbook.CreateCellStyle();
-            cellStyleFontBlod.Alignment = HorizontalAlignment.Center;
-            cellStyleFontBlod.SetFont(font);
-            var cellStyleFontBlodLeft = workbook.CreateCellStyle();
-            cellStyleFontBlodLeft.Alignment = HorizontalAlignment.Right;
-            cellStyleFontBlodLeft.SetFont(font);
+            var cellStyleFontBold = workbook.CreateCellStyle();
+            cellStyleFontBold.Alignment = HorizontalAlignment.Center;
+            cellStyleFontBold.SetFont(font);
+            var cellStyleFontBoldRight = workbook.CreateCellStyle();
+            cellStyleFontBoldRight.Alignment = HorizontalAlignment.Right;
+            cellStyleFontBoldRight.SetFont(font);
             var cellStyleHeader = workbook.CreateCellStyle();
             cellStyleHeader.Alignment = HorizontalAlignment.Center;
             cellStyleHeader.SetFont(font);
@@ -191,19 +190,19 @@ namespace valdaRia.Core.Application.Services
             // into column 2.
             sheet.AddMergedRegion(new CellRangeAddress(2, 2, 0, 1));
 
-            sheet.GetRow(0).GetCell(0).CellStyle = cellStyleFontBlod;
+            sheet.GetRow(0).GetCell(0).CellStyle = cellStyleFontBold;
             sheet.GetRow(0).GetCell(0).SetCellValue(titleRow);
 
-            sheet.GetRow(1).GetCell(0).CellStyle = cellStyleFontBlod;
+            sheet.GetRow(1).GetCell(0).CellStyle = cellStyleFontBold;
             sheet.GetRow(1).GetCell(0).SetCellValue(companyName);
 
-            sheet.GetRow(2).GetCell(0).CellStyle = cellStyleFontBlodLeft;
+            sheet.GetRow(2).GetCell(0).CellStyle = cellStyleFontBoldRight;
             sheet.GetRow(2).GetCell(0).SetCellValue("รอบงาน");
-            sheet.GetRow(2).GetCell(2).CellStyle = cellStyleFontBlodLeft;
+            sheet.GetRow(2).GetCell(2).CellStyle = cellStyleFontBoldRight;
             sheet.GetRow(2).GetCell(2).SetCellValue(dateCycle);
-            sheet.GetRow(2).GetCell(7).CellStyle = cellStyleFontBlodLeft;
+            sheet.GetRow(2).GetCell(7).CellStyle = cellStyleFontBoldRight;
             sheet.GetRow(2).GetCell(7).SetCellValue("วันที่สร้าง");
-            sheet.GetRow(2).GetCell(8).CellStyle = cellStyleFontBlodLeft;
+            sheet.GetRow(2).GetCell(8).CellStyle = cellStyleFontBoldRight;
             sheet.GetRow(2).GetCell(8).SetCellValue(ZonedDateTimeHelper.Now.ToString("dd MMM yyyy", CultureInfoHelper.CultureInfoTH));
 
             sheet.GetRow(4).GetCell(0).CellStyle = cellStyleHeader;
