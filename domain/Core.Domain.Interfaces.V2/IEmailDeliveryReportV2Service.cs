@@ -8,7 +8,7 @@ public interface IEmailDeliveryReportV2Service
     Task CheckDnsCustomRecordsAsync();
     Task<ResponseMessage> GetDnsCustomRecordsAsync(int companyProfileId, string emailDomain = null, CompanyProfile profile = null);
     Task<ResponseMessage> GetDnsCustomRecordsAsync(string companyCode, string emailDomain);
-    Task<ResponseMessage> CreateCustomEmail(CreateCustomEmailModel emailDoamin, string companyCode);
+    Task<ResponseMessage> CreateCustomEmail(CreateCustomEmailModel customEmail, string companyCode);
     Task<ResponseMessage> GetSettingByCompanyCode(string companyCode);
     Task<ResponseMessage> SendMailToCustomer(List<EmailDeliveryReportViewModel> datas, string companyCode, string emailAlert, CancellationToken cancellationToken);
     Task<Stream> GetEmailSummaryXlsL(string companyCode, ReportQueryXlsx request, CancellationToken cancellationToken = default);

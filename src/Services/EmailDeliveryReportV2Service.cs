@@ -20,24 +20,20 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
     private readonly IEmailDeliveryReportSummaryRepository _emailDeliveryReportSummaryRepository;
     private readonly ICompanyRepository _companyRepository;
     private readonly IEmailService _emailService;
-    private readonly ICompanyRepository companyRepository;
     private readonly ClientX _lookupClient;
     private readonly MailNotificationConfiguration rabbitMailConfiguration;
     private readonly IDocumentRepository documentRepository;
     private readonly ISystemUser systemUser;
     private readonly ICompanyProfileRepository companyProfileRepository;
 
-    public EmailDeliveryReportV2Service(IEmailDeliveryReportV2Repository emailDeliveryReportV2Repository, ICompanyRepository companyRepository, IEmailDeliveryReportSummaryRepository emailDeliveryReportSummaryRepository, IEmailService emailService, IOptions<MailNotificationConfiguration> MailConfig, IDocumentRepository documentRepository, ISystemUser systemUser, ICompanyProfileRepository companyProfileRepository)
+    public EmailDeliveryReportV2Service(IEmailDeliveryReportV2Repository emailDeliveryReportV2Repository, ICompanyRepository companyRepository, IEmailDeliveryReportSummaryRepository emailDeliveryReportSummaryRepository, IEmailService emailService, IOptions<MailNotificationConfiguration> mailConfig, IDocumentRepository documentRepository, ISystemUser systemUser, ICompanyProfileRepository companyProfileRepository)
     {
         _emailDeliveryReportV2Repository = emailDeliveryReportV2Repository;
         _emailDeliveryReportSummaryRepository = emailDeliveryReportSummaryRepository;
         _companyRepository = companyRepository;
         _emailService = emailService;
-        this.companyRepository = companyRepository;
-        _lookupClient = new ClientX(new DnsClientX.Configuration(MailConfig.Value.DnsServer, DnsRequestFormat.DnsOverUDP) { Port = MailConfig.Value.DnsServerPort });
-        _companyRepository = companyRepository;
-        _emailService = emailService;
-        rabbitMailConfiguration = MailConfig.Value;
+        _lookupClient = new ClientX(new DnsClientX.Configuration(mailConfig.Value.DnsServer, DnsRequestFormat.DnsOverUDP) { Port = mailConfig.Value.DnsServerPort });
+        rabbitMailConfiguration = mailConfig.Value;
         this.documentRepository = documentRepository;
         this.systemUser = systemUser;
         this.companyProfileRepository = companyProfileRepository;
@@ -103,7 +99,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         if (profile == null || !profile.TenantId.HasValue)
             return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.AccessDenied, "access denied"));
 
-        var company = await companyRepository.GetByGuid(profile.TenantId!.Value);
+        var company = await _companyRepository.GetByGuid(profile.TenantId!.Value);
         // The profile's tenant company must be the current user's company. A missing profile, a
         // missing tenant and a foreign company all return the same access-denied message.
         if (company == null || systemUser.CompanyCode != company.CompanyCode)
@@ -125,7 +121,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         // The domain is resolved first, and the model is built from the name in the first answer
         // rather than from the raw input string.
         var hostEntry = await _lookupClient.Resolve(emailDomain);
-        var company = await companyRepository.GetByCompanyCode(companyCode);
+        var company = await _companyRepository.GetByCompanyCode(companyCode);
         // A domain with no answers is reported with the same error code as an unknown company.
         if (hostEntry.Answers.Length == 0 || company is null)
             return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.CompanyNotFound, ""));
@@ -161,7 +157,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
                     No = 2,
                     Domain = emailDomain ?? "",
                     Type = DnsRecordType.TXT,
-                    FilterVerified = @$"mailhost-website-id={guId.ToString()}"
+                    FilterVerified = @$"mailhost-website-id={guId}"
                 },
                 new()
                 {
@@ -320,15 +316,15 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         }
     }
 
-    public async Task<ResponseMessage> CreateCustomEmail(CreateCustomEmailModel emailDoamin,
+    public async Task<ResponseMessage> CreateCustomEmail(CreateCustomEmailModel customEmail,
         string companyCode)
     {
-        var companyData = await companyRepository.GetByCompanyCode(companyCode);
+        var companyData = await _companyRepository.GetByCompanyCode(companyCode);
 
         if (companyData is null)
             return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.CompanyNotFound, ""));
 
-        var results = await _emailDeliveryReportV2Repository.UpdateCustomEmailDomain(emailDoamin, companyCode);
+        var results = await _emailDeliveryReportV2Repository.UpdateCustomEmailDomain(customEmail, companyCode);
 
         if (results)
             return new(results)
@@ -360,11 +356,11 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
             return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.CompanyNotFound, ""));
         // Addresses are split on commas without trimming. The explicit emailAlert wins over the
         // company's stored list.
-        string[] email = string.IsNullOrEmpty(emailAlert) ? company.EmailAlert.Split(',') : emailAlert.Split(',');
+        string[] emails = string.IsNullOrEmpty(emailAlert) ? company.EmailAlert.Split(',') : emailAlert.Split(',');
 
         var results = true;
 
-        foreach (var item in email)
+        foreach (var item in emails)
         {
             // The body is rebuilt for each recipient from the same data.
             var body = CreateEmailNotificationModel(datas, company);
@@ -379,7 +375,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.InternalServerError, ""));
     }
 
-    private EmailNotificationEmailModel CreateEmailNotificationModel(List<EmailDeliveryReportViewModel> datas, valdaRia.Domain.Core.Models.Company company)
+    private EmailNotificationEmailModel CreateEmailNotificationModel(List<EmailDeliveryReportViewModel> datas, Company company)
     {
         var body = new EmailNotificationEmailModel
         {
@@ -404,7 +400,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         return body;
     }
 
-    private RabbitMailObject<EmailNotificationEmailModel> CreateRabbitMailObject(EmailNotificationEmailModel model, valdaRia.Domain.Core.Models.Company company, string emailAlert)
+    private RabbitMailObject<EmailNotificationEmailModel> CreateRabbitMailObject(EmailNotificationEmailModel model, Company company, string emailAlert)
     {
         return new RabbitMailObject<EmailNotificationEmailModel>()
         {
@@ -491,9 +487,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
 
             // The bytes are copied out before the package is disposed, so the returned stream
             // outlives it. The stream starts at position 0.
-            var raw = p.GetAsByteArray();
-
-            return new MemoryStream(raw);
+            return new MemoryStream(p.GetAsByteArray());
         }
     }
 }
