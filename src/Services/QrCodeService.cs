@@ -21,7 +21,7 @@ namespace valdaRia.Core.Application.Services
         private readonly AppSettings appSettings;
         private readonly IStorageProviderFactory storageProviderFactory;
         private readonly ICompanyRepository companyRepository;
-        public QrCodeService(IConfiguration configuration, IHttpContextAccessor httpContextAccessor, IOptions<Core.Domain.Models.AppSettings> options,
+        public QrCodeService(IConfiguration configuration, IHttpContextAccessor httpContextAccessor, IOptions<AppSettings> options,
             IStorageProviderFactory storageProviderFactory, ICompanyRepository companyRepository)
         {
             this.configuration = configuration;
@@ -38,7 +38,7 @@ namespace valdaRia.Core.Application.Services
         /// <param name="companyCode">Company code</param>
         /// <param name="companyName">Company name</param>
         /// <returns></returns>
-        public async Task<QrCodeResponseViewModel> GenerateLineLiffQrCodeAsync(Guid companyGuid, string defultCompanyCode, string companyCode, string companyName)
+        public async Task<QrCodeResponseViewModel> GenerateLineLiffQrCodeAsync(Guid companyGuid, string defaultCompanyCode, string companyCode, string companyName)
         {
             try
             {
@@ -49,12 +49,12 @@ namespace valdaRia.Core.Application.Services
 
                 // A missing logo file does not fail the call; GenerateQrCodeImageBytes then
                 // returns the plain QR code.
-                var wwwrootPath = Path.Combine(Directory.GetCurrentDirectory(), "Template", "valdaRiaQrLogo.png");                
-                var qrCodeBytes = GenerateQrCodeImageBytes(qrCodeUrl, wwwrootPath);
+                var logoPath = Path.Combine(Directory.GetCurrentDirectory(), "Template", "valdaRiaQrLogo.png");                
+                var qrCodeBytes = GenerateQrCodeImageBytes(qrCodeUrl, logoPath);
 
-                var responseImageUrl = await SaveQrCodeImageToCloudFlareR2(qrCodeBytes, defultCompanyCode, companyCode);
+                var responseImageUrl = await SaveQrCodeImageToCloudFlareR2(qrCodeBytes, defaultCompanyCode, companyCode);
 
-                QrCodeResponseViewModel response = new QrCodeResponseViewModel()
+                return new QrCodeResponseViewModel()
                 {
                     CompanyCode = companyCode,
                     CompanyName = companyName,
@@ -62,8 +62,6 @@ namespace valdaRia.Core.Application.Services
                     QrCodeImage = responseImageUrl,
                     QrCodeUrl = qrCodeUrl
                 };
-
-                return response;
             }
             catch (ArgumentException ex)
             {
@@ -207,26 +205,26 @@ namespace valdaRia.Core.Application.Services
         /// <param name="qrCodeBytes">Image bytes</param>
         /// <param name="companyCode">Company code</param>
         /// <returns>Image URL</returns>
-        private async Task<string> SaveQrCodeImageToCloudFlareR2(byte[] qrCodeBytes, string defultCompanyCode, string companyCode)
+        private async Task<string> SaveQrCodeImageToCloudFlareR2(byte[] qrCodeBytes, string defaultCompanyCode, string companyCode)
         {
             try
             {
-                var defultCompany = await companyRepository.GetByCompanyCode(defultCompanyCode);
+                var defaultCompany = await companyRepository.GetByCompanyCode(defaultCompanyCode);
                 // The storage provider is created from the default company's record, so that
                 // company must exist.
-                if (defultCompany == null)
+                if (defaultCompany == null)
                 {
-                    throw new ArgumentException($"Company with code {defultCompanyCode} not found");
+                    throw new ArgumentException($"Company with code {defaultCompanyCode} not found");
                 }
 
                 // The file name concatenates both codes with no separator, so distinct code pairs
                 // can map to one name.
-                var filename = defultCompanyCode + companyCode + ".png";
+                var filename = defaultCompanyCode + companyCode + ".png";
                 await SaveQrCodeImageToDisk(qrCodeBytes, filename);
 
                 var filePath = $"qrcode/" + filename;
 
-                var storageProvider = await storageProviderFactory.CreateCloudFlareStorageProviderAsync(defultCompany, "qrcode");
+                var storageProvider = await storageProviderFactory.CreateCloudFlareStorageProviderAsync(defaultCompany, "qrcode");
 
                 await storageProvider.WriteAsync(filePath, qrCodeBytes);
 
@@ -234,9 +232,7 @@ namespace valdaRia.Core.Application.Services
                 // runs outside one.
                 var request = httpContextAccessor.HttpContext!.Request;
                 var hostUrl = $"https://{request.Host}{request.PathBase}";
-                var imageUrl = $"{hostUrl}/CompanyQrCode/{filename}";
-
-                return imageUrl;
+                return $"{hostUrl}/CompanyQrCode/{filename}";
             }
             catch (ArgumentException ex)
             {
