@@ -1,6 +1,8 @@
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
+using valdaRia.Core.Domain.Models.Enums;
 using valdaRia.Core.Domain.ViewModels.Dashboard;
+using valdaRia.Domain.Core.Enums;
 
 namespace valdaRia.Core.Application.Services;
 
@@ -29,8 +31,8 @@ public class DashboardService : IDashboardService
 
         // Only status 9202 counts as failed and 9999 as success; rows with any other status id are
         // left out of both totals. An empty result gives 0 and 0.
-        var failed = statuses.Where(it => it.StatusId == 9202).Sum(it => it.Count);
-        var success = statuses.Where(it => it.StatusId == 9999).Sum(it => it.Count);
+        var failed = statuses.Where(it => it.StatusId == (int)DeliveryStatus.Failed).Sum(it => it.Count);
+        var success = statuses.Where(it => it.StatusId == (int)DeliveryStatus.Delivered).Sum(it => it.Count);
 
         return new DashboardDeliveryStatusCountDto { Success = success, Failed = failed };
     }
@@ -93,12 +95,12 @@ public class DashboardService : IDashboardService
 
         foreach (var dashboardTransaction in transactions)
         {
-            if (transactionMap.TryGetValue(dashboardTransaction.DocumentType, out var messageGroupCount))
+            if (transactionMap.TryGetValue(dashboardTransaction.DocumentType, out var monthlyCounts))
             {
                 // Month is taken as 1..12; a value outside that range throws
                 // IndexOutOfRangeException. A repeated type and month overwrites the earlier count
                 // instead of adding to it.
-                messageGroupCount[dashboardTransaction.Month - 1] = dashboardTransaction.Count;
+                monthlyCounts[dashboardTransaction.Month - 1] = dashboardTransaction.Count;
             }
         }
 
@@ -138,11 +140,11 @@ public class DashboardService : IDashboardService
             .Sum(it => it.Count);
 
         var success = statuses.Where(it =>
-                it.StatusId == 4003 ||
-                it.StatusId == 9999)
+                it.StatusId == (int)TransferRdStatus.Accepted ||
+                it.StatusId == (int)JobStatus.Success)
             .Sum(it => it.Count);
 
-        var pending = statuses.Where(it => it.StatusId == 4001 || it.StatusId == 4002)
+        var pending = statuses.Where(it => it.StatusId == (int)TransferRdStatus.Waiting || it.StatusId == (int)TransferRdStatus.Acknowledged)
             .Sum(it => it.Count);
 
         // Status -1 is a sentinel in the returned rows, counted as scheduled.

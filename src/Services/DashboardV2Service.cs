@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Models;
 using Microsoft.EntityFrameworkCore;
 using valdaRia.Core.Domain.Core.Dtos.BackOffice;
 using valdaRia.Core.Domain.Interfaces.V2;
+using valdaRia.Core.Domain.Models.Enums;
 
 namespace valdaRia.Core.Application.Services;
 
@@ -43,10 +45,10 @@ public class DashboardV2Service : IDashboardV2Service
             .Select(g => new DashboardDocumentCountDto
             {
                 Total = g.Count(),
-                Success = g.Count(x => x.StatusId == 9999),
-                Failed = g.Count(x => x.StatusId >= 9100 && x.StatusId < 9990),
+                Success = g.Count(x => x.StatusId == (int)JobStatus.Success),
+                Failed = g.Count(x => x.StatusId >= (int)JobStatus.RejectedByRd && x.StatusId < (int)JobStatus.Canceled),
                 Pending = g.Count(x => x.StatusId >= 1001 && x.StatusId <= 1006),
-                Cancel = g.Count(x => x.StatusId == 9990),
+                Cancel = g.Count(x => x.StatusId == (int)JobStatus.Canceled),
             })
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -71,7 +73,7 @@ public class DashboardV2Service : IDashboardV2Service
         var allData = await _dbContext.SmsdeliveryReports
             .Join(_dbContext.JobTaskDetails
                     .Where(jtd => jtd.CompanyCode == companyCode
-                        && jtd.StatusId == 9999
+                        && jtd.StatusId == (int)JobStatus.Success
                         && jtd.DateCreated >= parsedDate.Value.startDate
                         && jtd.DateCreated < parsedDate.Value.endDate),
                 sms => new { sms.EtaxNo, sms.DocumentNo },
@@ -94,7 +96,7 @@ public class DashboardV2Service : IDashboardV2Service
 
         // Each deduplicated document is counted once in Total by its latest status, while the
         // buckets below each test that status on their own.
-        var result = new DashboardCountDto
+        return new DashboardCountDto
         {
             Total = grouped.Sum(x => x.Count),
             Success = grouped.Where(x => x.StatusId == 9999).Sum(x => x.Count),
@@ -102,7 +104,6 @@ public class DashboardV2Service : IDashboardV2Service
             Error = grouped.Where(x => x.StatusId == 9203).Sum(x => x.Count),
             Cancel = grouped.Where(x => x.StatusId == 9990).Sum(x => x.Count),
         };
-        return result;
     }
 
     /// <summary>
@@ -117,7 +118,7 @@ public class DashboardV2Service : IDashboardV2Service
             .Join(_dbContext.JobTaskDetails
                     .Where(jtd =>
                         jtd.CompanyCode == companyCode
-                        && jtd.StatusId == 9999
+                        && jtd.StatusId == (int)JobStatus.Success
                         && jtd.DateCreated >= parsedDate.Value.startDate
                         && jtd.DateCreated < parsedDate.Value.endDate),
                 edr => new { edr.EtaxNo, edr.DocumentNo },
@@ -140,15 +141,14 @@ public class DashboardV2Service : IDashboardV2Service
 
         // Only the exact statuses listed reach a bucket. Any other latest status is counted in
         // Total alone.
-        var result = new DashboardCountDto
+        return new DashboardCountDto
         {
             Total = grouped.Sum(x => x.Count),
-            Success = grouped.Where(x => x.StatusId == 9999).Sum(x => x.Count),
-            Queuing = grouped.Where(x => x.StatusId == 2002).Sum(x => x.Count),
-            Error = grouped.Where(x => x.StatusId == 9202).Sum(x => x.Count),
+            Success = grouped.Where(x => x.StatusId == (int)DeliveryStatus.Delivered).Sum(x => x.Count),
+            Queuing = grouped.Where(x => x.StatusId == (int)DeliveryStatus.QueuedAtEmailProvider).Sum(x => x.Count),
+            Error = grouped.Where(x => x.StatusId == (int)DeliveryStatus.Failed).Sum(x => x.Count),
             Cancel = grouped.Where(x => x.StatusId == 9990).Sum(x => x.Count),
         };
-        return result;
     }
 
     /// <summary>
@@ -167,7 +167,7 @@ public class DashboardV2Service : IDashboardV2Service
         // the RD pipeline (RdstatusId IS NULL).
         var scheduledCount = await _dbContext.JobTaskDetails
             .CountAsync(x => x.CompanyCode == companyCode
-                              && x.StatusId == 9999
+                              && x.StatusId == (int)JobStatus.Success
                               && x.RdstatusId == null
                               && documentTypes.Contains(x.DocumentType)
                               && x.DateCreated >= parsedDate.Value.startDate
@@ -178,7 +178,7 @@ public class DashboardV2Service : IDashboardV2Service
         // within the current date window and document-type set.
         var allData = await _dbContext.JobTaskDetails
             .Where(x => x.CompanyCode == companyCode
-                         && x.StatusId == 9999
+                         && x.StatusId == (int)JobStatus.Success
                          && documentTypes.Contains(x.DocumentType)
                          && x.DateCreated >= parsedDate.Value.startDate
                          && x.DateCreated < parsedDate.Value.endDate)
@@ -201,14 +201,13 @@ public class DashboardV2Service : IDashboardV2Service
 
         // Statuses other than 4001 to 4004 are dropped, and there is no Total, so the fields need
         // not add up to the number of documents.
-        var result = new DashboardRdStatusDto
+        return new DashboardRdStatusDto
         {
-            Success = grouped.Where(x => x.StatusId == 4003).Sum(x => x.Count),
-            Rejected = grouped.Where(x => x.StatusId == 4004).Sum(x => x.Count),
-            Pending = grouped.Where(x => x.StatusId == 4001 || x.StatusId == 4002).Sum(x => x.Count),
+            Success = grouped.Where(x => x.StatusId == (int)TransferRdStatus.Accepted).Sum(x => x.Count),
+            Rejected = grouped.Where(x => x.StatusId == (int)TransferRdStatus.Rejected).Sum(x => x.Count),
+            Pending = grouped.Where(x => x.StatusId == (int)TransferRdStatus.Waiting || x.StatusId == (int)TransferRdStatus.Acknowledged).Sum(x => x.Count),
             Scheduled = scheduledCount,
         };
-        return result;
     }
 
     /// <summary>
@@ -221,7 +220,7 @@ public class DashboardV2Service : IDashboardV2Service
 
         // Both bounds are exclusive, so 9990 (cancel) is left out. Rows are newest first, and
         // every match is returned with no paging.
-        var result = await _dbContext.JobTaskDetails
+        return await _dbContext.JobTaskDetails
             .Where(x => x.CompanyCode == companyCode
                         && x.StatusId > 9000
                         && x.StatusId < 9990
@@ -237,8 +236,6 @@ public class DashboardV2Service : IDashboardV2Service
                 ErrorMessage = x.ErrorMessage,
             })
             .ToListAsync(cancellationToken);
-
-        return result;
     }
 
     public async Task<List<CompanyDetailsDto>> GetCompanyDetailsAsync(CancellationToken cancellationToken)
@@ -266,18 +263,18 @@ public class DashboardV2Service : IDashboardV2Service
     {
         // TryParse uses the current culture. Unparseable input and DateTime.MinValue are both
         // rejected, and the caller returns null instead of a zero-filled result.
-        if (!DateTime.TryParse(dateStart, out var _resDateStart) || _resDateStart == DateTime.MinValue)
+        if (!DateTime.TryParse(dateStart, out var dateFrom) || dateFrom == DateTime.MinValue)
             return null;
 
-        if (!DateTime.TryParse(dateEnd, out var _resDateEnd) || _resDateEnd == DateTime.MinValue)
+        if (!DateTime.TryParse(dateEnd, out var dateTo) || dateTo == DateTime.MinValue)
             return null;
 
-        var startDate = _resDateStart.Date;
+        var startDate = dateFrom.Date;
         // The end date is made exclusive by moving it to the next midnight, so every query uses
         // DateCreated < endDate. An end of 15:30 on some day is cut to that day's 00:00 and then
         // moved to the following 00:00, so the whole end day is included. The same day for both
         // inputs gives a 24-hour window.
-        var endDate = _resDateEnd.Date.AddDays(1);
+        var endDate = dateTo.Date.AddDays(1);
         return (startDate, endDate);
     }
 }
