@@ -46,8 +46,8 @@ namespace valdaRia.Core.Application.Services
         /// </summary>
         public async Task AddTraderRegisterAsync(TraderRegistration data)
         {
-            var income = await traderRegistrationRepository.FindByProfileCodeAsync(data.ProfileCode);
-            if (income != null)
+            var registration = await traderRegistrationRepository.FindByProfileCodeAsync(data.ProfileCode);
+            if (registration != null)
             {
                 return;
             }
