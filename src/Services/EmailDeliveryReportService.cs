@@ -22,8 +22,7 @@ namespace valdaRia.Core.Application.Services
             // The company's day limit is read first and passed to the report query, so the summary
             // is bounded per company.
             var recordDisplayLimit = await companyRepository.GetDayRecordDisplayLimitAsync(companyCode);
-            var result = await emailRepository.GetEmailReportSummary(companyCode, adapterRequest, recordDisplayLimit);
-            return result;
+            return await emailRepository.GetEmailReportSummary(companyCode, adapterRequest, recordDisplayLimit);
         }
     }
 }
