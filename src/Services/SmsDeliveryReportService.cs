@@ -1,9 +1,6 @@
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
 using valdaRia.Domain.Core.ViewModels;
-using Exceptionless;
-using System.Collections.Concurrent;
-using NPOI.XSSF.Model;
 
 namespace valdaRia.Core.Application.Services
 {
@@ -31,9 +28,7 @@ namespace valdaRia.Core.Application.Services
             // limit.
             var startDate = await companyRepository.GetDayRecordDisplayLimitAsync(companyCode);
 
-            var data = await smsDeliveryReportRepository.GetSmsReportSummary(companyCode, adapterRequest, startDate);
-
-            return data;
+            return await smsDeliveryReportRepository.GetSmsReportSummary(companyCode, adapterRequest, startDate);
         }
     }
 }
