@@ -1114,8 +1114,8 @@ namespace valdaRia.Core.Application.Services
         /// </summary>
         private string GenerateBlsReferenceNote(ReportDto baseData, ReportDto? refData = null)
         {
-            var helperRefNo = new StringBuilder();
-            helperRefNo.Append($"ออก{DocumentTypeHelper.GetThaiDocumentNameByType(baseData.DocumentType)}");
+            var note = new StringBuilder();
+            note.Append($"ออก{DocumentTypeHelper.GetThaiDocumentNameByType(baseData.DocumentType)}");
 
             // Any type other than 80 or 81 is worded as a new document that replaces the old one.
             // So is a note whose reference row has the same type as the base row. Types 80 and 81
@@ -1125,11 +1125,11 @@ namespace valdaRia.Core.Application.Services
 
             if (isNotDebitOrCreditNote || isReplaced)
             {
-                helperRefNo.Append($"ฉบับใหม่ทดแทนฉบับเดิม");
+                note.Append($"ฉบับใหม่ทดแทนฉบับเดิม");
             }
             else
             {
-                helperRefNo.Append($"ใบกำกับภาษี");
+                note.Append($"ใบกำกับภาษี");
             }
 
             // Without a matched reference row, the number comes from RefDocumentNo. The date is
@@ -1137,33 +1137,33 @@ namespace valdaRia.Core.Application.Services
             // DateCreated are used instead.
             if (refData == null)
             {
-                helperRefNo.Append($"เลขที่ {baseData.RefDocumentNo}");
+                note.Append($"เลขที่ {baseData.RefDocumentNo}");
                 if (baseData.RefDocumentDate != null)
                 {
-                    helperRefNo.Append($" ลงวันที่ {baseData.RefDocumentDate:dd MMM yyyy}");
+                    note.Append($" ลงวันที่ {baseData.RefDocumentDate:dd MMM yyyy}");
                 }
             }
             else
             {
-                helperRefNo.Append($"เลขที่ {refData.DocumentNo} ลงวันที่ {refData.DateCreated:dd MMM yyyy}");
+                note.Append($"เลขที่ {refData.DocumentNo} ลงวันที่ {refData.DateCreated:dd MMM yyyy}");
             }
 
             // Resolve Adjust Reason from UI
             if (!string.IsNullOrWhiteSpace(baseData.Purpose))
             {
                 var localized = localizationService.GetLocalization();
-                helperRefNo.Append(" สาเหตุ ");
+                note.Append(" สาเหตุ ");
                 if (localized.Thai.TryGetValue(baseData.Purpose, out var resolvedPurpose))
                 {
-                    helperRefNo.Append(resolvedPurpose);
+                    note.Append(resolvedPurpose);
                 }
                 else
                 {
-                    helperRefNo.Append(baseData.Purpose);
+                    note.Append(baseData.Purpose);
                 }
             }
 
-            return helperRefNo.ToString();
+            return note.ToString();
         }
     }
 }
