@@ -358,7 +358,7 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
         // company's stored list.
         string[] emails = string.IsNullOrEmpty(emailAlert) ? company.EmailAlert.Split(',') : emailAlert.Split(',');
 
-        var results = true;
+        var allSent = true;
 
         foreach (var item in emails)
         {
@@ -367,10 +367,10 @@ public class EmailDeliveryReportV2Service : IEmailDeliveryReportV2Service
             var rabbitMailObject = CreateRabbitMailObject(body, company, item);
             // Each recipient gets a separate email. The outcome is success only when every send
             // succeeds.
-            results &= await _emailService.SendEmail(rabbitMailObject);
+            allSent &= await _emailService.SendEmail(rabbitMailObject);
         }
 
-        if (results)
+        if (allSent)
             return new(true);
         return new(new ResponseMessage.ResponseErrorMessage(valdaRia.Domain.Core.Enums.HttpStatusCode.InternalServerError, ""));
     }
