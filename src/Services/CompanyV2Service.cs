@@ -15,7 +15,6 @@ using OfficeOpenXml;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using ZonedDateTime;
-using Company = valdaRia.Domain.Core.Models.Company;
 using OfficeOpenXml.Drawing;
 
 namespace valdaRia.Core.Application.Services;
@@ -57,17 +56,13 @@ public class CompanyV2Service : ICompanyV2Service
     public async Task<ResponseMessage> GetCompanies(MuiDataGridQueryOption adapterRequest)
     {
         var companies = await companyRepository.GetAll(adapterRequest);
-        var responseMessage = new ResponseMessage(companies);
-
-        return responseMessage;
+        return new ResponseMessage(companies);
     }
 
     public async Task<ResponseMessage> GetCompaniesSummary(MuiDataGridQueryOption adapterRequest, string keyword = "")
     {
         var companies = await companyRepository.GetCompaniesSummary(adapterRequest, keyword);
-        var responseMessage = new ResponseMessage(companies);
-
-        return responseMessage;
+        return new ResponseMessage(companies);
     }
 
     public async Task<ResponseMessage> CreateCompanyAsync(CreateCompanyViewModel model, CancellationToken cancellationToken)
@@ -89,7 +84,7 @@ public class CompanyV2Service : ICompanyV2Service
         // companySymbol is not used; CompanySymbol is set from companyCode in the entity below.
         var (companyCode, companySymbol) = await companyRepository.GetLastCompanyCode("GO", cancellationToken);
 
-        var tempPath = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.DefaultSubCompanyPath, cancellationToken);
+        var basePath = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.DefaultSubCompanyPath, cancellationToken);
 
         var inputPath = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseInputPath, cancellationToken);
 
@@ -97,13 +92,13 @@ public class CompanyV2Service : ICompanyV2Service
 
         var cronReturn = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseCronReturn, cancellationToken);
 
-        var RdReportNameFormat = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseRdReportNameFormat, cancellationToken);
+        var rdReportNameFormat = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseRdReportNameFormat, cancellationToken);
 
-        var Hsmslot = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseHsmslot, cancellationToken);
+        var hsmSlot = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseHsmslot, cancellationToken);
 
-        var SizeZipXml = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseSizeZipXml, cancellationToken);
+        var sizeZipXml = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseSizeZipXml, cancellationToken);
 
-        var CertificateCustomerCode = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseCertificateCustomerCode, cancellationToken);
+        var certificateCustomerCode = await masterTypeRepository.GetValueByDefaultConfigAsync(DefaultConfig.BaseCertificateCustomerCode, cancellationToken);
 
         var company = new Company
         {
@@ -111,7 +106,7 @@ public class CompanyV2Service : ICompanyV2Service
             CompanyName = model.CompanyName,
             CompanySymbol = companyCode,
             JobType = true,
-            BasePath = Path.Combine(tempPath, companyCode),
+            BasePath = Path.Combine(basePath, companyCode),
             InputPath = Path.Combine(inputPath, companyCode, "Inbox"),
             OutputPath = Path.Combine(outputPath, companyCode, "Outbox"),
             WorkflowPath = null,
@@ -124,9 +119,9 @@ public class CompanyV2Service : ICompanyV2Service
             IsAutoSendRd = true,
             EmailAlert = model.EmailAlert,
             IsExternalSftp = false,
-            RdReportNameFormat = RdReportNameFormat,
-            Hsmslot = int.TryParse(Hsmslot, out int slotVal) ? slotVal : 1,
-            SizeZipXml = int.TryParse(SizeZipXml, out int sizeXml) ? sizeXml : 2,
+            RdReportNameFormat = rdReportNameFormat,
+            Hsmslot = int.TryParse(hsmSlot, out int slotVal) ? slotVal : 1,
+            SizeZipXml = int.TryParse(sizeZipXml, out int sizeXml) ? sizeXml : 2,
             SizeZipPdf = 0,
             IsActive = true,
             DateCreated = ZonedDateTimeHelper.Now,
@@ -137,9 +132,9 @@ public class CompanyV2Service : ICompanyV2Service
             CanEditEmail = false,
             CanEditSmsTelNo = false,
             CustomerCode = string.IsNullOrEmpty(model.CustomerCode) ? null : model.CustomerCode,
-            CertificateCustomerCode = CertificateCustomerCode,
+            CertificateCustomerCode = certificateCustomerCode,
             SubDomain = companyCode,
-            HashKey = GenHasKey(),
+            HashKey = GenerateHashKey(),
             EnabledFeatures = EnabledFeatures.CreateCompany | EnabledFeatures.EnabledClientPortal,
 
             GuId = model.Address?.TenantId ?? Guid.CreateVersion7(),
@@ -244,7 +239,7 @@ public class CompanyV2Service : ICompanyV2Service
         var companyStorageProvider = new CompanyStorageProvider
         {
             CompanyCode = companyCode,
-            Type = (int)valdaRia.Core.Domain.ViewModels.StorageProviderType.CloudFlareR2Storage,
+            Type = (int)StorageProviderType.CloudFlareR2Storage,
             ConnectionString = "CloudFlare",
             IsActive = true
         };
@@ -256,8 +251,7 @@ public class CompanyV2Service : ICompanyV2Service
                 .AddObject(model)
                 .AddTags("Success")
                 .Submit();
-        var responseMessage = new ResponseMessage(mapper.Map<CompanyViewModel>(resultCompany));
-        return responseMessage;
+        return new ResponseMessage(mapper.Map<CompanyViewModel>(resultCompany));
     }
 
     public async Task<ResponseMessage> GetCurrentCompany(string companyCode, CancellationToken cancellationToken = default)
@@ -302,7 +296,7 @@ public class CompanyV2Service : ICompanyV2Service
     public async Task<Stream> GetCompaniesXlsx(string companyCode, ReportQueryXlsx request)
     {
         var datas = await companyRepository.GetCompaniesXlsx(companyCode, request);
-        return CreateTaxXlsx(datas);
+        return CreateCompaniesXlsx(datas);
     }
 
     /// <summary>
@@ -310,7 +304,7 @@ public class CompanyV2Service : ICompanyV2Service
     /// An empty list yields a header-only file. The bytes are copied into a new MemoryStream before
     /// the package is disposed, so the returned stream stays readable; its position is 0.
     /// </summary>
-    static Stream CreateTaxXlsx(List<CompanySummary> datas)
+    static Stream CreateCompaniesXlsx(List<CompanySummary> datas)
     {
         using (var package = new ExcelPackage())
         {
@@ -339,9 +333,7 @@ public class CompanyV2Service : ICompanyV2Service
                 worksheet.Cells[index, 6].Value = data.IsActive.ToString();
                 index++;
             }
-            byte[] fileContents;
-            fileContents = package.GetAsByteArray();
-            return new MemoryStream(fileContents);
+            return new MemoryStream(package.GetAsByteArray());
         }
     }
 
@@ -350,8 +342,8 @@ public class CompanyV2Service : ICompanyV2Service
     /// </summary>
     public async Task<bool> UpdateCompanyForLineMessage(string companyCode)
     {
-        var hasKey = GenHasKey();
-        return await companyRepository.UpdateCompanyForLineMessage(companyCode, hasKey);
+        var hashKey = GenerateHashKey();
+        return await companyRepository.UpdateCompanyForLineMessage(companyCode, hashKey);
     }
 
     public async Task<bool> UpdateOnboardingCompletion(string companyCode)
@@ -363,10 +355,8 @@ public class CompanyV2Service : ICompanyV2Service
     /// Returns 16 lowercase hex characters from 8 cryptographically random bytes, e.g.
     /// "3fa9c0127be45d68".
     /// </summary>
-    private string GenHasKey()
+    private string GenerateHashKey()
     {
-        var result = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
-
-        return result;
+        return Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
     }
 }
