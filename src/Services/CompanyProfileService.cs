@@ -107,13 +107,11 @@ namespace valdaRia.Core.Application.Services
                 taxId = taxId.Substring(0, 13);
             }
 
-            var companyProfiles = await companyProfileRepository.GetByBranchNo(taxId, branchCode);
-            if (companyProfiles == null)
+            var companyProfile = await companyProfileRepository.GetByBranchNo(taxId, branchCode);
+            if (companyProfile == null)
                 return null;
 
-            var profile = mapper.Map<CompanyProfileViewModel>(companyProfiles);
-
-            return profile;
+            return mapper.Map<CompanyProfileViewModel>(companyProfile);
         }
 
         private async Task<Company> GetUserCompany(string companyCode)
@@ -170,7 +168,7 @@ namespace valdaRia.Core.Application.Services
                     return applicationUrl + $"/CompanyProfile/" + Path.GetFileName(files[0]);
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 e.ToExceptionless().Submit();
             }
@@ -200,7 +198,7 @@ namespace valdaRia.Core.Application.Services
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 e.ToExceptionless().Submit();
             }
@@ -209,24 +207,24 @@ namespace valdaRia.Core.Application.Services
 
         private async Task<CreateUpdateCompanyViewModel> CreateCompany(CompanyProfileViewModel profileData)
         {
-            var maxCode = await companyRepository.GetAll().Where(w => w.CompanyCode.StartsWith("GO"))
+            var codeSuffixes = await companyRepository.GetAll().Where(w => w.CompanyCode.StartsWith("GO"))
                 .Select(s => s.CompanyCode.Replace("GO", "")).ToListAsync();
 
 
 
-            var maxCodeInt = maxCode.Select(str => int.TryParse(str, out int val) ? val : (int?)null)
+            var codeNumbers = codeSuffixes.Select(str => int.TryParse(str, out int val) ? val : (int?)null)
                   .Where(w => w != null)
                   .ToArray();
 
             string newCode;
-            if (!maxCodeInt.Any())
+            if (!codeNumbers.Any())
             {
                 // This range is empty.
                 newCode = "00001";
             }
             else
             {
-                var maxResult = (maxCodeInt.Max() + 1);
+                var maxResult = (codeNumbers.Max() + 1);
                 newCode = maxResult.ToString().PadLeft(5, '0');
             }
 
@@ -379,7 +377,7 @@ namespace valdaRia.Core.Application.Services
                 var jsonResponse = await coreResponse.Content.ReadAsStringAsync();
                 if (coreResponse.StatusCode != HttpStatusCode.OK)
                 {
-                    Exceptionless.ExceptionlessClient.Default.CreateLog("GetCompanyProfileByLineLiff", "Unexpected response from core", Exceptionless.Logging.LogLevel.Error)
+                    ExceptionlessClient.Default.CreateLog("GetCompanyProfileByLineLiff", "Unexpected response from core", Exceptionless.Logging.LogLevel.Error)
                     .AddTags("LINE", "Company")
                     .AddObject(coreResponse.StatusCode, "statusCode")
                     .AddObject(jsonResponse, "response")
@@ -400,7 +398,7 @@ namespace valdaRia.Core.Application.Services
 
                 return profile;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ex.ToExceptionless()
                     .AddTags("LINE", "Company")
@@ -528,7 +526,7 @@ namespace valdaRia.Core.Application.Services
                 using (var memoryStream = new MemoryStream())
                 {
                     await profileData.ImageFile.CopyToAsync(memoryStream);
-                    fileContent = memoryStream.ToArray().ToArray();
+                    fileContent = memoryStream.ToArray();
                 }
 
                 await storage.WriteAsync(company.CompanyCode, StorageR2PreFix.ConsumerLogo, GetLogoRelativePath(profileData.TaxId, profileData.ImageFile.FileName), fileContent);
@@ -613,7 +611,7 @@ namespace valdaRia.Core.Application.Services
                 Directory.CreateDirectory(folderPath);
             }
             // stream to disk
-            await System.IO.File.WriteAllBytesAsync(filepath, fileContent);
+            await File.WriteAllBytesAsync(filepath, fileContent);
 
         }
         private void RemoveDuplicateFile(string fileNameWithoutExtension)
@@ -628,11 +626,11 @@ namespace valdaRia.Core.Application.Services
                 {
                     foreach (var file in files)
                     {
-                        System.IO.File.Delete(file);
+                        File.Delete(file);
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
 
                 e.ToExceptionless()
@@ -740,11 +738,11 @@ namespace valdaRia.Core.Application.Services
 
         public async Task<bool> CERRequest(string taxId)
         {
-            var res = await companyProfileRepository.GetByTaxId(taxId);
-            foreach (var company in res)
+            var companyProfiles = await companyProfileRepository.GetByTaxId(taxId);
+            foreach (var companyProfile in companyProfiles)
             {
-                await companyProfileRepository.SetCerRequestStatus(company.CompanyProfileId, true);
-                await SendMsTeam(company);
+                await companyProfileRepository.SetCerRequestStatus(companyProfile.CompanyProfileId, true);
+                await SendMsTeam(companyProfile);
             }
             return true;
         }
@@ -773,7 +771,7 @@ namespace valdaRia.Core.Application.Services
 
             var msTeamsChannel = ConfigType.EmailCustomerUploadPP20ValdaRiaTestLab;
             var note = includeeTaxGoNote ? "ขอใช้ใบรับรองอิเล็กทรอนิกส์ของ valdaRia" : "New Customer Need to request Certificate";
-            Exceptionless.ExceptionlessClient.Default
+            ExceptionlessClient.Default
                 .CreateLog("Sending MS Teams notification successfully", Exceptionless.Logging.LogLevel.Info)
                 .AddObject(msTeamsChannel, nameof(ConfigType))
                 .AddObject(companyProfile.CompanyCode, nameof(companyProfile.CompanyCode))
@@ -781,9 +779,8 @@ namespace valdaRia.Core.Application.Services
                 .AddObject(includeeTaxGoNote, "IncludeNote")
                 .Submit();
 
-            var result = await msTeamNotificationService.SendNotificationFromHtmlTemplate(msTeamNote, "emailToChannelCompanyUploadPP20.html",
+            return await msTeamNotificationService.SendNotificationFromHtmlTemplate(msTeamNote, "emailToChannelCompanyUploadPP20.html",
                  msTeamsChannel, note);
-            return result;
         }
 
         private static string GetLogoRelativePath(string taxId, string fileName)
@@ -864,10 +861,10 @@ namespace valdaRia.Core.Application.Services
             await companyProfileRepository.SaveChangesAsync();
 
             // for auto-created cert
-            var hasCertType = patchDoc.Operations.FirstOrDefault(op => op.path.Equals("/CertType", StringComparison.OrdinalIgnoreCase));
-            if (hasCertType != null)
+            var certTypeOperation = patchDoc.Operations.FirstOrDefault(op => op.path.Equals("/CertType", StringComparison.OrdinalIgnoreCase));
+            if (certTypeOperation != null)
             {
-                if (string.Equals(hasCertType.value?.ToString(), "Advanced", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(certTypeOperation.value?.ToString(), "Advanced", StringComparison.OrdinalIgnoreCase))
                 {
                     if (companyProfile.TenantId != null)
                     {
@@ -918,7 +915,7 @@ namespace valdaRia.Core.Application.Services
                 var result = await SendMsTeam(companyProfile, true);
                 if (!result)
                 {
-                    Exceptionless.ExceptionlessClient.Default.CreateLog("Failed to send MS Teams notification", Exceptionless.Logging.LogLevel.Warn)
+                    ExceptionlessClient.Default.CreateLog("Failed to send MS Teams notification", Exceptionless.Logging.LogLevel.Warn)
                         .AddObject(companyProfile.CompanyCode, nameof(companyProfile.CompanyCode))
                         .AddObject(companyProfile.TaxId, nameof(companyProfile.TaxId))
                         .Submit();
@@ -965,7 +962,7 @@ namespace valdaRia.Core.Application.Services
                     taskCreation.AssignStaffCodes = venioContact.Owners;
                 }
 
-                var result = await _venioService.CreateTaskAsync(taskCreation, cancellationToken);
+                await _venioService.CreateTaskAsync(taskCreation, cancellationToken);
             }
             catch (Exception ex)
             {
