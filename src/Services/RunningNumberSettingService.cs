@@ -110,10 +110,10 @@ namespace valdaRia.Core.Application.Services
                     // request mentions it. Rows turned back on below are the only ones left
                     // active, and document codes missing from the request end up with no active
                     // row.
-                    foreach (var order in updateIsActiveSettings.ToList())
+                    foreach (var setting in updateIsActiveSettings.ToList())
                     {
-                        order.IsActive = false;
-                        UpdateAuditFields(order, _systemUser.UserId);
+                        setting.IsActive = false;
+                        UpdateAuditFields(setting, _systemUser.UserId);
                     }
                     // Looks for a retired row with the same prefix and running type so it can be
                     // reused instead of adding a duplicate. Because this runs after the loop
@@ -141,7 +141,7 @@ namespace valdaRia.Core.Application.Services
                         }
                         if (alreadyCancelledSetting != null)
                         {
-                            var maxDoc = runningNumberSettings
+                            var maxEndNumber = runningNumberSettings
                                 .Where(s => s.DocumentCode == documentCode
                                             && s.Prefix == newSetting.Prefix
                                             && s.RunningType == payload.RunningType)
@@ -155,7 +155,7 @@ namespace valdaRia.Core.Application.Services
                             // one, this row's own end and the highest end of any row with the same
                             // document code, prefix and running type. Example: start "0050" with a
                             // stored end of 120 gives 120, so the next number stays above 120.
-                            alreadyCancelledSetting.EndNumber = Math.Max(Math.Max(startNumber - 1, alreadyCancelledSetting.EndNumber), maxDoc);
+                            alreadyCancelledSetting.EndNumber = Math.Max(Math.Max(startNumber - 1, alreadyCancelledSetting.EndNumber), maxEndNumber);
                             // SuffixSize is the length of the raw StartNumber text, so "0001"
                             // keeps four-digit zero padding even though it parses to 1.
                             alreadyCancelledSetting.SuffixSize = newSetting.StartNumber.Length;
@@ -176,16 +176,16 @@ namespace valdaRia.Core.Application.Services
 
                             if (activeSetting != null)
                             {
-                                var maxDoc = runningNumberSettings
+                                var maxEndNumber = runningNumberSettings
                                     .Where(s => s.DocumentCode == documentCode && s.Prefix == newSetting.Prefix)
                                     .Max(s => (int?)s.EndNumber) ?? 0;
 
                                 activeSetting.StartNumber = startNumber;
-                                // Same floor as the reactivated row, but maxDoc here spans every
+                                // Same floor as the reactivated row, but maxEndNumber here spans every
                                 // row with this document code and prefix whatever its running
                                 // type, so a number used under another type is not handed out
                                 // again.
-                                activeSetting.EndNumber = Math.Max(Math.Max(startNumber - 1, activeSetting.EndNumber), maxDoc);
+                                activeSetting.EndNumber = Math.Max(Math.Max(startNumber - 1, activeSetting.EndNumber), maxEndNumber);
                                 activeSetting.SuffixSize = newSetting.StartNumber.Length;
                                 activeSetting.IsActive = true;
                                 UpdateAuditFields(activeSetting, _systemUser.UserId);
@@ -230,19 +230,19 @@ namespace valdaRia.Core.Application.Services
 
             if (eventItems.Count > 0)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] Publishing RunningNumberSettingsChangedEvent for company {companyCode} with {eventItems.Count} items")
+                ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] Publishing RunningNumberSettingsChangedEvent for company {companyCode} with {eventItems.Count} items")
                     .AddObject(eventItems.Select(i => new { i.DocumentCode, i.Prefix, i.RunningType }), "eventItems")
                     .Submit();
 
                 await _eventBus.PublishAsync(new RunningNumberSettingsChangedEvent(companyCode, eventItems));
 
-                Exceptionless.ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] Successfully published RunningNumberSettingsChangedEvent for company {companyCode}")
+                ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] Successfully published RunningNumberSettingsChangedEvent for company {companyCode}")
                     .Submit();
             }
             else
             {
                 // Log when no events to publish
-                Exceptionless.ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] No event items to publish for company {companyCode} - eventItems.Count = 0")
+                ExceptionlessClient.Default.CreateLog("RunningNumberSettingService", $"[DEBUG] No event items to publish for company {companyCode} - eventItems.Count = 0")
                     .Submit();
             }
 
