@@ -142,8 +142,7 @@ namespace valdaRia.Core.Application.Services
                     return null;
                 }
 
-                var viewModel = await MapToDetailResponseViewModelAsync(template, templateIdInt);
-                return viewModel;
+                return await MapToDetailResponseViewModelAsync(template, templateIdInt);
             }
             catch (Exception ex)
             {
@@ -495,8 +494,8 @@ namespace valdaRia.Core.Application.Services
                     // ตรวจสอบว่า template ที่ระบุมีอยู่จริง (ยกเว้น ET001 ซึ่งเป็น default)
                     if (templateId.Value != 1)
                     {
-                        var templateExists = await _emailTemplateRepository.GetByDisplayTemplateIdAndCompanyCodeAsync(templateId.Value, companyCode);
-                        if (templateExists == null)
+                        var existingTemplate = await _emailTemplateRepository.GetByDisplayTemplateIdAndCompanyCodeAsync(templateId.Value, companyCode);
+                        if (existingTemplate == null)
                         {
                             return new EmailTemplateSettingsUpdateResponseViewModel
                             {
@@ -568,12 +567,10 @@ namespace valdaRia.Core.Application.Services
 
                 var templateCountData = await _emailTemplateRepository.GetTemplateCountByCompanyCodeAsync(companyCode);
 
-                var result = new EmailTemplateCountResponseViewModel
+                return new EmailTemplateCountResponseViewModel
                 {
                     Data = templateCountData
                 };
-
-                return result;
             }
             catch (Exception ex)
             {
@@ -702,7 +699,7 @@ namespace valdaRia.Core.Application.Services
 
         private async Task<string> GetContentForLanguageAsync(string? languageCode)
         {
-            var contentCode = languageCode?.ToUpper() switch
+            var fileName = languageCode?.ToUpper() switch
             {
                 "0" => "emailDefaultTH.mjml",
                 "1" => "emailDefaultEN.mjml",
@@ -711,7 +708,7 @@ namespace valdaRia.Core.Application.Services
                 _ => "emailDefaultTH.mjml"
             };
 
-            return await ReadMjmlFileAsync(contentCode);
+            return await ReadMjmlFileAsync(fileName);
         }
 
         private async Task<string?> ReadMjmlFileAsync(string fileName)
