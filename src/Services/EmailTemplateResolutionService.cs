@@ -57,9 +57,7 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
             }
             
             // 2. No seller setting or template found, use hardcoded default (ET-001)
-            var defaultTemplate = await GetDefaultTemplateContentAsync(normalizedLanguageCode);
-            
-            return defaultTemplate;
+            return await GetDefaultTemplateContentAsync(normalizedLanguageCode);
         }
         catch (Exception ex)
         {
@@ -76,8 +74,7 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
             var normalizedLanguageCode = NormalizeLanguageCode(languageCode);
             // The fallback is awaited inside the catch, so it must not throw;
             // GetDefaultTemplateContentAsync catches everything and always returns a template.
-            var defaultTemplate = await GetDefaultTemplateContentAsync(normalizedLanguageCode);
-            return defaultTemplate;
+            return await GetDefaultTemplateContentAsync(normalizedLanguageCode);
         }
     }
     
@@ -136,7 +133,7 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
             // below, so callers can receive a template with no content.
             var templateContent = await ReadMjmlFileAsync(templateFileName);
             
-            var defaultTemplate = new EmailTemplateContent
+            return new EmailTemplateContent
             {
                 DisplayTemplateId = 1, // ET-001
                 LanguageCode = languageCode, // Store as 0 or 1
@@ -145,13 +142,11 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
                 IsActive = true,
                 DateCreated = DateTime.UtcNow
             };
-            
-            return defaultTemplate;
         }
         catch
         {
             // Return minimal template on error
-            var defaultTemplate = new EmailTemplateContent
+            return new EmailTemplateContent
             {
                 DisplayTemplateId = 1, // ET-001
                 LanguageCode = languageCode, // Store as 0 or 1
@@ -160,8 +155,6 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
                 IsActive = true,
                 DateCreated = DateTime.UtcNow
             };
-            
-            return defaultTemplate;
         }
     }
     
@@ -184,10 +177,10 @@ public class EmailTemplateResolutionService : IEmailTemplateResolutionService
             }
             
             // Try the API project's Template folder
-            var absolutePath = Path.Combine("valdaRia.API", "Template", fileName);
-            if (File.Exists(absolutePath))
+            var apiFilePath = Path.Combine("valdaRia.API", "Template", fileName);
+            if (File.Exists(apiFilePath))
             {
-                return await File.ReadAllTextAsync(absolutePath);
+                return await File.ReadAllTextAsync(apiFilePath);
             }
             
             return null;
