@@ -114,10 +114,10 @@ namespace valdaRia.Core.Application.Services
                     // Public access - try by database ID first
                     if (int.TryParse(templateId, out var publicId))
                     {
-                        var pTemplate = await _pdfTemplateRepository.GetByIdAsync(publicId);
-                        if (pTemplate != null)
+                        var publicTemplate = await _pdfTemplateRepository.GetByIdAsync(publicId);
+                        if (publicTemplate != null)
                         {
-                            return MapToViewModel(pTemplate);
+                            return MapToViewModel(publicTemplate);
                         }
                     }
                     return null;
@@ -141,11 +141,11 @@ namespace valdaRia.Core.Application.Services
 
                 var templates = await _pdfTemplateRepository.GetByCompanyCodeAsync(companyCode);
                 // Handle both "ET001" and "1" formats, and also handle database IDs for backward compatibility
-                var template2 = templates?.FirstOrDefault(t =>
+                var matchingTemplate = templates?.FirstOrDefault(t =>
                     GetFormattedTemplateId(t) == templateId ||
                     t.PdfTemplateId.ToString() == templateId // Also try database ID for backward compatibility
                         || int.TryParse(templateId, out var parsedId) && GetFormattedTemplateId(t) == $"ET{parsedId:D3}");
-                return template2 != null ? MapToViewModel(template2) : null;
+                return matchingTemplate != null ? MapToViewModel(matchingTemplate) : null;
             }
             catch (Exception ex)
             {
