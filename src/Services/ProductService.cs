@@ -3,7 +3,7 @@ using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
 using Microsoft.EntityFrameworkCore;
-using static valdaRia.Domain.Core.ViewModels.TextValue;
+using valdaRia.Domain.Core.ViewModels;
 
 namespace valdaRia.Core.Application.Services
 {
@@ -25,7 +25,7 @@ namespace valdaRia.Core.Application.Services
         /// with codes P1 and P2 gives "P1,P2"). Otherwise returns one entry per product, name and
         /// code.
         /// </summary>
-        public async Task<List<valdaRia.Domain.Core.ViewModels.TextValue>> GetProductTextValuesAsync(string companyCode, CancellationToken cancellationToken = default)
+        public async Task<List<TextValue>> GetProductTextValuesAsync(string companyCode, CancellationToken cancellationToken = default)
         {
             var company = await companyRepository.GetByCompanyCode(companyCode);
 
@@ -33,14 +33,14 @@ namespace valdaRia.Core.Application.Services
             // An unknown company code has no company row and gets the per-product list.
             if (company?.EnabledFeatures.HasFlag(EnabledFeatures.IsOnlyOneInvoiceConvert) == true)
             {
-                var productTextValues = new List<valdaRia.Domain.Core.ViewModels.TextValue>();                
+                var productTextValues = new List<TextValue>();                
                 // A null group name counts as its own group and matches products whose group name
                 // is null.
                 var productGroupNames = products.Select(it => it.ProductGroupName).Distinct();
 
                 foreach (var group in productGroupNames)
                 {
-                    productTextValues.Add(new valdaRia.Domain.Core.ViewModels.TextValue()
+                    productTextValues.Add(new TextValue()
                     {
                         Text = group,
                         Value = string.Join(",", products.Where(it => it.ProductGroupName == group).Select(it => it.ProductCode))
@@ -52,7 +52,7 @@ namespace valdaRia.Core.Application.Services
             }
             // Distinct removes duplicates only if TextValue defines value equality; otherwise
             // every product yields an entry.
-            return products.Select(it => new valdaRia.Domain.Core.ViewModels.TextValue()
+            return products.Select(it => new TextValue()
             {
                 Text = it.ProductName,
                 Value = it.ProductCode
