@@ -76,9 +76,9 @@ public class TraderRegistrationsV2Service : ITraderRegistrationsV2Service
         var url = $"{cpaSetting.GatewayEndpoint}/Traders/{registration.TaxId}/0994000158441/{status}";
         // Posts with no body; only the status code is used, and the response is disposed at the
         // end of the method.
-        using var result = await httpClient.PostAsync(url, null);
+        using var response = await httpClient.PostAsync(url, null);
 
-        return result.IsSuccessStatusCode;
+        return response.IsSuccessStatusCode;
     }
 
   
