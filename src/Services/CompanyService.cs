@@ -72,13 +72,12 @@ namespace valdaRia.Core.Application.Services
     /// </summary>
     private async Task<string?> GetCompanySystemUser(string companyCode)
     {
-      var result = await dbContext
+      return await dbContext
         .Users
         .AsNoTracking()
         .Where(it => it.CompanyCode == companyCode && it.DisplayName == "System")
         .Select(it => it.UserId)
         .FirstOrDefaultAsync();
-      return result;
     }
 
     public async Task AddOpenApiClient(string companyCode)
@@ -91,8 +90,7 @@ namespace valdaRia.Core.Application.Services
 
     public async Task<bool> IsExistedCompanyByCode(string companyCode)
     {
-      var result = await dbContext.Companies.AnyAsync(c => c.CompanyCode == companyCode);
-      return result;
+      return await dbContext.Companies.AnyAsync(c => c.CompanyCode == companyCode);
     }
 
     public async Task<PlatFormSettingModel> GetPlatFormSettingAsync(string companyCode)
