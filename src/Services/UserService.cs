@@ -74,29 +74,29 @@ namespace valdaRia.Core.Application.Services
             {
                 return null;
             }
-            var IsUserInfo = mapper.Map<UserInfoViewModel>(userInfo);
+            var userInfoViewModel = mapper.Map<UserInfoViewModel>(userInfo);
             if (userInfo.LanguageId is not null)
             {
-                IsUserInfo.LanguageId = userInfo.LanguageId.Value; ;
-                var language = await languageRepository.GetLanguageById(IsUserInfo.LanguageId);
-                IsUserInfo.LanguageCode = language.UniqueCode;
+                userInfoViewModel.LanguageId = userInfo.LanguageId.Value;
+                var language = await languageRepository.GetLanguageById(userInfoViewModel.LanguageId);
+                userInfoViewModel.LanguageCode = language.UniqueCode;
             }
-            var profiles = await companyProfileRepository.GetByCompanyCode(IsUserInfo.CompanyCode);
+            var profiles = await companyProfileRepository.GetByCompanyCode(userInfoViewModel.CompanyCode);
             if (profiles.Any())
             {
                 if (profiles.Exists(w => w.BranchNo == "00000"))
                 {
                     var profile = profiles.Find(w => w.BranchNo == "00000");
-                    IsUserInfo.CompanyImage = GetImageAvatarPath(profile);
+                    userInfoViewModel.CompanyImage = GetImageAvatarPath(profile);
                 }
                 else
                 {
                     var profile = profiles.FirstOrDefault();
-                    IsUserInfo.CompanyImage = GetImageAvatarPath(profile);
+                    userInfoViewModel.CompanyImage = GetImageAvatarPath(profile);
                 }
             }
 
-            return IsUserInfo;
+            return userInfoViewModel;
         }
         private string GetImageAvatarPath(valdaRia.Domain.Core.Models.CompanyProfile profile)
         {
@@ -133,20 +133,20 @@ namespace valdaRia.Core.Application.Services
             var products = await productRepository.GetProductByCompany(companyCode);
             if (products != null)
             {
-                foreach (var sectionName in products.Select(s => s.ProductCode).Distinct().ToList())
+                foreach (var productCode in products.Select(s => s.ProductCode).Distinct().ToList())
                 {
-                    var userAuthorizationEditModel2 = new valdaRia.Domain.Core.Models.UserAuthorization()
+                    var userAuthorization = new valdaRia.Domain.Core.Models.UserAuthorization()
                     {
                         UserId = userId,
-                        ProductCode = sectionName,
-                        SectionName = sectionName,
+                        ProductCode = productCode,
+                        SectionName = productCode,
                         IsActive = true,
                         DateCreated = ZonedDateTimeHelper.Now,
                         CreatedBy = systemUser.Username,
                         DateModified = null,
                         ModifiedBy = null
                     };
-                    userAuthorizationRepository.Add(userAuthorizationEditModel2);
+                    userAuthorizationRepository.Add(userAuthorization);
                 }
             }
             var result = await userRepository.SaveChangesAsync() > 0;
@@ -180,40 +180,40 @@ namespace valdaRia.Core.Application.Services
         }
         public async Task<ResponseMessage> CreateUser(CreateUser userData)
         {
-            var isUser = await identityServerService.GetUserByEmail(userData.Email);
+            var existingUser = await identityServerService.GetUserByEmail(userData.Email);
             string userId = null;
             ////add user id ลง db taxgo
-            if (isUser is not null)
+            if (existingUser is not null)
             {
-                userId = isUser.UserId;
+                userId = existingUser.UserId;
                 var resultAvailable = await IsIdAvailable(userId);
                 if (resultAvailable == true)
                 {
                     await AddUser(userData);
-                    var UserInfo = await GetUserInfoById(userId);
-                    await CreateUserAuthorization(userId, UserInfo.CompanyCode);
-                    return CreateResponse(UserInfo, valdaRia.Domain.Core.Enums.HttpStatusCode.OK);
+                    var userInfo = await GetUserInfoById(userId);
+                    await CreateUserAuthorization(userId, userInfo.CompanyCode);
+                    return CreateResponse(userInfo, HttpStatusCode.OK);
                 }
                 else
                 {
-                    return CreateResponseError("มี Email อยู่ในระบบแล้ว", "E1111", valdaRia.Domain.Core.Enums.HttpStatusCode.BadRequest);
+                    return CreateResponseError("มี Email อยู่ในระบบแล้ว", "E1111", HttpStatusCode.BadRequest);
                 }
             }
             else
             {
-                userId=Guid.CreateVersion7().ToString()+"aA@";
-                var newUser = new RegisterUserViewModel(userData.Email, userData.Email, userId, userId, userData.PhoneNumber, userData.DisplayName);
-                var IsUserInfo = await identityServerService.CreateNewUser(newUser);
+                var password=Guid.CreateVersion7().ToString()+"aA@";
+                var newUser = new RegisterUserViewModel(userData.Email, userData.Email, password, password, userData.PhoneNumber, userData.DisplayName);
+                var createdUser = await identityServerService.CreateNewUser(newUser);
                 await AddUser(userData);
-                await CreateUserAuthorization(IsUserInfo.UserId, userData.CompanyCode);
+                await CreateUserAuthorization(createdUser.UserId, userData.CompanyCode);
                 ExceptionlessClient.Default.CreateLog("Create New User", Exceptionless.Logging.LogLevel.Info)
                     .AddTags("Create New User")
                     .AddObject(new { userData.Email, userData.PhoneNumber, userData.DisplayName })
                     .Submit();
-                var UserInfo = await GetUserInfoById(IsUserInfo.UserId);
-                await SendWelcomeEmail(userData.Email, userId);
+                var userInfo = await GetUserInfoById(createdUser.UserId);
+                await SendWelcomeEmail(userData.Email, password);
 
-                return CreateResponse(UserInfo, valdaRia.Domain.Core.Enums.HttpStatusCode.OK);
+                return CreateResponse(userInfo, HttpStatusCode.OK);
             }
         }
         private async Task<bool> CreateUserAuthorization(string userId,string companyCode)
@@ -232,24 +232,23 @@ namespace valdaRia.Core.Application.Services
         }
         public async Task<bool> IsIdAvailable(string userId)
         {
-            var result1 = await ((IRepository<valdaRia.Domain.Core.Models.User>)userRepository).GetAll().AnyAsync(c => c.UserId == userId);
-            return !result1;
+            return !await userRepository.GetAll().AnyAsync(c => c.UserId == userId);
         }
         public async Task<ResponseMessage> CheckEmailAvilability(string email)
         {
             var pattern = @"^[a-zA-Z0-9_.+-]+@[a-zA-Z0-9-]+\.[a-zA-Z0-9-.]+$";
             if (!Regex.IsMatch(email, pattern))
             {
-                return CreateResponseError("รูปแบบ Email ไม่ถูกต้อง", "E1102", valdaRia.Domain.Core.Enums.HttpStatusCode.BadRequest);
+                return CreateResponseError("รูปแบบ Email ไม่ถูกต้อง", "E1102", HttpStatusCode.BadRequest);
             }
-            var isEmailAvailable = await IsEmailAvailable(email);
+            var existingUser = await IsEmailAvailable(email);
             EmailCheckResultModel model = new EmailCheckResultModel
             {
-                IsAvailable = isEmailAvailable is null || await IsIdAvailable(isEmailAvailable.UserId)
+                IsAvailable = existingUser is null || await IsIdAvailable(existingUser.UserId)
             };
-            return CreateResponse(model, valdaRia.Domain.Core.Enums.HttpStatusCode.OK);
+            return CreateResponse(model, HttpStatusCode.OK);
         }
-        private async Task AddUser(valdaRia.Domain.Core.ViewModels.CreateUser userData)
+        private async Task AddUser(CreateUser userData)
         {
             var user = await identityServerService.GetUserByEmail(userData.Email);
             var userEntity = new valdaRia.Domain.Core.Models.User
