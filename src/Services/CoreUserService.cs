@@ -175,7 +175,7 @@ namespace valdaRia.Core.Application.Services
               .SetProperty("CompanyCode", company.CompanyCode)
               .SetProperty("AccessLevel", userDto.AccessLevel)
               .Submit();
-            var result1 = new CoreUser
+            var coreUser = new CoreUser
             {
                 CoreUserInfo = coreUserInfo,
                 Company = company,
@@ -183,8 +183,8 @@ namespace valdaRia.Core.Application.Services
             };
             // Only successful results are cached; every null path above retries the HR service on
             // the next request.
-            memoryCache.Set(cacheKey, result1, TimeSpan.FromMinutes(30));
-            return result1;
+            memoryCache.Set(cacheKey, coreUser, TimeSpan.FromMinutes(30));
+            return coreUser;
         }
 
         /// <summary>
@@ -227,13 +227,13 @@ namespace valdaRia.Core.Application.Services
         {
             var fileName = $"{profile.CompanyProfileId}-{profile.CompanyCode}";
             var request = this.httpContextAccessor.HttpContext!.Request;
-            var IMAGE_PATH = $"{request.Scheme}://{request.Host}{request.PathBase}";
+            var baseUrl = $"{request.Scheme}://{request.Host}{request.PathBase}";
             // The configured path is a format string taking the application directory and the file
             // pattern; only its directory part is searched.
             var files = Directory.GetFiles(Path.GetDirectoryName(string.Format(appSettings.CompanyProfileImagePath, physicalAppPath, fileName + ".*"))!, fileName + ".*");
             if (files.Any())
             {
-                return IMAGE_PATH + "/CompanyProfile/" + Path.GetFileName(files[0]);
+                return baseUrl + "/CompanyProfile/" + Path.GetFileName(files[0]);
             }
             return null;
         }
