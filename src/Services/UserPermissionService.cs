@@ -1,4 +1,5 @@
 using valdaRia.Core.Domain.Interfaces;
+using valdaRia.Core.Domain.Models.Etax;
 using valdaRia.Core.Domain.ViewModels;
 using valdaRia.Domain.Core.Interfaces;
 using valdaRia.Domain.Core.Models;
@@ -39,8 +40,8 @@ public class UserPermissionService : IUserPermissionService
 
             //Role
             (string.IsNullOrEmpty(roleIds) ||
-            (roleIds!.Contains("99") && w.AccessLevel == 99) ||
-            (roleIds!.Contains('1') && w.AccessLevel != 99))
+            (roleIds!.Contains("99") && w.AccessLevel == (int)AccessLevel.Admin) ||
+            (roleIds!.Contains('1') && w.AccessLevel != (int)AccessLevel.Admin))
         );
 
         // A null IsActive counts as inactive here, as in the status filter, so it maps to status
@@ -53,7 +54,7 @@ public class UserPermissionService : IUserPermissionService
                     LastName = "",
                     EmailAddress = "-",
                     AccessLevel = s.AccessLevel,
-                    RoleName = s.AccessLevel == 99 ? "Admin" : "Staff",
+                    RoleName = s.AccessLevel == (int)AccessLevel.Admin ? "Admin" : "Staff",
                     IsActive = s.IsActive == true,
                     StatusId = s.IsActive == true ? 4 : 2,
                     StatusName = s.IsActive == true ? "ใช้งาน" : "ไม่ใช้งาน"
