@@ -45,14 +45,14 @@ public class CustomerService : ICustomerService
                 "Company code is required."));
         }
 
-        var mapperResult = await customerRepository.GetCustomerSummary(companyCode,query);
+        var summary = await customerRepository.GetCustomerSummary(companyCode,query);
 
-        if (mapperResult.Result == null)
+        if (summary.Result == null)
         {
             return new ResponseMessage(new ResponseMessage.ResponseErrorMessage(HttpStatusCode.DocumentNotFinds, ""));
         }
 
-        return new ResponseMessage(mapperResult);
+        return new ResponseMessage(summary);
     }
 
     public async Task<ResponseMessage> GetCustomerByTaxId(string customerTaxId, string companyCode)
