@@ -53,7 +53,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
 
         var currentTime = ZonedDateTime.ZonedDateTimeHelper.Now;
 
-        var model = new List<CompanyCertificate>();
+        var certificates = new List<CompanyCertificate>();
         var certificateUploaded = files.Length == 1;
         var extensions = files.Select(f => Path.GetExtension(f.FileName));
         if (certificateUploaded)
@@ -110,7 +110,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
             {
                 await storageService.WriteAsync(company.CompanyCode, StorageR2PreFix.CompanyCert, path, singleFile, cancellationToken);
 
-                model.Add(new CompanyCertificate
+                certificates.Add(new CompanyCertificate
                 {
                     FileName = Path.GetFileName(file.FileName),
                     DateCreated = currentTime,
@@ -132,7 +132,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
         }
 
         await this.companyCertificateRepository.SetInActiveAllByTaxIdAsync(taxId, cancellationToken);
-        foreach (var companyCertificate in model)
+        foreach (var companyCertificate in certificates)
         {
             await this.companyCertificateRepository.AddCompanyCertificateAsync(companyCertificate, cancellationToken);
         }
@@ -151,7 +151,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
             var companyProfiles = await this.companyProfileRepository.GetCompanyProfilesByTenantIdAndTaxIdAsync(company.GuId, taxId, true);
             if (companyProfiles != null)
             {
-                companyProfiles.ForEach(i => i.CertType = 0);
+                companyProfiles.ForEach(i => i.CertType = CertType.Standard);
 
                 await this.companyProfileRepository.SaveChangesAsync();
 
@@ -159,7 +159,7 @@ public class CompanyCertificateV2Service : ICompanyCertificateV2Service
             }
         }
 
-        return new ResponseMessage(model);
+        return new ResponseMessage(certificates);
     }
 
     public async Task<ResponseMessage> UpdatePaidCompanyCertificateAsync(Guid batchId, CancellationToken cancellationToken)
