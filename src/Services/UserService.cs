@@ -98,7 +98,7 @@ namespace valdaRia.Core.Application.Services
 
             return userInfoViewModel;
         }
-        private string GetImageAvatarPath(valdaRia.Domain.Core.Models.CompanyProfile profile)
+        private string GetImageAvatarPath(CompanyProfile profile)
         {
             var avatarName = $"{profile.CompanyProfileId}-{profile.CompanyCode}";
             var request = httpContextAccessor.HttpContext.Request;
@@ -135,7 +135,7 @@ namespace valdaRia.Core.Application.Services
             {
                 foreach (var productCode in products.Select(s => s.ProductCode).Distinct().ToList())
                 {
-                    var userAuthorization = new valdaRia.Domain.Core.Models.UserAuthorization()
+                    var userAuthorization = new UserAuthorization()
                     {
                         UserId = userId,
                         ProductCode = productCode,
@@ -251,7 +251,7 @@ namespace valdaRia.Core.Application.Services
         private async Task AddUser(CreateUser userData)
         {
             var user = await identityServerService.GetUserByEmail(userData.Email);
-            var userEntity = new valdaRia.Domain.Core.Models.User
+            var userEntity = new User
             {
                 UserId = user.UserId,
                 CompanyCode = userData.CompanyCode,
