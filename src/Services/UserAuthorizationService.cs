@@ -22,7 +22,7 @@ public class UserAuthorizationService : IUserAuthorizationService
         _userAuthorizationRepository = userAuthorizationRepository;
     }
 
-    public async Task<bool> CreateUserAuthorizationFromSolrabexCore(valdaRia.Domain.Core.Models.UserAuthorizationRequest request)
+    public async Task<bool> CreateUserAuthorizationFromSolrabexCore(UserAuthorizationRequest request)
     {
         var isValidUserId = Guid.TryParse(request.UserId, out var userId);
         // A malformed id or the empty Guid is rejected before any lookup.
@@ -30,7 +30,7 @@ public class UserAuthorizationService : IUserAuthorizationService
         var company = await _companyRepository.GetByRefClientId(request.RefClientId);
         if (company is null)
         {
-            Exceptionless.ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Company not found", Exceptionless.Logging.LogLevel.Error)
+            ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Company not found", LogLevel.Error)
                 .AddObject(request, "request")
                 .AddTags("User Management")
                 .Submit();
@@ -42,7 +42,7 @@ public class UserAuthorizationService : IUserAuthorizationService
         var products = await _productRepository.GetProductByCompany(company.CompanyCode!);
         if (products.Count == 0)
         {
-            Exceptionless.ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Product not found", Exceptionless.Logging.LogLevel.Error)
+            ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Product not found", LogLevel.Error)
                 .AddObject(request, "request")
                 .AddObject(company, "company")
                 .AddTags("User Management")
@@ -78,7 +78,7 @@ public class UserAuthorizationService : IUserAuthorizationService
         // call returns true without granting anything.
         if (await _userAuthorizationRepository.SaveChangesAsync() != newAuthorizations.Count)
         {
-            Exceptionless.ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Failed to add values or not every value added", Exceptionless.Logging.LogLevel.Error)
+            ExceptionlessClient.Default.CreateLog(nameof(CreateUserAuthorizationFromSolrabexCore), "Failed to add values or not every value added", LogLevel.Error)
                 .AddObject(newAuthorizations, "newAuthorizations")
                 .AddTags("User Management")
                 .Submit();
