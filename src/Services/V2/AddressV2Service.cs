@@ -64,7 +64,7 @@ namespace valdaRia.Core.Application.Services.V2
 
         public async Task<ResponseMessage> GetAllProvincesAsync(CancellationToken cancellationToken)
         {
-            string cacheKey = $"allProvince";
+            string cacheKey = "allProvince";
             // There is one shared entry for all provinces because this lookup takes no keyword.
             if (memoryCache.TryGetValue(cacheKey, out List<AddressDropDownModel>? provinces))
             {
