@@ -48,7 +48,7 @@ namespace valdaRia.Core.Application.Services
         private readonly AppSettings appSettings;
         private readonly string physicalAppPath;
         private readonly IEmailService emailService;
-        private readonly HttpClient Client;
+        private readonly HttpClient httpClient;
         public UserService(IUserRepository userRepository, IMapper mapper, IUserAuthorizationRepository userAuthorizationRepository, IProductRepository productRepository, ISystemUser systemUser, ILanguageRepository languageRepository, ICompanyProfileRepository companyProfileRepository, IOptionsSnapshot<AppSettings> appSettingsOptions, IHttpContextAccessor httpContextAccessor, IIdentityServerService identityServerService,IEmailService emailService,IIdentityServerClient identityServerClient,IHttpClientFactory httpClientFactory)
         {
             this.userRepository = userRepository;
@@ -64,7 +64,7 @@ namespace valdaRia.Core.Application.Services
             this.physicalAppPath = System.IO.Directory.GetCurrentDirectory();
             this.emailService = emailService;
             this.identityServerClient = identityServerClient;
-            Client = httpClientFactory.CreateClient();
+            httpClient = httpClientFactory.CreateClient();
         }
 
         public async Task<UserInfoViewModel> GetUserInfoById(string userId)
@@ -284,11 +284,11 @@ namespace valdaRia.Core.Application.Services
                 new KeyValuePair<string,string>("client_id",appSettings.ClientId),
                 new KeyValuePair<string,string>("client_secret",appSettings.ClientSecret)  
             };
-            var result =  await Client.PostAsync(appSettings.AddressGetToken,new FormUrlEncodedContent(keyValues));
+            var tokenResponse =  await httpClient.PostAsync(appSettings.AddressGetToken,new FormUrlEncodedContent(keyValues));
            
-            if (result.IsSuccessStatusCode)
+            if (tokenResponse.IsSuccessStatusCode)
             { 
-                var jsonResult = JObject.Parse(await result.Content.ReadAsStringAsync());
+                var jsonResult = JObject.Parse(await tokenResponse.Content.ReadAsStringAsync());
                 string? accessToken = (string?)jsonResult["access_token"];
                 // Send welcome email to the newly created user
                 var subject = "Welcome to eTexGo";
