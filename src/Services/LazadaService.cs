@@ -83,7 +83,7 @@ public class LazadaService : ILazadaService
             // code that comes with data is passed through as success.
             if (result.Code != "0" && result.Data is null)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrder API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
+                ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrder API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetOrderResponse")
                     .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetOrder")
@@ -131,7 +131,7 @@ public class LazadaService : ILazadaService
             Console.WriteLine($"GetOrderItems response: {responseContent}");
             if (result.Code != "0" && result.Data is null)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrderItems API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
+                ExceptionlessClient.Default.CreateLog($"[Lazada] GetOrderItems API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetOrderItemResponse")
                     .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetOrderItems")
@@ -188,7 +188,7 @@ public class LazadaService : ILazadaService
             Console.WriteLine($"GetTransactionDetails response: {responseContent}");
             if (result.Code != "0" && result.Data is null)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetTransactionDetail API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
+                ExceptionlessClient.Default.CreateLog($"[Lazada] GetTransactionDetail API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetTransactionDetailResponse")
                     .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetTransacitonDetails")
@@ -239,7 +239,7 @@ public class LazadaService : ILazadaService
             var result = JsonConvert.DeserializeObject<LazadaApiResponse<LazadaSellerVoucherListData>>(responseContent);
             if (result.Code != "0" && result.Data is null)
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] GetSellerVoucherList API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
+                ExceptionlessClient.Default.CreateLog($"[Lazada] GetSellerVoucherList API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "lazadaGetSellerVoucherListResponse")
                     .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "GetSellerVoucherList")
@@ -438,7 +438,7 @@ public class LazadaService : ILazadaService
         var responseContent = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            Exceptionless.ExceptionlessClient.Default.CreateLog(responseContent, Exceptionless.Logging.LogLevel.Error)
+            ExceptionlessClient.Default.CreateLog(responseContent, Exceptionless.Logging.LogLevel.Error)
                 .AddObject(response.StatusCode, "Response status code")
                 .AddTags("Lazada")
                 .Submit();
@@ -451,7 +451,7 @@ public class LazadaService : ILazadaService
             if (callback != null && tryCount <= maxTryCount)
             {
                 tryCount++;
-                var accessToken = await ValidateAccessTokenByIntegrationDetaiilSettingAsync(detailSetting, tryCount, maxTryCount);
+                var accessToken = await ValidateAccessTokenByIntegrationDetailSettingAsync(detailSetting, tryCount, maxTryCount);
                 await callback?.Invoke(accessToken);
             }
         }
@@ -459,7 +459,7 @@ public class LazadaService : ILazadaService
         return response.IsSuccessStatusCode;
     }
 
-    private async Task<string?> ValidateAccessTokenByIntegrationDetaiilSettingAsync(IntegrationDetailSettingDto detailSetting, int tryCount = 0, int maxTryCount = 3)
+    private async Task<string?> ValidateAccessTokenByIntegrationDetailSettingAsync(IntegrationDetailSettingDto detailSetting, int tryCount = 0, int maxTryCount = 3)
     {
         var platformSetting = detailSetting?.PlatFormSetting;
 
@@ -467,7 +467,7 @@ public class LazadaService : ILazadaService
         // would throw on the next line.
         if (string.IsNullOrEmpty(platformSetting?.RefreshToken))
         {
-            Exceptionless.ExceptionlessClient.Default.CreateLog($"Validate access token : RefreshToken is null.", Exceptionless.Logging.LogLevel.Warn)
+            ExceptionlessClient.Default.CreateLog($"Validate access token : RefreshToken is null.", Exceptionless.Logging.LogLevel.Warn)
                 .AddObject(detailSetting?.PlatFormSetting?.SellerId, "sellerId")
                 .AddTags("Lazada")
                 .Submit();
@@ -509,7 +509,7 @@ public class LazadaService : ILazadaService
             var result = JsonConvert.DeserializeObject<LazadaAccessTokenResponse>(responseContent);
             if (!string.IsNullOrEmpty(result.Code) && (result.Code != "0"))
             {
-                Exceptionless.ExceptionlessClient.Default.CreateLog($"[Lazada] RefreshAccessToken API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
+                ExceptionlessClient.Default.CreateLog($"[Lazada] RefreshAccessToken API returned error code {result.Code} with message: {result.Message}", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(result, "result")
                     .AddObject($"{baseUrl}{apiName}", "url")
                     .AddTags("LazadaService", "RefreshAccessTokenAsync")
