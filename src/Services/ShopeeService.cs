@@ -109,9 +109,9 @@ public class ShopeeService : IShopeeService
             ShopeeGetOrderDetail resultData = null;
             // On an invalid-token error, the callback runs this same method again with the renewed
             // token and stores its result. That retry result takes precedence over this response.
-            var isFailed = !await EnsureSuccessStatusCodeAsync(response, setting.IntegrationDetailSettings.FirstOrDefault(f => f.PlatFormSetting.ShopId == shopId), async (act) =>
+            var isFailed = !await EnsureSuccessStatusCodeAsync(response, setting.IntegrationDetailSettings.FirstOrDefault(f => f.PlatFormSetting.ShopId == shopId), async (renewedToken) =>
             {
-                resultData = await GetOrderDetailAsync(orderIds, act, shopId, setting, tryCount + 1);
+                resultData = await GetOrderDetailAsync(orderIds, renewedToken, shopId, setting, tryCount + 1);
             }, tryCount);
             if (resultData is not null)
             {
@@ -162,8 +162,7 @@ public class ShopeeService : IShopeeService
         {
             return null;
         }
-        var item = list.FirstOrDefault();
-        return item;
+        return list.FirstOrDefault();
     }
 
     public string GenUrl(string path, List<KeyValuePair<string, string>> queryParams = null)
@@ -257,10 +256,8 @@ public class ShopeeService : IShopeeService
                     }).ToList()
                 }), Encoding.UTF8, "application/json"));
 
-            ShopeeGetBuyerInvoiceInfo resultData = null;
-
             var responseJson = await response.Content.ReadAsStringAsync();
-            resultData = JsonConvert.DeserializeObject<ShopeeGetBuyerInvoiceInfo>(responseJson);
+            var resultData = JsonConvert.DeserializeObject<ShopeeGetBuyerInvoiceInfo>(responseJson);
             if (resultData == null)
             {
                 ExceptionlessClient.Default.CreateLog($"Get buyer invoice info response {orderIds[0]}, {shopId}", Exceptionless.Logging.LogLevel.Warn)
@@ -315,7 +312,7 @@ public class ShopeeService : IShopeeService
             if (callback != null && tryCount <= maxTryCount)
             {
                 tryCount++;
-                var accessToken = await ValidateAccessTokenByIntegrationDetaiilSettingAsync(detailSetting, tryCount, maxTryCount);
+                var accessToken = await ValidateAccessTokenByIntegrationDetailSettingAsync(detailSetting, tryCount, maxTryCount);
                 await callback(accessToken);
             }
         }
@@ -327,7 +324,7 @@ public class ShopeeService : IShopeeService
     /// Renews the token and writes it back to detailSetting. If the refresh fails, the stored
     /// access token is kept.
     /// </summary>
-    async Task<string?> ValidateAccessTokenByIntegrationDetaiilSettingAsync(IntegrationDetailSettingDto detailSetting, int tryCount = 0, int maxTryCount = 3)
+    async Task<string?> ValidateAccessTokenByIntegrationDetailSettingAsync(IntegrationDetailSettingDto detailSetting, int tryCount = 0, int maxTryCount = 3)
     {
         var platformSetting = detailSetting?.PlatFormSetting;
         if (platformSetting?.ShopId is null || string.IsNullOrEmpty(platformSetting?.ShopRefreshToken))
