@@ -136,8 +136,8 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             _d365IntegrationScenarioRepository.Add(newScenario);
             // SaveChangesAsync reports the number of rows written. Zero or less means the row was
             // not stored.
-            int isSuccess = await _d365IntegrationScenarioRepository.SaveChangesAsync();
-            if (isSuccess <= 0)
+            int savedCount = await _d365IntegrationScenarioRepository.SaveChangesAsync();
+            if (savedCount <= 0)
             {
                 ExceptionlessClient.Default.CreateLog(nameof(AddScenarioAsync), $"Failed to add after create subscription", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(newScenario.SubscriptionId, "subscriptionId")
@@ -250,8 +250,8 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
             }
 
             _d365IntegrationScenarioRepository.Update(newScenario);
-            int isSuccess = await _d365IntegrationScenarioRepository.SaveChangesAsync();
-            if (isSuccess <= 0)
+            int savedCount = await _d365IntegrationScenarioRepository.SaveChangesAsync();
+            if (savedCount <= 0)
             {
                 ExceptionlessClient.Default.CreateLog(nameof(UpdateScenarioAsync), $"Failed to update after renew subscription", Exceptionless.Logging.LogLevel.Error)
                     .AddObject(newScenario.IntegrationScenarioId, "Scenario ID")
@@ -366,8 +366,8 @@ public class D365IntegrationScenarioService : ID365IntegrationScenarioService
         try
         {
             _d365IntegrationScenarioRepository.Remove([scenario]);
-            int isSuccess = await _d365IntegrationScenarioRepository.SaveChangesAsync();
-            if (isSuccess <= 0)
+            int savedCount = await _d365IntegrationScenarioRepository.SaveChangesAsync();
+            if (savedCount <= 0)
             {
                 return false;
             }
