@@ -1,5 +1,6 @@
 using valdaRia.Core.Domain.Core.Dtos.BackOffice;
 using valdaRia.Core.Domain.Interfaces.V2;
+using valdaRia.Domain.Core.Enums;
 using valdaRia.Domain.Core.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -24,7 +25,7 @@ namespace valdaRia.Core.Application.Services
             var jtdQuery = _dbContext.JobTaskDetails
                 .Where(jtd =>
                     jtd.CompanyCode == companyCode &&
-                    jtd.StatusId == 9999 &&
+                    jtd.StatusId == (int)JobStatus.Success &&
                     jtd.DateDocument >= parsedDate.Value.Item1 && jtd.DateDocument < parsedDate.Value.Item2);
 
             var rdGroupQuery = _dbContext.RdDeliveryReports;
@@ -98,10 +99,10 @@ namespace valdaRia.Core.Application.Services
             !statusId.HasValue ? "Schedule Send" :
             statusId.Value switch
             {
-                4003 => "RD Accepted",
-                4004 => "RD Rejected",
-                4001 => "Waiting for RD",
-                4002 => "RD Acknowledged",
+                (int)TransferRdStatus.Accepted => "RD Accepted",
+                (int)TransferRdStatus.Rejected => "RD Rejected",
+                (int)TransferRdStatus.Waiting => "Waiting for RD",
+                (int)TransferRdStatus.Acknowledged => "RD Acknowledged",
                 _ => "Unknown Status"
             };
 
