@@ -56,9 +56,9 @@ public class TransferV2Service : ITransferV2Service
         var documents = documentRepository.GetDocuments();
         // The status list is made concrete once so each row's lookup does not query the source
         // again.
-        var statues = statusRepository.GetAll().ToList();
+        var statuses = statusRepository.GetAll().ToList();
 
-        return await CreateXlsx(datas, documents, statues);
+        return await CreateXlsx(datas, documents, statuses);
     }
     
     /// <summary>
