@@ -21,19 +21,19 @@ public class SubscriptionV2Service : ISubscriptionV2Service
     public SubscriptionV2Service(
         ILogger<SubscriptionV2Service> logger,
         ISubscriptionV2Repository subscriptionRepo,
-        IMapper _mapper
+        IMapper mapper
     )
     {
         _logger = logger;
         _subscriptionRepo = subscriptionRepo;
-        this._mapper = _mapper;
+        _mapper = mapper;
     }
 
     public async Task<bool> UpdateSubscription(SubscriptionDto dto)
     {
         // The whole DTO is serialized into the information log, so every field it holds ends up in
         // the logs.
-        var jsonInput = Newtonsoft.Json.JsonConvert.SerializeObject(dto);
+        var jsonInput = JsonConvert.SerializeObject(dto);
         _logger.LogInformation("[UpdateSubscription] Input SubscriptionDto: {Dto}", jsonInput);
 
         var mappedSubscription = _mapper.Map<Subscription>(dto);
