@@ -159,11 +159,11 @@ namespace valdaRia.Core.Application.Services
 
                         if (match != null)
                         {
-                            var fileInfoTheoHash = new StorageFileInfo(match.Path);
-                            await storageService.ReadFileAsync(fileInfoTheoHash);
-                            if (fileInfoTheoHash.Content.Length > 0)
+                            var matchedFileInfo = new StorageFileInfo(match.Path);
+                            await storageService.ReadFileAsync(matchedFileInfo);
+                            if (matchedFileInfo.Content.Length > 0)
                             {
-                                result.XmlContent = fileInfoTheoHash.Content.ToArray();
+                                result.XmlContent = matchedFileInfo.Content.ToArray();
                                 result.XmlFilename = match.Name;
                             }
                         }
