@@ -40,7 +40,7 @@ namespace valdaRia.Core.Application.Services
             // so failures surface only as exceptions.
             var emailDescriptor = new RabbitMailCustomBody
             {
-                SenderId = Gofive.RabbitMail.Client.Common.SenderId.Shared,
+                SenderId = SenderId.Shared,
                 Subject = subject,
                 FromEmail = "Notification@mailer.example",
                 ToEmails = new List<string>
@@ -66,7 +66,7 @@ namespace valdaRia.Core.Application.Services
         {
             var emailDescriptor = new RabbitMailCustomBody
             {
-                SenderId = Gofive.RabbitMail.Client.Common.SenderId.Shared,
+                SenderId = SenderId.Shared,
                 Subject = subject,
                 FromEmail = string.IsNullOrWhiteSpace(sender) ? "Notification@mailer.example" : sender,
                 ToEmails = new List<string>
@@ -111,10 +111,10 @@ namespace valdaRia.Core.Application.Services
 
                 httpResponseMessage.EnsureSuccessStatusCode();
 
-                var strObject = await httpResponseMessage.Content.ReadAsStringAsync();
+                var responseContent = await httpResponseMessage.Content.ReadAsStringAsync();
                 // A body of "null" deserializes to null, and the IsSuccess access then throws; the
                 // catch below logs it and returns false.
-                var response = JsonConvert.DeserializeObject<RabbitMailResult<JToken>>(strObject);
+                var response = JsonConvert.DeserializeObject<RabbitMailResult<JToken>>(responseContent);
 
                 if (!response.IsSuccess)
                 {
