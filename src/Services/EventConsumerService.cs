@@ -1,6 +1,7 @@
 using EventBus.Abstractions;
 using valdaRia.Core.Domain.Interfaces;
 using valdaRia.Core.Domain.Models;
+using valdaRia.Core.Domain.Models.Enums;
 using valdaRia.Core.Generator.Events;
 using Exceptionless;
 using System.Threading.Tasks;
@@ -27,12 +28,12 @@ namespace valdaRia.Core.Application.Services
                     await _eventBus.PublishAsync(new D365ConsumerEvent(request));
                     return true;
                }
-               catch (System.Exception ex)
+               catch (Exception ex)
                {
                     // The request is attached to the log entry so the failed payload can be
                     // inspected after the fact.
                     ex.ToExceptionless().AddObject(request, "request")
-                    .AddTags(Domain.Models.Enums.LogTagGroup.D365BCEventConsumer)
+                    .AddTags(LogTagGroup.D365BCEventConsumer)
                     .Submit();
                     return false;
                }
@@ -47,10 +48,10 @@ namespace valdaRia.Core.Application.Services
                     await _eventBus.PublishAsync(new FlowAccountConsumerEvent(hour));
                     return true;
                }
-               catch (System.Exception ex)
+               catch (Exception ex)
                {
                     ex.ToExceptionless()
-                    .AddTags(Domain.Models.Enums.LogTagGroup.FlowAccountEventConsumer)
+                    .AddTags(LogTagGroup.FlowAccountEventConsumer)
                     .Submit();
                     return false;
                }
