@@ -35,8 +35,8 @@ public class LineLiffAddressRepository : Repository<LineLiffAddress>, ILineLiffA
         DbSet.Add(address);
         var saved = await Db.SaveChangesAsync() > 0;
         return saved
-            ? new LineLiffAddressResponse(address, valdaRia.Core.Domain.Core.Enums.HttpStatusCode.HttpStatusCodeSuccess)
-            : new LineLiffAddressResponse(null, valdaRia.Core.Domain.Core.Enums.HttpStatusCode.HttpStatusCodeNoData);
+            ? new LineLiffAddressResponse(address, valdaRia.Domain.Core.Enums.HttpStatusCode.HttpStatusCodeSuccess)
+            : new LineLiffAddressResponse(null, valdaRia.Domain.Core.Enums.HttpStatusCode.HttpStatusCodeNoData);
     }
 
     public async Task<bool> UpdateAddressAsync(LineLiffAddress address)

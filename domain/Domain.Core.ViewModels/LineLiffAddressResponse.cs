@@ -1,14 +1,13 @@
 namespace valdaRia.Domain.Core.ViewModels;
 
-// Reply of adding a LINE address. LineLiffAddressService compares status.Code with
-// Domain.Core.Enums.HttpStatusCode, which from its namespace means valdaRia.Core.Domain.Core.Enums.
+// Reply of adding a LINE address; LineLiffAddressService compares status.Code with success.
 public class LineLiffAddressResponse
 {
     public LineLiffAddressResponse()
     {
     }
 
-    public LineLiffAddressResponse(object data, valdaRia.Core.Domain.Core.Enums.HttpStatusCode code)
+    public LineLiffAddressResponse(object data, valdaRia.Domain.Core.Enums.HttpStatusCode code)
     {
         Data = data;
         status.Code = code;
@@ -19,7 +18,7 @@ public class LineLiffAddressResponse
 
     public class LineLiffAddressResponseStatus
     {
-        public valdaRia.Core.Domain.Core.Enums.HttpStatusCode Code { get; set; }
+        public valdaRia.Domain.Core.Enums.HttpStatusCode Code { get; set; }
         public string Description { get; set; }
     }
 }

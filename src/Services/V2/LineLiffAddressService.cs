@@ -75,7 +75,7 @@ namespace valdaRia.Core.Application.Services.V2
                 var res = await _lineLiffAddressRepository.AddAddressAsync(address);
                 // A non-success status returns null rather than the response, so callers only ever
                 // receive successful results.
-                if (res.status.Code != Domain.Core.Enums.HttpStatusCode.HttpStatusCodeSuccess)
+                if (res.status.Code != valdaRia.Domain.Core.Enums.HttpStatusCode.HttpStatusCodeSuccess)
                 {
                     return null;
                 }
